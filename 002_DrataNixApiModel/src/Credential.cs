@@ -1,0 +1,7 @@
+namespace DrataNix.Api.Model
+{
+    public class Credential
+    {
+        public string token { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace DrataNix.Api.Model
+{
+    public class DeviceDataRawTelemetryResponseModel
+    {        
+        public List<DeviceDataRawTelemetryModel> DeviceDataRawTelemetry { get; set; }
+        public long RowId { get; set; }       
+    }
+}

@@ -1,0 +1,10 @@
+namespace DrataNix.Api.Model.v3
+{
+    public class TaggedAsset
+    {
+        public int AssetId { get; set; }
+        public string Name { get; set; }
+        public decimal Longitude { get; set; }
+        public decimal Latitude { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DrataNix.Mobile.Core.Infrastructure
+{
+    public class OtpRequiredException : Exception
+    {
+        public OtpRequiredException() : base("OTP required to authenticate.") {}
+    }
+}

@@ -1,0 +1,728 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using DrataNix.Api.Model;
+using DrataNix.Api.Model.Enums;
+using DrataNix.Mobile.Common.Enums;
+using DrataNix.Mobile.Common.Interfaces;
+using DrataNix.Mobile.Core.Infrastructure;
+using DrataNix.Mobile.Core.Model;
+using DrataNix.Mobile.Core.Providers.Interface;
+using DrataNix.Mobile.Core.Service.Interface;
+using DrataNix.Mobile.Storage.Interface;
+
+namespace DrataNix.Mobile.Core.Providers
+{
+    public class UserProvider : BaseProvider, IUserProvider
+    {
+        private readonly IUserService _userService;
+        private readonly IStringClient _stringClient;
+        private readonly IConfigurationClient _configurationClient;
+        private readonly IApiProvider _apiProvider;
+
+        private User _user;
+        private IList<ApiDetail> _latestApiList;
+        private int _failedLoginAttempts;
+        private const int MaxAutoLoginAttempts = 3;
+        
+        private Dictionary<MobileRoles, bool?> _permissions;
+
+        public UserProvider(
+            IUserService userService,
+            IStringClient stringClient,
+            IConfigurationClient configurationClient,
+            IApiProvider apiProvider,
+            ILogger logger) : base(logger)
+        {
+            _userService = userService;
+            _stringClient = stringClient;
+            _configurationClient = configurationClient;
+            _apiProvider = apiProvider;
+            ResetFailedLogins();
+            ResetStoredUserPermissions();
+        }
+
+        public async Task Authenticate(
+            string deviceName, 
+            string email, 
+            string password,
+            string otp,
+            string appVersion,
+            string apiUrl)
+        {
+            SignOut();
+            if (string.IsNullOrEmpty(apiUrl))
+            {
+                CheckApiUrls();
+                if (string.IsNullOrEmpty(_apiProvider.CurrentApiUrl))
+                {
+                    throw new Exception("Unable to retrieve API details. Please ensure you have a reliable internet connection.");
+                }
+            }
+
+            if (!string.Equals(GetLastEmail(), email, StringComparison.InvariantCultureIgnoreCase))
+            {
+                SetPasswordForBiometrics(string.Empty);
+                SetSavedTrustedDeviceTokens(null);
+            }
+            _stringClient.Save(StorageKeys.Email, email);
+            _stringClient.Save(StorageKeys.VolatileToken, password);
+
+            var tasks = new List<Task>();
+            var apisAndTokens = new Dictionary<ApiDetail, AuthenticateResponse>();
+            foreach (var api in _latestApiList)
+            {
+                var task = Task.Run(() =>
+                {
+                    try
+                    {
+                        string cachedTrustedDeviceToken = GetSavedTrustedDeviceTokens().FirstOrDefault(t => t.Key == api.Name).Value;
+                        var response = _userService.Authenticate(
+                            deviceName, email, password, otp, cachedTrustedDeviceToken, appVersion, api.Url);
+                        if (response == null || string.IsNullOrEmpty(response.AccessToken))
+                        {
+                            return;
+                        }
+
+                        apisAndTokens.Add(api, response);
+                    }
+                    catch (Exception ex)
+                    {
+                        if (!int.TryParse(ex.Message, out var errorUri))
+                        {
+                            return;
+                        }
+
+                        Process2FaResponse(errorUri, apisAndTokens, api, ex);
+                    }
+                });
+                tasks.Add(task);
+            }
+
+            await Task.WhenAll(tasks).ContinueWith(response =>
+            {
+                if (apisAndTokens.Count > 0)
+                {
+                    _apiProvider.UserApisAndTokens = apisAndTokens;
+                }
+                else
+                {
+                    ClearLastPassword();
+                    _apiProvider.UserApisAndTokens = new Dictionary<ApiDetail, AuthenticateResponse>();
+                    throw new UserNotAuthenticatedException("Unable to login with the provided credentials");
+                }
+
+                return Task.CompletedTask;
+            });
+        }
+
+        public void Initialise(string accessToken = null, string trustedDeviceToken = null, bool isOnline = true)
+        {
+            if (string.IsNullOrEmpty(accessToken))
+            {
+                accessToken = GetAccessToken();
+            }
+
+            if (!string.IsNullOrEmpty(trustedDeviceToken))
+            {
+                var trustedDeviceTokens = GetSavedTrustedDeviceTokens();
+                if (trustedDeviceTokens != null)
+                {
+                    trustedDeviceTokens[_apiProvider.CurrentApi.Name] = trustedDeviceToken;
+                    SetSavedTrustedDeviceTokens(trustedDeviceTokens);
+                }
+            }
+
+            if (!isOnline)
+            {
+                _user = GetAuthenticatedUser();
+                return;
+            }
+
+            try
+            {
+                CheckApiUrls();
+
+                if (string.IsNullOrEmpty(accessToken))
+                {
+                    throw new UserNotAuthenticatedException();
+                }
+
+                var response = _userService.UserGet(accessToken, GetApiUrl());
+                if (response == null)
+                {
+                    throw new UserNotAuthenticatedException();
+                }
+                
+                // This means we successfully made a call to the UserGet endpoint and we can reliably save the data
+                _user = new User(response) {AccessToken = accessToken};
+                _stringClient.Save(StorageKeys.AuthenticatedUser, JsonConvert.SerializeObject(_user));
+            }
+            catch (Exception ex)
+            {
+                var effectiveException = GetActualException(ex);
+                if (effectiveException is UserNotAuthenticatedException)
+                {
+                    SignOut();
+                }
+                else
+                {
+                    Logger.LogError(effectiveException, new Dictionary<string, string>
+                    {
+                        {"api", _apiProvider?.CurrentApi?.Code ?? "??"}, 
+                        {"user", _user?.Email ?? "anon"}
+                    });
+                    ClearLastPassword();
+                    SignOut();
+                    throw;
+                }
+            }
+        }
+
+        public Dictionary<string, string> GetSavedTrustedDeviceTokens()
+        {
+            var tokens = new Dictionary<string, string>();
+            var json = _stringClient.Load(StorageKeys.SavedTrustedDeviceTokens);
+            try
+            {
+                tokens = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
+            }
+            catch
+            {
+                // ignored
+            }
+
+            return tokens ?? new Dictionary<string, string>();
+        }
+
+        public void SetSavedTrustedDeviceTokens(Dictionary<string, string> trustedDeviceTokens)
+        {
+            _stringClient.Save(StorageKeys.SavedTrustedDeviceTokens, JsonConvert.SerializeObject(trustedDeviceTokens));
+        }
+        
+        private void CheckApiUrls()
+        {
+            IList<ApiDetail> latestApis = _apiProvider.GetPossibleApiEndpoints(_configurationClient.PartnerId, false);
+            if (latestApis == null || latestApis.Count == 0)
+            {
+                foreach (var _ in Enumerable.Range(1, MaxAutoLoginAttempts))
+                {
+                    latestApis = _apiProvider.GetPossibleApiEndpoints(_configurationClient.PartnerId, false);
+                    if (latestApis != null && latestApis.Count > 0) break;
+                }
+
+                if (latestApis == null || latestApis.Count == 0)
+                {
+                    throw new UserNotAuthenticatedException();
+                }
+            }
+            
+            _latestApiList = latestApis;
+
+            var lastApi = _apiProvider.CurrentApi;
+            if (!string.IsNullOrEmpty(lastApi?.Url) && 
+                latestApis.Any(ep => string.Equals(ep.Code, lastApi.Code, StringComparison.OrdinalIgnoreCase)))
+            {
+                return;
+            }
+
+            if (latestApis.Count == 1)
+            {
+                _apiProvider.CurrentApi = latestApis[0];
+            }
+            else
+            {
+                var lastApiByIsDefaultOrByFirst = latestApis.FirstOrDefault(ep => ep.IsDefault) ?? latestApis.FirstOrDefault();
+                if (lastApiByIsDefaultOrByFirst != null)
+                {
+                    _apiProvider.CurrentApi = lastApiByIsDefaultOrByFirst;
+                }
+                else
+                {
+                    _apiProvider.CurrentApi = latestApis[0];
+                }
+            }
+
+            // If we're here, that means we're automatically switching between API's so that we can authenticate
+            // The only renewal process that needs to be followed here is that the user must be authenticated again
+            throw new UserNotAuthenticatedException();
+        }
+
+        public string GetAccessToken()
+        {
+            return GetAuthenticatedUser()?.AccessToken;
+        }
+
+        public string GetLastEmail()
+        {
+            return _stringClient.Load(StorageKeys.Email);
+        }
+        
+        public string GetLastPassword()
+        {
+            return _stringClient.Load(StorageKeys.VolatileToken);
+        }
+        
+        public void ClearLastPassword()
+        {
+            _stringClient.Save(StorageKeys.VolatileToken, null);
+        }
+
+        public string GetApiUrl()
+        {
+            return _apiProvider.CurrentApiUrl;
+        }
+        
+        public IList<ApiDetail> GetLatestApiList()
+        {
+            return _latestApiList;
+        }
+        
+        public void SetLatestApiList(IList<ApiDetail> list)
+        {
+            _latestApiList = list;
+        }
+
+        public void SignOut()
+        {
+            ResetFailedLogins();
+            ResetStoredUserPermissions();
+            _stringClient.Save(StorageKeys.AccessToken, null);
+            _stringClient.Save(StorageKeys.AuthenticatedUser, null);
+            _user = null;
+        }
+
+        public bool IsAuthenticated()
+        {
+            return GetAuthenticatedUser() != null;
+        }
+
+        public User GetAuthenticatedUser()
+        {
+            if (_user == null)
+            {
+                var json = _stringClient.Load(StorageKeys.AuthenticatedUser);
+                if (!string.IsNullOrEmpty(json))
+                {
+                    _user = JsonConvert.DeserializeObject<User>(json);
+                }
+            }
+
+            return _user;
+        }
+
+        public bool IsEnabled()
+        {
+            return _user != null && _user.IsEnabled;
+        }
+
+        public bool IsSuspended()
+        {
+            return _user == null || _user.IsSuspended;
+        }
+
+        public void TrackFailedLogin()
+        {
+            _failedLoginAttempts += 1;
+        }
+
+        public void ResetFailedLogins()
+        {
+            _failedLoginAttempts = 0;
+        }
+
+        public void ResetStoredUserPermissions()
+        {
+            _permissions = new Dictionary<MobileRoles, bool?>();
+            
+            foreach (MobileRoles mobileRole in Enum.GetValues(typeof(MobileRoles)))
+            {
+                _permissions.Add(mobileRole, null);
+            }
+        }
+
+        public bool IsAutoLoginAllowed()
+        {
+            return _failedLoginAttempts < MaxAutoLoginAttempts;
+        }
+
+        public void SetDeviceHasBeenPromptedForBiometrics()
+        {
+            _stringClient.Save(StorageKeys.HasDevicePromptedForBiometrics, true.ToString());
+        }
+
+        public bool DeviceHasBeenPromptedForBiometrics()
+        {
+            return _stringClient.Load(StorageKeys.HasDevicePromptedForBiometrics) == true.ToString();
+        }
+
+        public void SetPasswordForBiometrics(string password)
+        {
+            _stringClient.Save(StorageKeys.BiometricPasswordHash, password);
+        }
+
+        public string GetPasswordForBiometrics()
+        {
+            return _stringClient.Load(StorageKeys.BiometricPasswordHash);
+        }
+
+        public void SetBiometricLoginAttemptsDisabled(bool shouldDisable)
+        {
+            _stringClient.Save(StorageKeys.DisableBiometricLoginAttempts, shouldDisable.ToString());
+        }
+
+        public bool GetBiometricLoginAttemptsDisabled()
+        {
+            return _stringClient.Load(StorageKeys.DisableBiometricLoginAttempts) == true.ToString();
+        }
+
+        public bool CanAccessDriverTrips()
+        {
+            if (_permissions[MobileRoles.CanAccessDriverTrips] == null)
+            {
+                var acceptablePermissions = new List<int>() {77}; // 77 = MobileAccessDriverTrips
+                _permissions[MobileRoles.CanAccessDriverTrips] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanAccessDriverTrips] == true;
+        }
+        
+        public bool CanAccessAssets()
+        {
+            if (_user?.PermissionIds == null)
+            {
+                return false;
+            }
+
+            if (_permissions[MobileRoles.CanAccessAssets] == null)
+            {
+                var acceptablePermissions = new List<int>() {12, 11}; // 12 = AssetsManage, 11 = AssetsManagement
+                _permissions[MobileRoles.CanAccessAssets] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanAccessAssets] == true;
+        }
+        
+        public bool CanManageAssets()
+        {
+            if (_permissions[MobileRoles.CanManageAssets] == null)
+            {
+                var acceptablePermissions = new List<int>() {12}; // 12 = AssetsManage
+                _permissions[MobileRoles.CanManageAssets] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanManageAssets] == true;
+        }
+        
+        public bool CanAccessAssetTrips()
+        {
+            if (_permissions[MobileRoles.CanAccessAssetTrips] == null)
+            {
+                var acceptablePermissions = new List<int>() {9};
+                _permissions[MobileRoles.CanAccessAssetTrips] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanAccessAssetTrips] == true;
+        }
+        
+        public bool CanManageRecoveryMode()
+        {
+            if (_permissions[MobileRoles.CanManageRecoveryMode] == null)
+            {
+                var acceptablePermissions = new List<int>() {65};
+                _permissions[MobileRoles.CanManageRecoveryMode] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanManageRecoveryMode] == true;
+        }
+        
+        public bool CanManageGeoFences()
+        {
+            if (_permissions[MobileRoles.CanManageGeoFences] == null)
+            {
+                var acceptablePermissions = new List<int>() {33};
+                _permissions[MobileRoles.CanManageGeoFences] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanManageGeoFences] == true;
+        }
+        
+        public bool CanAccessGeoFences()
+        {
+            if (_permissions[MobileRoles.CanAccessGeoFences] == null)
+            {
+                var acceptablePermissions = new List<int>() {32};
+                _permissions[MobileRoles.CanAccessGeoFences] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanAccessGeoFences] == true;
+        }
+
+        public bool CanAccessProjects()
+        {
+            if (_user?.PermissionIds == null)
+            {
+                return false;
+            }
+
+            if (_permissions[MobileRoles.CanAccessProjects] == null)
+            {
+                var acceptablePermissions = new List<int>() {38, 39}; // 38 = ProjectsManagement, 39 = ProjectsView
+                _permissions[MobileRoles.CanAccessProjects] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanAccessProjects] == true;
+        }
+        
+        public bool CanAccessDepartments()
+        {
+            if (_user?.PermissionIds == null)
+            {
+                return false;
+            }
+            
+            if (_permissions[MobileRoles.CanAccessDepartments] == null)
+            {
+                var acceptablePermissions = new List<int>() {53, 54};
+                _permissions[MobileRoles.CanAccessDepartments] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanAccessDepartments] == true;
+        }
+        
+        public bool CanAccessDrivers()
+        {
+            if (_user?.PermissionIds == null)
+            {
+                return false;
+            }
+
+            if (_permissions[MobileRoles.CanAccessDrivers] == null)
+            {
+                var acceptablePermissions = new List<int>() {30, 31}; // 30 = DriversManage, 31 = DriversView
+                _permissions[MobileRoles.CanAccessDrivers] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanAccessDrivers] == true;
+        }
+
+        public bool CanAccessAssetExpenses()
+        {
+            if (_user?.PermissionIds == null)
+            {
+                return false;
+            }
+            
+            if (_permissions[MobileRoles.CanAccessAssetExpenses] == null)
+            {
+                var acceptablePermissions = new List<int>() {83, 82}; // 83 = DriverExpensesView, 82 = DriverExpensesManageAdd
+                _permissions[MobileRoles.CanAccessAssetExpenses] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanAccessAssetExpenses] == true;
+        }
+        
+        public bool CanAccessTripTypes()
+        {
+            if (_user?.PermissionIds == null)
+            {
+                return false;
+            }
+
+            if (_permissions[MobileRoles.CanAccessTripTypes] == null)
+            {
+                var acceptablePermissions = new List<int>() {43, 44}; // 43 = TripTypeManagement,  44 = TripTypeView
+                _permissions[MobileRoles.CanAccessTripTypes] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanAccessTripTypes] == true;
+        }
+        
+        public bool CanManageTrips()
+        {
+            if (_permissions[MobileRoles.CanManageTrips] == null)
+            {
+                var acceptablePermissions = new List<int>() {10}; // 10 = AssetTripManage
+                _permissions[MobileRoles.CanManageTrips] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanManageTrips] == true;
+        }
+        
+        public bool CanCompleteChecklists()
+        {
+            if (_permissions[MobileRoles.CanCompleteChecklists] == null)
+            {
+                var acceptablePermissions = new List<int>() {91};
+                _permissions[MobileRoles.CanCompleteChecklists] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanCompleteChecklists] == true;
+        }
+
+        public bool CanManageChecklistSubmissions()
+        {
+            if (_permissions[MobileRoles.CanManageChecklistSubmissions] == null)
+            {
+                var acceptablePermissions = new List<int>() {93, 94};
+                _permissions[MobileRoles.CanManageChecklistSubmissions] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanManageChecklistSubmissions] == true;
+        }
+
+        public bool CanAccessTaggedAssets()
+        {
+            if (_permissions[MobileRoles.CanAccessTaggedAssets] == null)
+            {
+                var acceptablePermissions = new List<int>() {66};
+                _permissions[MobileRoles.CanAccessTaggedAssets] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanAccessTaggedAssets] == true;
+        }
+        
+        public bool CanAccessDispatchRequests()
+        {
+            if (_permissions[MobileRoles.CanAccessDispatchRequests] == null)
+            {
+                var acceptablePermissions = new List<int>() {97};
+                _permissions[MobileRoles.CanAccessDispatchRequests] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanAccessDispatchRequests] == true;
+        }
+        
+        public bool CanEnableDisableAssets()
+        {
+            if (_permissions[MobileRoles.CanEnableDisableAssets] == null)
+            {
+                var acceptablePermissions = new List<int>() {74};
+                _permissions[MobileRoles.CanEnableDisableAssets] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanEnableDisableAssets] == true;
+        }
+        
+        public bool CanManageAssetReadings()
+        {
+            if (_permissions[MobileRoles.CanManageAssetReadings] == null)
+            {
+                var acceptablePermissions = new List<int>() {22};
+                _permissions[MobileRoles.CanManageAssetReadings] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanManageAssetReadings] == true;
+        }
+        
+        public bool CanAccessLiveView()
+        {
+            if (_permissions[MobileRoles.CanAccessLiveView] == null)
+            {
+                var acceptablePermissions = new List<int>() {8};
+                _permissions[MobileRoles.CanAccessLiveView] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+            }
+
+            return _permissions[MobileRoles.CanAccessLiveView] == true;
+        }
+
+        static Exception GetActualException(Exception ex)
+        {
+            if (ex.InnerException == null)
+            {
+                return ex;
+            }
+            
+            return ex.InnerException.InnerException ?? ex.InnerException;
+        }
+        
+        void Process2FaResponse(
+            int errorUri, 
+            IDictionary<ApiDetail, AuthenticateResponse> apisAndTokens, 
+            ApiDetail api,
+            Exception ex)
+        {
+            var apiResponseErrorEnum = (ApiResponseErrorEnum) (short) errorUri;
+            
+            switch (apiResponseErrorEnum)
+            {
+                case ApiResponseErrorEnum.TwoFaInvalidCode:
+                case ApiResponseErrorEnum.TwoFaNotProvided:
+                {
+                    var response = new AuthenticateResponse
+                    {
+                        Has2FaDependency = true,
+                        Uri = errorUri
+                    };
+                    apisAndTokens.Add(api, response);
+                    break;
+                }
+                case ApiResponseErrorEnum.TrustedDeviceNotTrusted:
+                {
+                    var savedSavedTrustedDeviceTokens = GetSavedTrustedDeviceTokens();
+                    if (savedSavedTrustedDeviceTokens != null)
+                    {
+                        savedSavedTrustedDeviceTokens[_apiProvider.CurrentApi.Name] = string.Empty;
+                        SetSavedTrustedDeviceTokens(savedSavedTrustedDeviceTokens);
+                    }
+                    
+                    var response = new AuthenticateResponse
+                    {
+                        Has2FaDependency = true,
+                        Uri = errorUri,
+                        UriMessage = "Re-authentication required."
+                    };
+                    apisAndTokens.Add(api, response);
+                    break;
+                }
+                case ApiResponseErrorEnum.UserAlreadyLoggedInError:
+                case ApiResponseErrorEnum.UserInvalidLoginCombinationError:
+                case ApiResponseErrorEnum.UserRestrictedError:
+                case ApiResponseErrorEnum.UserSuspendedError:
+                {
+                    var response = new AuthenticateResponse
+                    {
+                        Has2FaDependency = true,
+                        Uri = errorUri,
+                        UriMessage = GetActualException(ex).Message
+                    };
+                    apisAndTokens.Add(api, response);
+                    break;
+                }
+            }
+        }
+        
+        
+        public static bool IntersectAny(List<int> first, List<int> second)
+        {
+            if (first == null || second == null)
+            {
+                return false;
+            }
+
+            var xx = second;
+            var yy = first;
+
+            if (first.Count < second.Count)
+            {
+                xx = first;
+                yy = second;
+            }
+
+            for (int iX = 0; iX < xx.Count; iX++)
+            {                
+                for (int iY = 0; iY < yy.Count; iY++)
+                {
+                    if (xx[iX].Equals(yy[iY]))
+                    {
+                        return true;
+                    }
+                }
+            }
+
+            return false;
+        }
+    }
+}

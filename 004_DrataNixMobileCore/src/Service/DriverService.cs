@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+using System.Net;
+using Newtonsoft.Json;
+using DrataNix.Api.Model.v3;
+using DrataNix.Mobile.Core.Infrastructure;
+using DrataNix.Mobile.Core.Service.Interface;
+using DrataNix.Mobile.Core.Utils.Http;
+
+namespace DrataNix.Mobile.Core.Service
+{
+    public class DriverService : BaseService, IDriverService
+    {
+        public DriverService(IHttpClient client) : base(client)
+        {
+        }
+
+        public List<Driver> DriversGet(int organisationId, string token, string apiUrl)
+        {
+            var response = PerformGet($"{apiUrl}v3/organisation/{organisationId}/drivers", token, "Bearer").Result;
+            if (response == null || response.ResponseCode == HttpStatusCode.Forbidden)
+                return null;
+            return JsonConvert.DeserializeObject<List<Driver>>(response.Message);
+        }
+    }
+}

@@ -1,0 +1,23 @@
+#pragma warning disable 1591
+
+namespace DrataNix.Mobile.Droid.Ui {
+	
+	
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.1.0.5")]
+	public partial class Resource {
+		static Resource() {
+			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+		}
+		private Resource() {
+		}
+		
+		public partial class Color {
+			static Color() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			private Color() {
+			}
+		}
+	}
+}
+#pragma warning restore 1591

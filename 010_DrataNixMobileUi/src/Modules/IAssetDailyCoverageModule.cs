@@ -1,0 +1,10 @@
+using System;
+
+namespace DrataNix.Mobile.Ui.Modules
+{
+    public interface IAssetDailyCoverageModule
+    {
+        void LoadAssetCoverageData(DateTime localDate, bool nightModeEnabled);
+        void StopInTripAssetTimer();
+    }
+}
