@@ -3,7 +3,7 @@ using System.ComponentModel;
 
 namespace DrataNix.Api.Model
 {
-    public class Enums
+    namespace Enums
     {
         public enum BatteryLevelStatus : byte
         {

@@ -2,12 +2,8 @@ using System.ComponentModel.DataAnnotations;
 
 namespace DrataNix.Mobile.Common
 {
-  public class Enums
+  namespace Enums
   {
-    public Enums()
-    {
-    }
-
     public enum TrackingStates
     {
       Service,

@@ -21,6 +21,7 @@ namespace DrataNix.Mobile.Storage {
                 }
 
                 if (existingDispatchRequest != null) {
+                    dispatchRequest.Id = existingDispatchRequest.Id;
                     existingDispatchRequest = dispatchRequest;
                     Save(existingDispatchRequest);
                 }

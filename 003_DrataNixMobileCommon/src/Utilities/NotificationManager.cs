@@ -43,29 +43,29 @@ namespace DrataNix.Mobile.Common.Utilities
     {
       switch ((PushNotificationTypes)notification.TypeId)
       {
-        case PushNotificationTypes.EventNotification:
+        case PushNotificationTypes.AssetAlert:
           {
-            _pendingNotifications[PushNotificationTypes.EventNotification].Add(notification);
+            _pendingNotifications[PushNotificationTypes.AssetAlert].Add(notification);
             break;
           }
-        case PushNotificationTypes.Message:
+        case PushNotificationTypes.EndOfTrip:
           {
-            _pendingNotifications[PushNotificationTypes.Message].Add(notification);
+            _pendingNotifications[PushNotificationTypes.EndOfTrip].Add(notification);
             break;
           }
-        case PushNotificationTypes.DestinationDispatch:
+        case PushNotificationTypes.DestinationDispatchRequest:
           {
-            _pendingNotifications[PushNotificationTypes.DestinationDispatch].Add(notification);
+            _pendingNotifications[PushNotificationTypes.DestinationDispatchRequest].Add(notification);
             break;
           }
-        case PushNotificationTypes.ChecklistRequest:
+        case PushNotificationTypes.DestinationDispatchCancellation:
           {
-            _pendingNotifications[PushNotificationTypes.ChecklistRequest].Add(notification);
+            _pendingNotifications[PushNotificationTypes.DestinationDispatchCancellation].Add(notification);
             break;
           }
-        case PushNotificationTypes.ChecklistSubmissionResolution:
+        case PushNotificationTypes.ReviewChecklistSubmission:
           {
-            _pendingNotifications[PushNotificationTypes.ChecklistSubmissionResolution].Add(notification);
+            _pendingNotifications[PushNotificationTypes.ReviewChecklistSubmission].Add(notification);
             break;
           }
         default:
