@@ -1,0 +1,43 @@
+// Stand-in for Xamarin.Essentials' Android platform parts: Platform.Init records the main
+// thread's synchronization context for MainThread; FileSystem and DeviceInfo answer from the
+// device the app runs on (the device stand-in and its data folder).
+using System;
+using System.IO;
+using Android.App;
+using Android.OS;
+using Android.StandIn;
+
+namespace Xamarin.Essentials
+{
+  public static class Platform
+  {
+    public static void Init(Activity activity, Bundle bundle)
+    {
+      MainThread.MainContext = System.Threading.SynchronizationContext.Current;
+    }
+  }
+
+  public static class FileSystem
+  {
+    public static string AppDataDirectory
+    {
+      get
+      {
+        var path = Path.Combine(Phone.DataFolder, "files");
+        Directory.CreateDirectory(path);
+        return path;
+      }
+    }
+  }
+
+  public static class DeviceInfo
+  {
+    public static string Name => Environment.MachineName;
+
+    public static string Manufacturer => Build.Manufacturer;
+
+    public static string Model => Build.Model;
+
+    public static string VersionString => Build.VERSION.Release;
+  }
+}
