@@ -82,7 +82,7 @@ namespace Android.App
 
     public bool IsResumed { get; private set; }
 
-    public IMenu OptionsMenu { get; private set; }
+    internal IMenu OptionsMenu { get; private set; }
 
     internal Activity Caller { get; set; }
 
@@ -228,7 +228,7 @@ namespace Android.App
     }
 
     // An item chosen from the options menu (the toolbar's, or home/up).
-    public virtual bool SelectMenuItem(IMenuItem item) => OnOptionsItemSelected(item);
+    internal virtual bool SelectMenuItem(IMenuItem item) => OnOptionsItemSelected(item);
   }
 
   public class ContextThemeWrapper : ContextWrapper
@@ -304,7 +304,7 @@ namespace Android.App
 
     public bool IsShowing { get; private set; }
 
-    public bool Cancelable { get; private set; } = true;
+    internal bool Cancelable { get; private set; } = true;
 
     public event EventHandler DismissEvent;
 
@@ -360,13 +360,13 @@ namespace Android.App
     {
     }
 
-    public string Title { get; private set; }
+    internal string Title { get; private set; }
 
-    public string Message { get; private set; }
+    internal string Message { get; private set; }
 
-    public IList<string> Items { get; private set; } = new List<string>();
+    internal IList<string> Items { get; private set; } = new List<string>();
 
-    public View View { get; private set; }
+    internal View View { get; private set; }
 
     private protected void SetView(View view)
     {
@@ -380,17 +380,17 @@ namespace Android.App
 
     public Button GetButton(int whichButton) => _buttons.TryGetValue((DialogButtonType)whichButton, out var b) ? b : null;
 
-    public IEnumerable<(DialogButtonType Which, Button Button)> Buttons => _buttons.Select(p => (p.Key, p.Value));
+    internal IEnumerable<(DialogButtonType Which, Button Button)> Buttons => _buttons.Select(p => (p.Key, p.Value));
 
     // A button of the dialog pressed, or an item chosen: its handler runs, then the dialog closes.
-    public void Press(DialogButtonType which)
+    internal void Press(DialogButtonType which)
     {
       if (!_buttons.TryGetValue(which, out var button) || !button.Enabled)
         throw new InvalidOperationException($"the dialog has no enabled {which} button");
       button.PerformClick();
     }
 
-    public void ChooseItem(int index)
+    internal void ChooseItem(int index)
     {
       ItemClick?.Invoke(this, new DialogClickEventArgs(index));
       Dismiss();

@@ -170,6 +170,11 @@ namespace Android.OS
     internal object Get(string key) => _values.TryGetValue(key, out var v) ? v : null;
   }
 
+  public static class Environment
+  {
+    public const string DirectoryPictures = "Pictures";
+  }
+
   // Thread and VM policies: the device stand-in checks none.
   public static class StrictMode
   {

@@ -712,7 +712,7 @@ namespace Android.Widget
       DismissEvent?.Invoke(this, new DismissEventArgs());
     }
 
-    public void Choose(IMenuItem item)
+    internal void Choose(IMenuItem item)
     {
       Dismiss();
       MenuItemClick?.Invoke(this, new MenuItemClickEventArgs(true, item));

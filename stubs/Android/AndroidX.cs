@@ -66,7 +66,7 @@ namespace AndroidX.Fragment.App
           fragment.OnCreateOptionsMenu(OptionsMenu, MenuInflater);
     }
 
-    public override bool SelectMenuItem(IMenuItem item) =>
+    internal override bool SelectMenuItem(IMenuItem item) =>
       base.SelectMenuItem(item) || SupportFragmentManager.Added().Any(f => f.HasOptionsMenu && f.OnOptionsItemSelected(item));
   }
 
@@ -465,7 +465,7 @@ namespace AndroidX.SwipeRefreshLayout.Widget
     public event EventHandler Refresh;
 
     // The user's pull: the spinner shows and Refresh is raised.
-    public void Pull()
+    internal void Pull()
     {
       Refreshing = true;
       Refresh?.Invoke(this, EventArgs.Empty);
@@ -488,9 +488,9 @@ namespace AndroidX.AppCompat.App
 
     internal AndroidX.AppCompat.Widget.Toolbar Toolbar { get; }
 
-    public bool DisplayShowTitle { get; private set; } = true;
+    internal bool DisplayShowTitle { get; private set; } = true;
 
-    public bool DisplayHomeAsUp { get; private set; }
+    internal bool DisplayHomeAsUp { get; private set; }
 
     public string Title
     {
@@ -528,7 +528,7 @@ namespace AndroidX.AppCompat.Widget
 
     public void InflateMenu(int resId) => new MenuInflater(Context).Inflate(resId, Menu);
 
-    public void Choose(IMenuItem item) => MenuItemClick?.Invoke(this, new MenuItemClickEventArgs(true, item));
+    internal void Choose(IMenuItem item) => MenuItemClick?.Invoke(this, new MenuItemClickEventArgs(true, item));
 
     public class MenuItemClickEventArgs : EventArgs
     {

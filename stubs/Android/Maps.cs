@@ -86,9 +86,9 @@ namespace Android.Gms.Maps
     IOnMarkerClickListener _markerClick;
     IOnMapClickListener _mapClick;
 
-    public List<Marker> Markers { get; } = new List<Marker>();
+    internal List<Marker> Markers { get; } = new List<Marker>();
 
-    public List<Polyline> Polylines { get; } = new List<Polyline>();
+    internal List<Polyline> Polylines { get; } = new List<Polyline>();
 
     public int MapType { get; set; } = MapTypeNormal;
 

@@ -50,7 +50,7 @@ namespace Microsoft.AppCenter
     {
       var line = $"{DateTime.UtcNow:O} {kind} {text}" + (properties == null ? "" : " " + string.Join(" ", properties.Select(p => $"{p.Key}={p.Value}")));
       lock (_lock)
-        File.AppendAllText(Path.Combine(Phone.DataFolder, "appcenter.log"), line.Replace('\n', ' ') + Environment.NewLine);
+        File.AppendAllText(Path.Combine(Phone.DataFolder, "appcenter.log"), line.Replace('\n', ' ') + System.Environment.NewLine);
     }
   }
 }
@@ -214,11 +214,11 @@ namespace Xamarin.Controls
     {
     }
 
-    public List<System.Drawing.PointF[]> Strokes { get; } = new List<System.Drawing.PointF[]>();
+    internal List<System.Drawing.PointF[]> Strokes { get; } = new List<System.Drawing.PointF[]>();
 
     public bool IsBlank => Strokes.Count == 0;
 
-    public void AddStroke(System.Drawing.PointF[] points) => Strokes.Add(points);
+    internal void AddStroke(System.Drawing.PointF[] points) => Strokes.Add(points);
 
     // The strokes drawn on the fill colour, cropped to the signature; null while blank.
     public Bitmap GetImage(Color strokeColor, Color fillColor, float scale, bool shouldCrop, bool keepAspectRatio)

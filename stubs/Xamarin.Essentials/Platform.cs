@@ -32,7 +32,7 @@ namespace Xamarin.Essentials
 
   public static class DeviceInfo
   {
-    public static string Name => Environment.MachineName;
+    public static string Name => System.Environment.MachineName;
 
     public static string Manufacturer => Build.Manufacturer;
 
