@@ -320,10 +320,14 @@ namespace Android.Graphics.Drawables
     {
       var name = Phone.ResourceName(resId) ?? throw new Content.Res.Resources.NotFoundException($"Resource ID #0x{resId:x}");
       var file = Directory.GetDirectories(Phone.ResourcesFolder, "drawable*").Concat(Directory.GetDirectories(Phone.ResourcesFolder, "mipmap*"))
-        .SelectMany(d => Directory.GetFiles(d, name.Split('/')[1] + ".*")).FirstOrDefault()
-        ?? throw new Content.Res.Resources.NotFoundException(name);
+        .SelectMany(d => Directory.GetFiles(d, name.Split('/')[1] + ".*")).FirstOrDefault();
       Drawable drawable;
-      if (file.EndsWith(".xml"))
+      if (file == null)
+      {
+        var value = Phone.StringValue("@" + name);
+        drawable = value.StartsWith("#") ? new ColorDrawable(Color.ParseColor(value)) : throw new Content.Res.Resources.NotFoundException(name);
+      }
+      else if (file.EndsWith(".xml"))
       {
         var root = XElement.Load(file);
         int Dp(XElement e, string attr) => int.TryParse(new string(((string)e?.Attribute("{http://schemas.android.com/apk/res/android}" + attr) ?? "").TakeWhile(char.IsDigit).ToArray()), out var v) ? v : -1;

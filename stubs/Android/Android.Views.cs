@@ -497,10 +497,9 @@ namespace Android.Views
 
     static Type FindType(string name)
     {
-      var types = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes()).Where(t => typeof(View).IsAssignableFrom(t) || typeof(AndroidX.Fragment.App.Fragment).IsAssignableFrom(t));
       var type = name.Contains('.')
-        ? types.FirstOrDefault(t => string.Equals(t.FullName, name, StringComparison.OrdinalIgnoreCase))
-        : types.FirstOrDefault(t => t.Name == name && (t.Namespace == "Android.Widget" || t.Namespace == "Android.Views" || t.Namespace == "Android.Webkit"));
+        ? Phone.FindType(name)
+        : new[] { "Android.Widget.", "Android.Views.", "Android.Webkit." }.Select(ns => Phone.FindType(ns + name)).FirstOrDefault(t => t != null);
       return type ?? throw new InvalidOperationException($"inflating: no view type '{name}'");
     }
 

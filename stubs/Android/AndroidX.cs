@@ -409,17 +409,19 @@ namespace AndroidX.ViewPager.Widget
 
     internal string PageTitle(int position) => _adapter?.PageTitle(position);
 
-    // Moving to a page settles on it, selects it and comes to rest, as a swipe does.
+    // A smooth move settles on the page, selects it and comes to rest, as a swipe does; a jump only selects it.
     public void SetCurrentItem(int item, bool smoothScroll)
     {
       if (_adapter == null || item < 0 || item >= _adapter.Count || item == _currentItem)
         return;
       _currentItem = item;
-      PageScrollStateChanged?.Invoke(this, new PageScrollStateChangedEventArgs(2));
+      if (smoothScroll)
+        PageScrollStateChanged?.Invoke(this, new PageScrollStateChangedEventArgs(2));
       ShowPage();
       PageSelected?.Invoke(this, new PageSelectedEventArgs(item));
       CurrentItemChanged?.Invoke();
-      PageScrollStateChanged?.Invoke(this, new PageScrollStateChangedEventArgs(0));
+      if (smoothScroll)
+        PageScrollStateChanged?.Invoke(this, new PageScrollStateChangedEventArgs(0));
     }
 
     // Only the current page's view is shown.

@@ -103,9 +103,7 @@ namespace Java.Lang
 
     public static Class ForName(string className)
     {
-      var name = className.StartsWith("com.") ? className.Substring(4) : className;
-      var type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
-        .FirstOrDefault(t => string.Equals(t.FullName, name, StringComparison.OrdinalIgnoreCase));
+      var type = Android.StandIn.Phone.FindType(className.StartsWith("com.") ? className.Substring(4) : className);
       return type != null ? new Class(type) : throw new ClassNotFoundException(className);
     }
 

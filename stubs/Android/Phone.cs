@@ -48,6 +48,35 @@ namespace Android.StandIn
 
     public static void Post(Action action, long delayMillis = 0) => Looper.MainLooper.Post(action, delayMillis);
 
+    static Dictionary<string, Type> _types;
+    static int _assemblies;
+
+    // A type of the app or of the stand-in by its full name, any case.
+    internal static Type FindType(string fullName)
+    {
+      var assemblies = AppDomain.CurrentDomain.GetAssemblies();
+      if (_types == null || _assemblies != assemblies.Length)
+      {
+        _assemblies = assemblies.Length;
+        _types = new Dictionary<string, Type>();
+        foreach (var assembly in assemblies.Where(a => !a.IsDynamic))
+        {
+          Type[] types;
+          try
+          {
+            types = assembly.GetTypes();
+          }
+          catch (ReflectionTypeLoadException ex)
+          {
+            types = ex.Types.Where(t => t != null).ToArray();
+          }
+          foreach (var t in types.Where(t => t.FullName != null))
+            _types.TryAdd(t.FullName.Replace('+', '.').ToLowerInvariant(), t);
+        }
+      }
+      return _types.TryGetValue(fullName.ToLowerInvariant(), out var type) ? type : null;
+    }
+
     // Resources: the app's generated Resource class and its Resources folder.
     static void IndexResources()
     {

@@ -476,6 +476,10 @@ namespace AndroidHost
         var id = Phone.IdName(view.Id);
         var details = Details(view);
         var shown = id != null || details.Count > 0;
+        if (view.Visibility != ViewStates.Visible)
+          details.Add(view.Visibility == ViewStates.Gone ? "gone" : "invisible");
+        if (!view.Enabled)
+          details.Add("disabled");
         if (shown)
           _lines.Add(new string(' ', depth * 2) + (id ?? "-") + " " + view.GetType().Name + (details.Count > 0 ? " " + string.Join(" ", details) : ""));
         if (view.Visibility != ViewStates.Visible)
@@ -560,10 +564,6 @@ namespace AndroidHost
             details.Add("value=" + slider.Value.ToString(CultureInfo.InvariantCulture));
             break;
         }
-        if (view.Visibility != ViewStates.Visible)
-          details.Add(view.Visibility == ViewStates.Gone ? "gone" : "invisible");
-        if (!view.Enabled)
-          details.Add("disabled");
         return details;
       }
 
