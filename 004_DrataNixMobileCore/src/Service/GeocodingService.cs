@@ -1,6 +1,7 @@
 using System.Net;
 using Newtonsoft.Json;
 using DrataNix.Api.Model;
+using DrataNix.Mobile.Common.Interfaces;
 using DrataNix.Mobile.Core.Infrastructure;
 using DrataNix.Mobile.Core.Model;
 using DrataNix.Mobile.Core.Service.Interface;
@@ -10,8 +11,11 @@ namespace DrataNix.Mobile.Core.Service
 {
     public class GeocodingService : BaseService, IGeocodingService
     {
-        public GeocodingService(IHttpClient client) : base(client)
+        private readonly IConfigurationHelper _configurationHelper;
+
+        public GeocodingService(IHttpClient client, IConfigurationHelper configurationHelper) : base(client)
         {
+            _configurationHelper = configurationHelper;
         }
 
         public string LoadGeocodeApiKey(string token, string apiUrl)
@@ -27,7 +31,7 @@ namespace DrataNix.Mobile.Core.Service
 
         public GeocodingAddress LoadGeocode(string query, string token)
         {
-            var response = PerformGet("https://maps.googleapis.com/maps/api/geocode/json?address=" + query + "&key=" + token, null, "Bearer").Result;
+            var response = PerformGet((_configurationHelper.GetValue("GeocodingUrl") ?? "https://maps.googleapis.com/maps/api/geocode/json?address=") + query + "&key=" + token, null, "Bearer").Result;
             if (response == null || response.ResponseCode == HttpStatusCode.Forbidden)
                 return null;
             return JsonConvert.DeserializeObject<GeocodingAddress>(response.Message);

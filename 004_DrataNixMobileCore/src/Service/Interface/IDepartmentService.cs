@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using DrataNix.Api.Model.v3;
+
+namespace DrataNix.Mobile.Core.Service.Interface
+{
+    public interface IDepartmentService
+    {
+        List<Department> DepartmentsGet(int organisationId, string token, string apiUrl);
+    }
+}
