@@ -43,7 +43,8 @@ namespace DrataNix.Mobile.Common
       TripHistoryPeriod,
       MapOverlaysEnabled,
       LiveViewLabelType,
-      LastAssetFilter
+      LastAssetFilter,
+      AccessToken
     }
 
     public enum MapRendererTypes
@@ -100,7 +101,8 @@ namespace DrataNix.Mobile.Common
     public enum LiveViewLabelTypes
     {
       AssetName,
-      AssetCode
+      AssetCode,
+      None
     }
     public enum ChecklistSort
     {
@@ -129,6 +131,11 @@ namespace DrataNix.Mobile.Common
       None, // Modallities without the iButton sensor
       AssetList, // Mobile application default
       Checklists // MDT
+    }
+
+    public enum SerialNumberTypeEnum : byte
+    {
+      BluetoothLE = 1
     }
   }
 }

@@ -253,7 +253,7 @@ namespace DrataNix.Mobile.Core.Providers
 
         public ApiDetailList GetLastApiEndpoints()
         {
-            var response = _stringClient.Load(StorageKeys.ApiEndpointList);
+            var response = _stringClient.Load(StorageKeys.ApiEndpoints);
             if (string.IsNullOrEmpty(response))
             {
                 return null;
@@ -288,12 +288,12 @@ namespace DrataNix.Mobile.Core.Providers
                 valueToSave = JsonConvert.SerializeObject(value);
             }
 
-            _stringClient.Save(StorageKeys.ApiEndpointList, valueToSave);
+            _stringClient.Save(StorageKeys.ApiEndpoints, valueToSave);
         }
 
         private ApiDetail GetLastApi()
         {
-            var response = _stringClient.Load(StorageKeys.CurrentApi);
+            var response = _stringClient.Load(StorageKeys.LastApi);
             if (string.IsNullOrEmpty(response))
             {
                 return null;
@@ -317,7 +317,7 @@ namespace DrataNix.Mobile.Core.Providers
                 valueToSave = JsonConvert.SerializeObject(value);
             }
 
-            _stringClient.Save(StorageKeys.CurrentApi, valueToSave);
+            _stringClient.Save(StorageKeys.LastApi, valueToSave);
         }
     }
 }

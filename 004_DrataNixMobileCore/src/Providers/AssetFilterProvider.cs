@@ -29,7 +29,7 @@ namespace DrataNix.Mobile.Core.Providers
             {
                 throw new UserNotAuthenticatedException();
             } 
-            var serializedAssetFilter = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.CurrentAssetFilter); 
+            var serializedAssetFilter = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.LastAssetFilter); 
 
             var assetFilter = new AssetFilter();
             try
@@ -63,7 +63,7 @@ namespace DrataNix.Mobile.Core.Providers
             _desiredAssetFilter = assetFilter;
             if (setDesiredAsCurrent)
             {
-                _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.CurrentAssetFilter,
+                _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.LastAssetFilter,
                     JsonConvert.SerializeObject(assetFilter));
             }
         }

@@ -10,6 +10,7 @@ using DrataNix.Mobile.Core.Providers.Interface;
 using DrataNix.Mobile.Core.Service.Interface;
 using DrataNix.Mobile.Storage.Interface;
 using Xamarin.Essentials;
+using AssetDetailed = DrataNix.Mobile.Core.Model.AssetDetailed;
 
 namespace DrataNix.Mobile.Core.Providers {
     public class AssetProvider : BaseProvider, IAssetProvider {

@@ -38,7 +38,7 @@ namespace DrataNix.Mobile.Core.Providers {
                 Name = "Speed",
                 Id = 255,
                 GeneralMap = new AssetGeneralMap {
-                    GeneralTypeId = AssetGeneralMap.AssetGeneralMapTypeEnum.Odometer,
+                    GeneralTypeId = AssetGeneralMap.AssetGeneralMapTypeEnum.General,
                     ConversionFactor =
                         _userProvider.GetAuthenticatedUser().UseImperialDistance ? UnitConverters.KilometersToMiles(1) : 1,
                     ConversionOffset = 0,

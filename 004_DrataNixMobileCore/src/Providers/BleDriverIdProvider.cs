@@ -55,7 +55,7 @@ namespace DrataNix.Mobile.Core.Providers
         // AES Block Size
         private const int _aesBlockSize = 0x80; // 128-bit (16 bytes)
 
-        public BleDriverIdProvider(UserProvider userProvider, OrganisationProvider organisationProvider,
+        public BleDriverIdProvider(IUserProvider userProvider, IOrganisationProvider organisationProvider,
             ILogger logger)
             : base(logger)
         {
@@ -161,10 +161,10 @@ namespace DrataNix.Mobile.Core.Providers
 
             switch (_origin)
             {
-                case BleDriverIdOrigin.Normal:
+                case BleDriverIdOrigin.AssetList:
                     target[13] = 0x01;
                     break;
-                case BleDriverIdOrigin.Duplicate:
+                case BleDriverIdOrigin.Checklists:
                     target[13] = 0x02;
                     break;
                 default:

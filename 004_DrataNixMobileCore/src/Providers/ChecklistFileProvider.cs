@@ -9,8 +9,6 @@ using DrataNix.Mobile.Common.Interfaces;
 using DrataNix.Mobile.Core.Infrastructure;
 using DrataNix.Mobile.Core.Providers.Interface;
 using DrataNix.Mobile.Core.Service.Interface;
-using DrataNix.Mobile.Core.Shared;
-using DrataNix.Mobile.Storage.Model;
 using Xamarin.Essentials;
 using File = System.IO.File;
 using Path = System.IO.Path;
@@ -129,11 +127,11 @@ namespace DrataNix.Mobile.Core.Providers
         {
             switch (documentType)
             {
-                case ChecklistFileTypeEnum.Jpg:
+                case ChecklistFileTypeEnum.JPG:
                     return ".jpg";
-                case ChecklistFileTypeEnum.Png:
+                case ChecklistFileTypeEnum.PNG:
                     return ".png";
-                case ChecklistFileTypeEnum.Pdf:
+                case ChecklistFileTypeEnum.PDF:
                     return ".pdf";
                 default:
                     return ".txt";

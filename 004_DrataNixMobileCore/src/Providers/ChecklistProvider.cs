@@ -15,6 +15,7 @@ using Newtonsoft.Json;
 using System.Globalization;
 using Xamarin.Essentials;
 using DrataNix.Api.Model.v3;
+using Asset = DrataNix.Mobile.Core.Model.Asset;
 using ChecklistAnswer = DrataNix.Mobile.Common.Models.ChecklistAnswer;
 using ChecklistSubmissionRequest = DrataNix.Mobile.Common.Models.ChecklistSubmissionRequest;
 
@@ -39,7 +40,7 @@ namespace DrataNix.Mobile.Core.Providers
         private ChecklistSubmission _targetChecklistSubmission;
         private List<ChecklistSubmission> _checklistSubmissions = new List<ChecklistSubmission>();
         private bool _checklistDocumentHintsVisibility;
-        private ChecklistFilter _lastFilterType = ChecklistFilter.None;
+        private ChecklistFilter _lastFilterType = ChecklistFilter.Template;
         private ChecklistSort _lastSortType;
 
 
@@ -140,12 +141,12 @@ namespace DrataNix.Mobile.Core.Providers
         public void SaveLastAsset(Asset asset)
         {
             var serializedValue = JsonConvert.SerializeObject(asset);
-            _stringClient.Save(StorageKeys.LastSelectedChecklistAsset, serializedValue);
+            _stringClient.Save(StorageKeys.LastChecklistAsset, serializedValue);
         }
 
         public Asset GetLastAsset()
         {
-            var serializedString = _stringClient.Load(StorageKeys.LastSelectedChecklistAsset);
+            var serializedString = _stringClient.Load(StorageKeys.LastChecklistAsset);
 
             if (serializedString != null)
             {
@@ -158,12 +159,12 @@ namespace DrataNix.Mobile.Core.Providers
         public void SaveLastProject(Project project)
         {
             var serializedValue = JsonConvert.SerializeObject(project);
-            _stringClient.Save(StorageKeys.LastSelectedProject, serializedValue);
+            _stringClient.Save(StorageKeys.LastChecklistProject, serializedValue);
         }
 
         public Project GetLastProject()
         {
-            var serializedString = _stringClient.Load(StorageKeys.LastSelectedProject);
+            var serializedString = _stringClient.Load(StorageKeys.LastChecklistProject);
 
             if (serializedString != null)
             {
@@ -700,14 +701,13 @@ namespace DrataNix.Mobile.Core.Providers
                     case ChecklistQuestionTypes.Datetime:
                         newAnswerType[i].Value = String.IsNullOrWhiteSpace(answers[i].Value) ? new DateTime() : DateTime.Parse(answers[i].Value);
                         break;
-                    case ChecklistQuestionTypes.Boolean:
+                    case ChecklistQuestionTypes.YesNo:
                         newAnswerType[i].Value = String.IsNullOrWhiteSpace(answers[i].Value) ? (bool?)null : Boolean.Parse(answers[i].Value);
                         break;
-                    case ChecklistQuestionTypes.Decimal:
+                    case ChecklistQuestionTypes.Number:
                         newAnswerType[i].Value = String.IsNullOrWhiteSpace(answers[i].Value) ? (double?)null : Double.Parse(answers[i].Value, new CultureInfo("en-GB"));
                         break;
-                    case ChecklistQuestionTypes.FileUpload:
-                    case ChecklistQuestionTypes.Image:
+                    case ChecklistQuestionTypes.Photo:
                         if (String.IsNullOrWhiteSpace(answers[i].Value))
                         {
                             newAnswerType[i].Value = String.Empty;
@@ -715,7 +715,7 @@ namespace DrataNix.Mobile.Core.Providers
                         }
 
                         string response = _checklistService.UploadChecklistImage(_organisationProvider.GetCurrentOrganisation().Id,
-                            checklistTemplateWithQuestions.ChecklistTemplateId, StorageItemEnums.checklistAnswer,
+                            checklistTemplateWithQuestions.ChecklistTemplateId, StorageItemEnums.ChecklistImage,
                             Convert.FromBase64String(answers[i].Value), _userProvider.GetAccessToken(), _userProvider.GetApiUrl()).Result;
 
                         if (String.IsNullOrWhiteSpace(response))
@@ -743,7 +743,7 @@ namespace DrataNix.Mobile.Core.Providers
 
         private bool SubmissionsListRequiresRefresh(int? assetId = null, int? checklistTemplateId = null)
         {
-            var filter = assetId == null ? ChecklistFilter.None : ChecklistFilter.Asset;
+            var filter = assetId == null ? ChecklistFilter.Template : ChecklistFilter.Asset;
 
             bool requiresRefresh = _checklistSubmissions == null || _checklistSubmissions.Count == 0 ||
                                    (checklistTemplateId != null &&

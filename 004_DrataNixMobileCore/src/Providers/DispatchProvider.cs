@@ -13,6 +13,7 @@ using DrataNix.Mobile.Core.Model;
 using DrataNix.Mobile.Core.Providers.Interface;
 using DrataNix.Mobile.Core.Service.Interface;
 using DrataNix.Mobile.Storage.Interface;
+using Asset = DrataNix.Mobile.Core.Model.Asset;
 
 namespace DrataNix.Mobile.Core.Providers
 {
@@ -164,7 +165,7 @@ namespace DrataNix.Mobile.Core.Providers
             }
 
             var loggedOn = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id,
-                StorageKeys.DispatchUserLoggedOnForDuty);
+                StorageKeys.DispatchUserIsLoggedOn);
             return loggedOn == true.ToString();
         }
 
@@ -224,7 +225,7 @@ namespace DrataNix.Mobile.Core.Providers
 
             Task.Run(() =>
                     ChangeDispatchState(notification.DestinationDispatchRequestId.Value,
-                        DestinationDispatchStateEnum.Responded)).
+                        DestinationDispatchStateEnum.Sent)).
                 ConfigureAwait(false);
         }
 
@@ -417,7 +418,7 @@ namespace DrataNix.Mobile.Core.Providers
             try
             {
                 var assetId = int.Parse(_stringClient.Load(_userProvider.GetAuthenticatedUser().Id,
-                    StorageKeys.DispatchDutyAsset));
+                    StorageKeys.DispatchAssetId));
                 return _assetForDuty = _assetProvider.LoadAll().FirstOrDefault(a => a.Id == assetId);
             }
             catch
@@ -446,7 +447,7 @@ namespace DrataNix.Mobile.Core.Providers
             }
             
             _assetForDuty = _assetProvider.LoadAll().FirstOrDefault(a => a.Id == assetId);
-            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DispatchDutyAsset,
+            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DispatchAssetId,
                 assetId.ToString());
         }
 
@@ -457,7 +458,7 @@ namespace DrataNix.Mobile.Core.Providers
                 return;
             }
 
-            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DispatchUserLoggedOnForDuty,
+            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DispatchUserIsLoggedOn,
                 userIsLoggedOn.ToString());
         }
 
@@ -473,7 +474,7 @@ namespace DrataNix.Mobile.Core.Providers
                     Location = notification.DestinationDispatchLocationText,
                     Latitude = (decimal) notification.Latitude.Value,
                     Longitude = (decimal) notification.Longitude.Value,
-                    DispatchState = DestinationDispatchStateEnum.Requested,
+                    DispatchState = DestinationDispatchStateEnum.Sent,
                     AssetId = notification.AssetId.Value,
                     UserId = notification.UserId,
                     ServerCode = notification.ServerCode,

@@ -27,7 +27,7 @@ namespace DrataNix.Mobile.Core.Providers
 
         public string LoadGeocodingApiKey()
         {
-            var key = _stringClient.Load(StorageKeys.GeocodingApiKey);
+            var key = _stringClient.Load(StorageKeys.GoogleGeocodingApiKey);
             if (!string.IsNullOrEmpty(key))
             {
                 return key;
@@ -39,13 +39,13 @@ namespace DrataNix.Mobile.Core.Providers
             }
 
             var apiKey = _geocodingService.LoadGeocodeApiKey(_userProvider.GetAccessToken(), _userProvider.GetApiUrl());
-            _stringClient.Save(StorageKeys.GeocodingApiKey, apiKey);
+            _stringClient.Save(StorageKeys.GoogleGeocodingApiKey, apiKey);
             return apiKey;
         }
 
         public void ResetGeocodingApiKey()
         {
-            _stringClient.Save(StorageKeys.GeocodingApiKey, string.Empty);
+            _stringClient.Save(StorageKeys.GoogleGeocodingApiKey, string.Empty);
         }
 
         public GeocodingAddress LoadGeocodingAddress(string query, string token)

@@ -8,6 +8,7 @@ using DrataNix.Mobile.Core.Providers.Interface;
 using DrataNix.Mobile.Core.Service.Interface;
 using DrataNix.Mobile.Storage.Interface;
 using Newtonsoft.Json;
+using FunctionalitIes = DrataNix.Api.Model.Enums.OrganisationFunctionalityIds;
 using Organisation = DrataNix.Api.Model.v2.Organisation;
 using OrganisationInfo = DrataNix.Api.Model.v3.OrganisationInfo;
 
@@ -40,7 +41,7 @@ namespace DrataNix.Mobile.Core.Providers
                 throw new UserNotAuthenticatedException();
 
             var serializedOrganisation = SerializeOrganisation(organisation);
-            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.LastSelectedOrganisation, serializedOrganisation);
+            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.CurrentOrganisation, serializedOrganisation);
         }
 
         public void SetCurrentOrganisationInfo(OrganisationInfo organisationInfo)
@@ -49,7 +50,7 @@ namespace DrataNix.Mobile.Core.Providers
                 throw new UserNotAuthenticatedException();
 
             var serializedOrganisationInfo = SerializeOrganisationInfo(organisationInfo);
-            _stringClient.Save(StorageKeys.LastSelectedOrganisationInfo, serializedOrganisationInfo);
+            _stringClient.Save(StorageKeys.CurrentOrganisationInfo, serializedOrganisationInfo);
         }
 
 
@@ -63,7 +64,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            var serializedOrganisation = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.LastSelectedOrganisation);
+            var serializedOrganisation = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.CurrentOrganisation);
             return DeserializeOrganisation(serializedOrganisation);
         }
 
@@ -72,7 +73,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            var serializedOrganisationInfo = _stringClient.Load(StorageKeys.LastSelectedOrganisationInfo);
+            var serializedOrganisationInfo = _stringClient.Load(StorageKeys.CurrentOrganisationInfo);
             return DeserializeOrganisationInfo(serializedOrganisationInfo);
         }
     
@@ -92,7 +93,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            var serializedOrganisationInfo = _stringClient.Load(StorageKeys.LastSelectedOrganisationInfo);
+            var serializedOrganisationInfo = _stringClient.Load(StorageKeys.CurrentOrganisationInfo);
 
             if (string.IsNullOrEmpty(serializedOrganisationInfo) | forceRefresh)
             {
@@ -117,7 +118,7 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
 
             // Check if current organisation has project functionality
-            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.Project);
+            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.Projects);
         }
 
         public bool HasDriverIdFunctionality()
@@ -135,7 +136,7 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
 
             // Check if current organisation has TripType functionality
-            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.TripType);
+            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.TripTypes);
         }
 
         public bool HasDepartmentFunctionality()
@@ -144,7 +145,7 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
 
             // Check if current organisation has Department functionality
-            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.Department);
+            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.Departments);
         }
 
 		public bool HasTaggedAssetsFunctionality()
@@ -153,7 +154,7 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
 
             // Check if current organisation has tagged assets functionality
-            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.TaggedAssets);
+            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.Tags);
         }
 
         public bool HasMapOverlayFunctionality()

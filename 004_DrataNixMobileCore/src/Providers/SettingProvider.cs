@@ -30,7 +30,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultMapType, JsonConvert.SerializeObject((int)mapType));
+            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.MapType, JsonConvert.SerializeObject((int)mapType));
         }
 
         public MapTypes GetDefaultMapType()
@@ -38,8 +38,8 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            var serializedMapType = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultMapType);
-            var mapType = MapTypes.Standard;
+            var serializedMapType = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.MapType);
+            var mapType = MapTypes.Normal;
             try
             {
                 mapType = DeserializeMapType(serializedMapType);
@@ -56,7 +56,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultMapRerndererType, JsonConvert.SerializeObject((int)mapRendererType));
+            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.MapsRenderer, JsonConvert.SerializeObject((int)mapRendererType));
         }
 
         public MapRendererTypes GetDefaultMapRendererType()
@@ -64,8 +64,8 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            var serializedMapRendererType = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultMapRerndererType);
-            var mapRendererType = MapRendererTypes.Native;
+            var serializedMapRendererType = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.MapsRenderer);
+            var mapRendererType = MapRendererTypes.Latest;
             try
             {
                 mapRendererType = DeserializeMapRendererType(serializedMapRendererType);
@@ -82,7 +82,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultSelectedAssetPanToAssetPosition, JsonConvert.SerializeObject(panToAssetPosition));
+            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.PanToAssetPosition, JsonConvert.SerializeObject(panToAssetPosition));
         }
 
         public bool GetDefaultPanToAssetPosition()
@@ -90,7 +90,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            var serializedPanToAssetPosition = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultSelectedAssetPanToAssetPosition);
+            var serializedPanToAssetPosition = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.PanToAssetPosition);
             var panToAssetPosition = false;
             try
             {
@@ -108,7 +108,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultLiveViewLabelType,
+            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.LiveViewLabelType,
                 JsonConvert.SerializeObject((int)liveViewLabelTypes));
         }
 
@@ -118,7 +118,7 @@ namespace DrataNix.Mobile.Core.Providers
                 throw new UserNotAuthenticatedException();
 
             var serializedLiveViewAssetLabelTypes =
-                _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultLiveViewLabelType);
+                _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.LiveViewLabelType);
             var liveViewAssetLabelTypes = LiveViewLabelTypes.None;
             try
             {
@@ -136,7 +136,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultSelectedAssetRefreshPeriod, JsonConvert.SerializeObject(refreshPeriod));
+            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.SelectedAssetRefreshPeriod, JsonConvert.SerializeObject(refreshPeriod));
         }
 
         public int GetDefaultSelectedAssetRefreshPeriod()
@@ -144,7 +144,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            var serializedRefreshPeriod = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultSelectedAssetRefreshPeriod);
+            var serializedRefreshPeriod = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.SelectedAssetRefreshPeriod);
             var surroundingAssetsRefreshPeriod = 10;
             try
             {
@@ -165,7 +165,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultSurroundingAssetsRefreshPeriod, JsonConvert.SerializeObject(refreshPeriod));
+            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.SurroundingAssetsRefreshPeriod, JsonConvert.SerializeObject(refreshPeriod));
         }
 
         public int GetDefaultSurroundingAssetsRefreshPeriod()
@@ -173,7 +173,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            var serializedRefreshPeriod = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultSurroundingAssetsRefreshPeriod);
+            var serializedRefreshPeriod = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.SurroundingAssetsRefreshPeriod);
             var surroundingAssetsRefreshPeriod = 120;
             try
             {
@@ -194,7 +194,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultTripHistoryPeriod, JsonConvert.SerializeObject(historyPeriod));
+            _stringClient.Save(_userProvider.GetAuthenticatedUser().Id, StorageKeys.TripHistoryPeriod, JsonConvert.SerializeObject(historyPeriod));
         }
 
         public int GetDefaultTripHistoryPeriod()
@@ -202,7 +202,7 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_userProvider.IsAuthenticated())
                 throw new UserNotAuthenticatedException();
 
-            var serializedRefreshPeriod = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.DefaultTripHistoryPeriod);
+            var serializedRefreshPeriod = _stringClient.Load(_userProvider.GetAuthenticatedUser().Id, StorageKeys.TripHistoryPeriod);
             // Default trip time value is 7 days.
             var tripHistoryPeriod = 7;
             try

@@ -12,6 +12,7 @@ using DrataNix.Mobile.Core.Model;
 using DrataNix.Mobile.Core.Providers.Interface;
 using DrataNix.Mobile.Core.Service.Interface;
 using DrataNix.Mobile.Storage.Interface;
+using User = DrataNix.Mobile.Core.Model.User;
 
 namespace DrataNix.Mobile.Core.Providers
 {
@@ -67,8 +68,8 @@ namespace DrataNix.Mobile.Core.Providers
                 SetPasswordForBiometrics(string.Empty);
                 SetSavedTrustedDeviceTokens(null);
             }
-            _stringClient.Save(StorageKeys.Email, email);
-            _stringClient.Save(StorageKeys.VolatileToken, password);
+            _stringClient.Save(StorageKeys.LastEmail, email);
+            _stringClient.Save(StorageKeys.LastPassword, password);
 
             var tasks = new List<Task>();
             var apisAndTokens = new Dictionary<ApiDetail, AuthenticateResponse>();
@@ -184,7 +185,7 @@ namespace DrataNix.Mobile.Core.Providers
         public Dictionary<string, string> GetSavedTrustedDeviceTokens()
         {
             var tokens = new Dictionary<string, string>();
-            var json = _stringClient.Load(StorageKeys.SavedTrustedDeviceTokens);
+            var json = _stringClient.Load(StorageKeys.AllTrustedDeviceTokens);
             try
             {
                 tokens = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
@@ -199,7 +200,7 @@ namespace DrataNix.Mobile.Core.Providers
 
         public void SetSavedTrustedDeviceTokens(Dictionary<string, string> trustedDeviceTokens)
         {
-            _stringClient.Save(StorageKeys.SavedTrustedDeviceTokens, JsonConvert.SerializeObject(trustedDeviceTokens));
+            _stringClient.Save(StorageKeys.AllTrustedDeviceTokens, JsonConvert.SerializeObject(trustedDeviceTokens));
         }
         
         private void CheckApiUrls()
@@ -257,17 +258,17 @@ namespace DrataNix.Mobile.Core.Providers
 
         public string GetLastEmail()
         {
-            return _stringClient.Load(StorageKeys.Email);
+            return _stringClient.Load(StorageKeys.LastEmail);
         }
         
         public string GetLastPassword()
         {
-            return _stringClient.Load(StorageKeys.VolatileToken);
+            return _stringClient.Load(StorageKeys.LastPassword);
         }
         
         public void ClearLastPassword()
         {
-            _stringClient.Save(StorageKeys.VolatileToken, null);
+            _stringClient.Save(StorageKeys.LastPassword, null);
         }
 
         public string GetApiUrl()
@@ -350,43 +351,43 @@ namespace DrataNix.Mobile.Core.Providers
 
         public void SetDeviceHasBeenPromptedForBiometrics()
         {
-            _stringClient.Save(StorageKeys.HasDevicePromptedForBiometrics, true.ToString());
+            _stringClient.Save(StorageKeys.BiometricSetupHasBeenPrompted, true.ToString());
         }
 
         public bool DeviceHasBeenPromptedForBiometrics()
         {
-            return _stringClient.Load(StorageKeys.HasDevicePromptedForBiometrics) == true.ToString();
+            return _stringClient.Load(StorageKeys.BiometricSetupHasBeenPrompted) == true.ToString();
         }
 
         public void SetPasswordForBiometrics(string password)
         {
-            _stringClient.Save(StorageKeys.BiometricPasswordHash, password);
+            _stringClient.Save(StorageKeys.BiometricPassword, password);
         }
 
         public string GetPasswordForBiometrics()
         {
-            return _stringClient.Load(StorageKeys.BiometricPasswordHash);
+            return _stringClient.Load(StorageKeys.BiometricPassword);
         }
 
         public void SetBiometricLoginAttemptsDisabled(bool shouldDisable)
         {
-            _stringClient.Save(StorageKeys.DisableBiometricLoginAttempts, shouldDisable.ToString());
+            _stringClient.Save(StorageKeys.BiometricLoginDisabled, shouldDisable.ToString());
         }
 
         public bool GetBiometricLoginAttemptsDisabled()
         {
-            return _stringClient.Load(StorageKeys.DisableBiometricLoginAttempts) == true.ToString();
+            return _stringClient.Load(StorageKeys.BiometricLoginDisabled) == true.ToString();
         }
 
         public bool CanAccessDriverTrips()
         {
-            if (_permissions[MobileRoles.CanAccessDriverTrips] == null)
+            if (_permissions[MobileRoles.AccessDriverTrips] == null)
             {
                 var acceptablePermissions = new List<int>() {77}; // 77 = MobileAccessDriverTrips
-                _permissions[MobileRoles.CanAccessDriverTrips] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.AccessDriverTrips] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanAccessDriverTrips] == true;
+            return _permissions[MobileRoles.AccessDriverTrips] == true;
         }
         
         public bool CanAccessAssets()
@@ -396,68 +397,68 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
             }
 
-            if (_permissions[MobileRoles.CanAccessAssets] == null)
+            if (_permissions[MobileRoles.AccessAssets] == null)
             {
                 var acceptablePermissions = new List<int>() {12, 11}; // 12 = AssetsManage, 11 = AssetsManagement
-                _permissions[MobileRoles.CanAccessAssets] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.AccessAssets] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanAccessAssets] == true;
+            return _permissions[MobileRoles.AccessAssets] == true;
         }
         
         public bool CanManageAssets()
         {
-            if (_permissions[MobileRoles.CanManageAssets] == null)
+            if (_permissions[MobileRoles.ManageAssets] == null)
             {
                 var acceptablePermissions = new List<int>() {12}; // 12 = AssetsManage
-                _permissions[MobileRoles.CanManageAssets] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.ManageAssets] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanManageAssets] == true;
+            return _permissions[MobileRoles.ManageAssets] == true;
         }
         
         public bool CanAccessAssetTrips()
         {
-            if (_permissions[MobileRoles.CanAccessAssetTrips] == null)
+            if (_permissions[MobileRoles.AccessAssetTrips] == null)
             {
                 var acceptablePermissions = new List<int>() {9};
-                _permissions[MobileRoles.CanAccessAssetTrips] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.AccessAssetTrips] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanAccessAssetTrips] == true;
+            return _permissions[MobileRoles.AccessAssetTrips] == true;
         }
         
         public bool CanManageRecoveryMode()
         {
-            if (_permissions[MobileRoles.CanManageRecoveryMode] == null)
+            if (_permissions[MobileRoles.ManageRecoveryMode] == null)
             {
                 var acceptablePermissions = new List<int>() {65};
-                _permissions[MobileRoles.CanManageRecoveryMode] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.ManageRecoveryMode] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanManageRecoveryMode] == true;
+            return _permissions[MobileRoles.ManageRecoveryMode] == true;
         }
         
         public bool CanManageGeoFences()
         {
-            if (_permissions[MobileRoles.CanManageGeoFences] == null)
+            if (_permissions[MobileRoles.ManageGeoFences] == null)
             {
                 var acceptablePermissions = new List<int>() {33};
-                _permissions[MobileRoles.CanManageGeoFences] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.ManageGeoFences] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanManageGeoFences] == true;
+            return _permissions[MobileRoles.ManageGeoFences] == true;
         }
         
         public bool CanAccessGeoFences()
         {
-            if (_permissions[MobileRoles.CanAccessGeoFences] == null)
+            if (_permissions[MobileRoles.AccessGeoFences] == null)
             {
                 var acceptablePermissions = new List<int>() {32};
-                _permissions[MobileRoles.CanAccessGeoFences] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.AccessGeoFences] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanAccessGeoFences] == true;
+            return _permissions[MobileRoles.AccessGeoFences] == true;
         }
 
         public bool CanAccessProjects()
@@ -467,13 +468,13 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
             }
 
-            if (_permissions[MobileRoles.CanAccessProjects] == null)
+            if (_permissions[MobileRoles.AccessProjects] == null)
             {
                 var acceptablePermissions = new List<int>() {38, 39}; // 38 = ProjectsManagement, 39 = ProjectsView
-                _permissions[MobileRoles.CanAccessProjects] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.AccessProjects] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanAccessProjects] == true;
+            return _permissions[MobileRoles.AccessProjects] == true;
         }
         
         public bool CanAccessDepartments()
@@ -483,13 +484,13 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
             }
             
-            if (_permissions[MobileRoles.CanAccessDepartments] == null)
+            if (_permissions[MobileRoles.AccessDepartments] == null)
             {
                 var acceptablePermissions = new List<int>() {53, 54};
-                _permissions[MobileRoles.CanAccessDepartments] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.AccessDepartments] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanAccessDepartments] == true;
+            return _permissions[MobileRoles.AccessDepartments] == true;
         }
         
         public bool CanAccessDrivers()
@@ -499,13 +500,13 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
             }
 
-            if (_permissions[MobileRoles.CanAccessDrivers] == null)
+            if (_permissions[MobileRoles.AccessDrivers] == null)
             {
                 var acceptablePermissions = new List<int>() {30, 31}; // 30 = DriversManage, 31 = DriversView
-                _permissions[MobileRoles.CanAccessDrivers] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.AccessDrivers] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanAccessDrivers] == true;
+            return _permissions[MobileRoles.AccessDrivers] == true;
         }
 
         public bool CanAccessAssetExpenses()
@@ -515,13 +516,13 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
             }
             
-            if (_permissions[MobileRoles.CanAccessAssetExpenses] == null)
+            if (_permissions[MobileRoles.AccessAssetExpenses] == null)
             {
                 var acceptablePermissions = new List<int>() {83, 82}; // 83 = DriverExpensesView, 82 = DriverExpensesManageAdd
-                _permissions[MobileRoles.CanAccessAssetExpenses] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.AccessAssetExpenses] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanAccessAssetExpenses] == true;
+            return _permissions[MobileRoles.AccessAssetExpenses] == true;
         }
         
         public bool CanAccessTripTypes()
@@ -531,101 +532,101 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
             }
 
-            if (_permissions[MobileRoles.CanAccessTripTypes] == null)
+            if (_permissions[MobileRoles.AccessTripTypes] == null)
             {
                 var acceptablePermissions = new List<int>() {43, 44}; // 43 = TripTypeManagement,  44 = TripTypeView
-                _permissions[MobileRoles.CanAccessTripTypes] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.AccessTripTypes] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanAccessTripTypes] == true;
+            return _permissions[MobileRoles.AccessTripTypes] == true;
         }
         
         public bool CanManageTrips()
         {
-            if (_permissions[MobileRoles.CanManageTrips] == null)
+            if (_permissions[MobileRoles.ManageTrips] == null)
             {
                 var acceptablePermissions = new List<int>() {10}; // 10 = AssetTripManage
-                _permissions[MobileRoles.CanManageTrips] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.ManageTrips] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanManageTrips] == true;
+            return _permissions[MobileRoles.ManageTrips] == true;
         }
         
         public bool CanCompleteChecklists()
         {
-            if (_permissions[MobileRoles.CanCompleteChecklists] == null)
+            if (_permissions[MobileRoles.CompleteChecklists] == null)
             {
                 var acceptablePermissions = new List<int>() {91};
-                _permissions[MobileRoles.CanCompleteChecklists] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.CompleteChecklists] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanCompleteChecklists] == true;
+            return _permissions[MobileRoles.CompleteChecklists] == true;
         }
 
         public bool CanManageChecklistSubmissions()
         {
-            if (_permissions[MobileRoles.CanManageChecklistSubmissions] == null)
+            if (_permissions[MobileRoles.ResolveChecklists] == null)
             {
                 var acceptablePermissions = new List<int>() {93, 94};
-                _permissions[MobileRoles.CanManageChecklistSubmissions] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.ResolveChecklists] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanManageChecklistSubmissions] == true;
+            return _permissions[MobileRoles.ResolveChecklists] == true;
         }
 
         public bool CanAccessTaggedAssets()
         {
-            if (_permissions[MobileRoles.CanAccessTaggedAssets] == null)
+            if (_permissions[MobileRoles.AccessTaggedAssets] == null)
             {
                 var acceptablePermissions = new List<int>() {66};
-                _permissions[MobileRoles.CanAccessTaggedAssets] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.AccessTaggedAssets] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanAccessTaggedAssets] == true;
+            return _permissions[MobileRoles.AccessTaggedAssets] == true;
         }
         
         public bool CanAccessDispatchRequests()
         {
-            if (_permissions[MobileRoles.CanAccessDispatchRequests] == null)
+            if (_permissions[MobileRoles.AccessDispatchRequests] == null)
             {
                 var acceptablePermissions = new List<int>() {97};
-                _permissions[MobileRoles.CanAccessDispatchRequests] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.AccessDispatchRequests] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanAccessDispatchRequests] == true;
+            return _permissions[MobileRoles.AccessDispatchRequests] == true;
         }
         
         public bool CanEnableDisableAssets()
         {
-            if (_permissions[MobileRoles.CanEnableDisableAssets] == null)
+            if (_permissions[MobileRoles.EnableDisableAssets] == null)
             {
                 var acceptablePermissions = new List<int>() {74};
-                _permissions[MobileRoles.CanEnableDisableAssets] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.EnableDisableAssets] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanEnableDisableAssets] == true;
+            return _permissions[MobileRoles.EnableDisableAssets] == true;
         }
         
         public bool CanManageAssetReadings()
         {
-            if (_permissions[MobileRoles.CanManageAssetReadings] == null)
+            if (_permissions[MobileRoles.OdoHoursManage] == null)
             {
                 var acceptablePermissions = new List<int>() {22};
-                _permissions[MobileRoles.CanManageAssetReadings] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.OdoHoursManage] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanManageAssetReadings] == true;
+            return _permissions[MobileRoles.OdoHoursManage] == true;
         }
         
         public bool CanAccessLiveView()
         {
-            if (_permissions[MobileRoles.CanAccessLiveView] == null)
+            if (_permissions[MobileRoles.LiveView] == null)
             {
                 var acceptablePermissions = new List<int>() {8};
-                _permissions[MobileRoles.CanAccessLiveView] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
+                _permissions[MobileRoles.LiveView] = _user?.PermissionIds != null && IntersectAny(_user.PermissionIds, acceptablePermissions);
             }
 
-            return _permissions[MobileRoles.CanAccessLiveView] == true;
+            return _permissions[MobileRoles.LiveView] == true;
         }
 
         static Exception GetActualException(Exception ex)
@@ -648,8 +649,8 @@ namespace DrataNix.Mobile.Core.Providers
             
             switch (apiResponseErrorEnum)
             {
-                case ApiResponseErrorEnum.TwoFaInvalidCode:
-                case ApiResponseErrorEnum.TwoFaNotProvided:
+                case ApiResponseErrorEnum.OtpInvalid:
+                case ApiResponseErrorEnum.OtpMissing:
                 {
                     var response = new AuthenticateResponse
                     {
@@ -659,7 +660,7 @@ namespace DrataNix.Mobile.Core.Providers
                     apisAndTokens.Add(api, response);
                     break;
                 }
-                case ApiResponseErrorEnum.TrustedDeviceNotTrusted:
+                case ApiResponseErrorEnum.InvalidDeviceToken:
                 {
                     var savedSavedTrustedDeviceTokens = GetSavedTrustedDeviceTokens();
                     if (savedSavedTrustedDeviceTokens != null)
@@ -677,10 +678,9 @@ namespace DrataNix.Mobile.Core.Providers
                     apisAndTokens.Add(api, response);
                     break;
                 }
-                case ApiResponseErrorEnum.UserAlreadyLoggedInError:
-                case ApiResponseErrorEnum.UserInvalidLoginCombinationError:
-                case ApiResponseErrorEnum.UserRestrictedError:
-                case ApiResponseErrorEnum.UserSuspendedError:
+                case ApiResponseErrorEnum.InvalidPassword:
+                case ApiResponseErrorEnum.UserDisabled:
+                case ApiResponseErrorEnum.UserSuspended:
                 {
                     var response = new AuthenticateResponse
                     {

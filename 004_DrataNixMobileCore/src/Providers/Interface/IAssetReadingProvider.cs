@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using DrataNix.Api.Model;
 using DrataNix.Mobile.Core.Model;
+using AssetDetailed = DrataNix.Mobile.Core.Model.AssetDetailed;
 
 namespace DrataNix.Mobile.Core.Providers.Interface
 {

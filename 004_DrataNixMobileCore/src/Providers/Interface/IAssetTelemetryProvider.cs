@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using DrataNix.Api.Model;
 using DrataNix.Mobile.Core.Model;
 using DrataNix.Mobile.Core.Utils;
+using Asset = DrataNix.Mobile.Core.Model.Asset;
 
 namespace DrataNix.Mobile.Core.Providers.Interface
 {
