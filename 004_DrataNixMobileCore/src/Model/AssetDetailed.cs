@@ -13,22 +13,14 @@ namespace DrataNix.Mobile.Core.Model
         private readonly NumberFormatInfo _nfi;
         private readonly bool _isEdgeDevice;
         public bool HasMovementAlert { get; set; }
-        public bool InOrEnteringRecoveryMode { get; set; }
         public bool SupportsRecoveryMode { get; set; }
-        public bool ImmobilisedOrAboutToBeImmobilised { get; set; }
         public bool SupportsImmobilisation { get; set; }
         public int OdometerLocalized { get; set; }
         public int RunSeconds { get; set; }
-        public decimal? LastLatitude { get; set; }
-        public decimal? LastLongitude { get; set; }
-        public DateTime? LastConnectedUtc { get; set; }
         public string DriverMobileNumber { get; set; }
         public short? Altitude { get; set; }
         public ushort? PositionAccuracy { get; set; }
-        public string DeviceSerial { get; set; }
         public string ICCID { get; set; }
-        public int AssetTypeId { get; set; }
-        public int? DepartmentId { get; set; }
         public string Description { get; set; }
         public List<KeyValuePair<string, string>> AnalogInputs { get; set; }
         public List<KeyValuePair<string, string>> DigitalInputs { get; set; }

@@ -747,9 +747,9 @@ namespace DrataNix.Mobile.Core.Providers
 
             bool requiresRefresh = _checklistSubmissions == null || _checklistSubmissions.Count == 0 ||
                                    (checklistTemplateId != null &&
-                                    _checklistSubmissions[0].ChecklistTemplateId == checklistTemplateId) ||
+                                    _checklistSubmissions[0].ChecklistTemplateId != checklistTemplateId) ||
                                    (assetId != null &&
-                                    _checklistSubmissions[0].AssetId == assetId) || filter != _lastFilterType;
+                                    _checklistSubmissions[0].AssetId != assetId) || filter != _lastFilterType;
             _lastFilterType = filter;
 
             return requiresRefresh;
@@ -772,7 +772,7 @@ namespace DrataNix.Mobile.Core.Providers
         {
             return (_targetChecklistSubmission == null) ||
                    (_targetChecklistSubmission.ChecklistTemplateId != checklistTemplateId) ||
-                   (_targetChecklistSubmission.ChecklistSubmissionId == checklistSubmissionId);
+                   (_targetChecklistSubmission.ChecklistSubmissionId != checklistSubmissionId);
         }
 
         private bool IsChecklistSubmissionRequestValid(int? checklistSubmissionId, int? checklistTemplateId,

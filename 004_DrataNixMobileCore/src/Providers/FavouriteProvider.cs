@@ -35,7 +35,7 @@ namespace DrataNix.Mobile.Core.Providers
             }
             catch
             {
-                return new Favourite();
+                return null;
             }
         }
         

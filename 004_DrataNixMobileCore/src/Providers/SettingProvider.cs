@@ -210,7 +210,7 @@ namespace DrataNix.Mobile.Core.Providers
                 tripHistoryPeriod = DeserializeRefreshPeriod(serializedRefreshPeriod);
 
                 if (tripHistoryPeriod < _minTripHistoryDays || tripHistoryPeriod > _maxTripHistoryDays)
-                    tripHistoryPeriod = _minTripHistoryDays;
+                    tripHistoryPeriod = 7;
             }
             catch (Exception)
             {

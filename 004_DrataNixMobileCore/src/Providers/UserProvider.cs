@@ -87,7 +87,7 @@ namespace DrataNix.Mobile.Core.Providers
                             return;
                         }
 
-                        apisAndTokens.Add(api, response);
+                        lock (apisAndTokens) apisAndTokens.Add(api, response);
                     }
                     catch (Exception ex)
                     {
@@ -96,7 +96,7 @@ namespace DrataNix.Mobile.Core.Providers
                             return;
                         }
 
-                        Process2FaResponse(errorUri, apisAndTokens, api, ex);
+                        lock (apisAndTokens) Process2FaResponse(errorUri, apisAndTokens, api, ex);
                     }
                 });
                 tasks.Add(task);
@@ -665,7 +665,7 @@ namespace DrataNix.Mobile.Core.Providers
                     var savedSavedTrustedDeviceTokens = GetSavedTrustedDeviceTokens();
                     if (savedSavedTrustedDeviceTokens != null)
                     {
-                        savedSavedTrustedDeviceTokens[_apiProvider.CurrentApi.Name] = string.Empty;
+                        savedSavedTrustedDeviceTokens[api.Name] = string.Empty;
                         SetSavedTrustedDeviceTokens(savedSavedTrustedDeviceTokens);
                     }
                     

@@ -16,7 +16,7 @@ namespace DrataNix.Mobile.Core.Service
 
         public List<GeoFence> LoadGeoFences(int organisationId, string token, string apiUrl)
         {
-            var response = PerformGet($"{apiUrl}/geofence/{organisationId}", token, "Bearer").Result;
+            var response = PerformGet($"{apiUrl}geofence/{organisationId}", token, "Bearer").Result;
             if (response == null || response.ResponseCode == HttpStatusCode.Forbidden)
                 return null;
             return JsonConvert.DeserializeObject<List<GeoFence>>(response.Message);
@@ -28,7 +28,7 @@ namespace DrataNix.Mobile.Core.Service
             var excluded = string.Join<int>(",", excludeGeoFenceIDs);
 
             var response = PerformGet(
-                $"{apiUrl}/geofence/{organisationId}/bounds?excludeGeoFenceIDs={excluded}&minLat={minLat}&minLong={minLong}&maxLat={maxLat}&maxLong={maxLong}&topX={topX}",
+                $"{apiUrl}geofence/{organisationId}/bounds?excludeGeoFenceIDs={excluded}&minLat={minLat}&minLong={minLong}&maxLat={maxLat}&maxLong={maxLong}&topX={topX}",
                 token, "Bearer").Result;
 
             if (response == null || response.ResponseCode == HttpStatusCode.Forbidden)

@@ -17,7 +17,7 @@ namespace DrataNix.Mobile.Core.Service
 
         public List<TaggedAssetDetailed> LoadDetailedTaggedAssets(int organisationId, string token, string apiUrl)
         {
-            var response = PerformGet($"{apiUrl}/v2/organisation/{organisationId}/detailedTaggedAssets", token, "Bearer").Result;
+            var response = PerformGet($"{apiUrl}v2/organisation/{organisationId}/detailedTaggedAssets", token, "Bearer").Result;
             if (response == null || response.ResponseCode == HttpStatusCode.Forbidden)
                 return null;
 

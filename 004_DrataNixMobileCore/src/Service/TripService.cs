@@ -86,7 +86,7 @@ namespace DrataNix.Mobile.Core.Service
         {
             var payload = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(string.Empty));
 
-            var response = PerformPost($"{apiUrl}v3/trip/{tripId}/comment?comment={comment}", payload, "application/json", token, null, "Bearer").Result;
+            var response = PerformPost($"{apiUrl}v3/trip/{tripId}/comment?comment={WebUtility.UrlEncode(comment)}", payload, "application/json", token, null, "Bearer").Result;
             return response.ResponseCode == HttpStatusCode.OK;
         }
 
