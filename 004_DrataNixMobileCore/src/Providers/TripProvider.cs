@@ -153,7 +153,7 @@ namespace DrataNix.Mobile.Core.Providers
                 }
 
                 //it's possible some of the trips returned are already in the list - strip out the ones that are already there.
-                if (requestsToremove_.Count > 0)
+                if (newTrips.Count > 0)
                 {
                     var serverplease = newTrips.Where(newTrip =>
                     {
@@ -173,7 +173,7 @@ namespace DrataNix.Mobile.Core.Providers
                 _assetTripsDateBoundsUtc.Remove(endDateRequestStart_);
 
                 //return only the trips with the requested dates
-                return _assetTrips?.Where(t => t.StartTimeUtc >= startDateUtc && t.EndTimeUtc <= endDateUtc).ToList();
+                return _assetTrips?.Where(t => t.StartTimeUtc >= startDateUtc && (t.EndTimeUtc ?? t.StartTimeUtc) <= endDateUtc).ToList();
             }
         }
 
