@@ -49,7 +49,7 @@ namespace DrataNix.Mobile.Tests
   }
 
   // A phone: Core's providers and services joined as Infrastructure/Unity.cs joins them (storage
-  // clients and providers one per container, services per resolve), on a SQLite file of its own,
+  // clients and providers one per container, services per resolve), on the SQLite file of the phone folder,
   // with its settings pointing at the test server; the steps SharedUi takes are its methods.
   public sealed class Device : ILogger, IConfigurationHelper, IConfigurationClient
   {
