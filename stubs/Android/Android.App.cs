@@ -130,8 +130,6 @@ namespace Android.App
 
     public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
 
-    public void InvalidateOptionsMenu() => Phone.Post(CreateOptionsMenu);
-
     public virtual void SetContentView(int layoutResId) => SetContentView(LayoutInflater.Inflate(layoutResId, null));
 
     public virtual void SetContentView(View view)

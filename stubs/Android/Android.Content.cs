@@ -99,8 +99,6 @@ namespace Android.Content
 
     public ActivityFlags Flags { get; private set; }
 
-    public Bundle Extras => _extras;
-
     public Intent SetAction(string action)
     {
       Action = action;
@@ -116,12 +114,6 @@ namespace Android.Content
     public Intent SetFlags(ActivityFlags flags)
     {
       Flags = flags;
-      return this;
-    }
-
-    public Intent AddFlags(ActivityFlags flags)
-    {
-      Flags |= flags;
       return this;
     }
 
@@ -144,8 +136,6 @@ namespace Android.Content
     public string GetStringExtra(string name) => _extras.Get(name) as string;
 
     public int GetIntExtra(string name, int defaultValue) => _extras.Get(name) is int i ? i : defaultValue;
-
-    public bool GetBooleanExtra(string name, bool defaultValue) => _extras.Get(name) is bool b ? b : defaultValue;
 
     public byte[] GetByteArrayExtra(string name) => _extras.Get(name) as byte[];
 

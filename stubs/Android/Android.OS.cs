@@ -62,8 +62,6 @@ namespace Android.OS
       SynchronizationContext.SetSynchronizationContext(new LooperSynchronizationContext(MainLooper));
     }
 
-    public static Looper MyLooper() => MainLooper?.Thread == Thread.CurrentThread ? MainLooper : null;
-
     internal bool IsCurrentThread => Thread == Thread.CurrentThread;
 
     internal void Post(Action action, long delayMillis = 0)
@@ -147,8 +145,6 @@ namespace Android.OS
       if (error != null)
         throw error;
     }
-
-    public override SynchronizationContext CreateCopy() => this;
   }
 
   public class Bundle : Java.Lang.Object
@@ -160,10 +156,6 @@ namespace Android.OS
     public string GetString(string key) => _values.TryGetValue(key, out var v) ? v as string : null;
 
     public int GetInt(string key) => _values.TryGetValue(key, out var v) && v is int i ? i : 0;
-
-    public void PutString(string key, string value) => _values[key] = value;
-
-    public void PutInt(string key, int value) => _values[key] = value;
 
     internal void Put(string key, object value) => _values[key] = value;
 

@@ -152,8 +152,6 @@ namespace Android.Util
   {
     public float Density { get; } = 2.625f;
 
-    public int WidthPixels { get; } = 1080;
-
     public int HeightPixels { get; } = 2220;
   }
 

@@ -104,13 +104,7 @@ namespace Android.Views
 
     public virtual bool Enabled { get; set; } = true;
 
-    public bool Focusable { get; set; } = true;
-
-    public bool Selected { get; set; }
-
     public Java.Lang.Object Tag { get; set; }
-
-    public float Alpha { get; set; } = 1;
 
     public float Rotation { get; set; }
 
@@ -139,8 +133,6 @@ namespace Android.Views
 
     public IBinder WindowToken => null;
 
-    public bool IsFocused => Window(this)?.CurrentFocus == this;
-
     public bool HasOnClickListeners => Click != null || _clickListener != null;
 
     public event EventHandler Click;
@@ -167,20 +159,6 @@ namespace Android.Views
       var args = new LongClickEventArgs(true);
       LongClick?.Invoke(this, args);
       return LongClick != null && args.Handled;
-    }
-
-    public bool DispatchTouch(MotionEventActions action)
-    {
-      var args = new TouchEventArgs(true, new MotionEvent(action));
-      Touch?.Invoke(this, args);
-      return args.Handled;
-    }
-
-    public bool DispatchKey(Keycode code)
-    {
-      var args = new KeyEventArgs(false, code, new KeyEvent(KeyEventActions.Down, code));
-      KeyPress?.Invoke(this, args);
-      return args.Handled;
     }
 
     public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
@@ -228,15 +206,11 @@ namespace Android.Views
 
     public void SetBackgroundColor(Color color) => Background = new ColorDrawable(color);
 
-    public void SetBackgroundResource(int resId) => Background = Drawable.Load(resId);
-
     public void StartAnimation(Animations.Animation animation)
     {
       Animation = animation;
       animation.Run();
     }
-
-    public void ClearAnimation() => Animation = null;
 
     public bool Post(Action action)
     {
@@ -383,14 +357,6 @@ namespace Android.Views
       public int RightMargin { get; set; }
 
       public int BottomMargin { get; set; }
-
-      public void SetMargins(int left, int top, int right, int bottom)
-      {
-        LeftMargin = left;
-        TopMargin = top;
-        RightMargin = right;
-        BottomMargin = bottom;
-      }
     }
   }
 
@@ -744,15 +710,6 @@ namespace Android.Views.Animations
     public float FromDegrees { get; }
 
     public float ToDegrees { get; }
-  }
-
-  public static class AnimationUtils
-  {
-    public static Animation LoadAnimation(Context context, int id)
-    {
-      Phone.LoadXml("anim", Phone.ResourceName(id).Split('/').Last());
-      return new Animation();
-    }
   }
 }
 

@@ -173,8 +173,6 @@ namespace Android.Widget
     {
     }
 
-    public void OnEditorAction(ImeAction actionCode) => EditorAction?.Invoke(this, new EditorActionEventArgs(false, actionCode, null));
-
     public enum BufferType
     {
       Normal,
@@ -221,8 +219,6 @@ namespace Android.Widget
     }
 
     public IListAdapter Adapter { get; set; }
-
-    public int Threshold { get; set; }
   }
 
   public class Button : TextView
@@ -609,8 +605,6 @@ namespace Android.Widget
     }
 
     public int SelectedItemPosition => _selected;
-
-    public View SelectedView => GetChildAt(0);
 
     public void SetSelection(int position)
     {

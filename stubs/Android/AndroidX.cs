@@ -58,16 +58,6 @@ namespace AndroidX.Fragment.App
       SupportFragmentManager.MoveTo(Fragment.Initial);
     }
 
-    internal override void CreateOptionsMenu()
-    {
-      base.CreateOptionsMenu();
-      if (OptionsMenu != null)
-        foreach (var fragment in SupportFragmentManager.Added().Where(f => f.HasOptionsMenu))
-          fragment.OnCreateOptionsMenu(OptionsMenu, MenuInflater);
-    }
-
-    internal override bool SelectMenuItem(IMenuItem item) =>
-      base.SelectMenuItem(item) || SupportFragmentManager.Added().Any(f => f.HasOptionsMenu && f.OnOptionsItemSelected(item));
   }
 
   public class Fragment : Java.Lang.Object
@@ -85,11 +75,7 @@ namespace AndroidX.Fragment.App
 
     public View View { get; private set; }
 
-    public Bundle Arguments { get; set; }
-
     public bool RetainInstance { get; set; }
-
-    public bool HasOptionsMenu { get; private set; }
 
     public bool IsAdded => Manager != null;
 
@@ -97,31 +83,9 @@ namespace AndroidX.Fragment.App
 
     public FragmentManager FragmentManager => Manager;
 
-    public void SetHasOptionsMenu(bool hasMenu) => HasOptionsMenu = hasMenu;
-
     public void StartActivity(Intent intent) => Activity.StartActivity(intent);
 
-    public virtual void OnAttach(Context context)
-    {
-    }
-
-    public virtual void OnCreate(Bundle savedInstanceState)
-    {
-    }
-
     public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
-
-    public virtual void OnViewCreated(View view, Bundle savedInstanceState)
-    {
-    }
-
-    public virtual void OnActivityCreated(Bundle savedInstanceState)
-    {
-    }
-
-    public virtual void OnStart()
-    {
-    }
 
     public virtual void OnResume()
     {
@@ -131,29 +95,7 @@ namespace AndroidX.Fragment.App
     {
     }
 
-    public virtual void OnStop()
-    {
-    }
-
-    public virtual void OnDestroyView()
-    {
-    }
-
     public virtual void OnDestroy()
-    {
-    }
-
-    public virtual void OnDetach()
-    {
-    }
-
-    public virtual void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater)
-    {
-    }
-
-    public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
-
-    public virtual void OnActivityResult(int requestCode, Result resultCode, Intent data)
     {
     }
 
@@ -165,19 +107,11 @@ namespace AndroidX.Fragment.App
         State++;
         if (State == Created)
         {
-          OnAttach(Activity);
-          OnCreate(null);
           View = OnCreateView(Activity.LayoutInflater, Container, null);
           if (View != null)
-          {
             Container?.AddView(View);
-            OnViewCreated(View, null);
-          }
-          OnActivityCreated(null);
         }
-        else if (State == Started)
-          OnStart();
-        else
+        else if (State == Resumed)
           OnResume();
         _childFragmentManager?.MoveTo(State);
       }
@@ -186,18 +120,11 @@ namespace AndroidX.Fragment.App
         _childFragmentManager?.MoveTo(State - 1);
         if (State == Resumed)
           OnPause();
-        else if (State == Started)
-          OnStop();
-        else
+        else if (State == Created)
         {
-          if (View != null)
-          {
-            OnDestroyView();
-            View.Parent?.RemoveView(View);
-            View = null;
-          }
+          View?.Parent?.RemoveView(View);
+          View = null;
           OnDestroy();
-          OnDetach();
         }
         State--;
       }
@@ -324,7 +251,6 @@ namespace AndroidX.Fragment.App
 
     public int CommitAllowingStateLoss() => Commit();
 
-    public void CommitNow() => _operations.ForEach(o => o());
   }
 
   public abstract class FragmentPagerAdapter : AndroidX.ViewPager.Widget.PagerAdapter
@@ -658,8 +584,6 @@ namespace AndroidX.Biometric
   public class BiometricManager : Java.Lang.Object
   {
     public const int BiometricSuccess = 0;
-    public const int BiometricErrorHwUnavailable = 1;
-    public const int BiometricErrorNoneEnrolled = 11;
     public const int BiometricErrorNoHardware = 12;
 
     public static BiometricManager From(Context context) => new BiometricManager();

@@ -68,8 +68,6 @@ namespace Android.Gms.Maps
   {
     public static CameraUpdate NewLatLng(LatLng latLng) => new CameraUpdate(c => new CameraPosition(latLng, c.Zoom));
 
-    public static CameraUpdate NewLatLngZoom(LatLng latLng, float zoom) => new CameraUpdate(c => new CameraPosition(latLng, zoom));
-
     // The bounds' centre, at the zoom that shows them on the device's screen.
     public static CameraUpdate NewLatLngBounds(LatLngBounds bounds, int padding) => new CameraUpdate(c =>
     {
@@ -109,8 +107,6 @@ namespace Android.Gms.Maps
     }
 
     public void MoveCamera(CameraUpdate update) => CameraPosition = update.Apply(CameraPosition);
-
-    public void AnimateCamera(CameraUpdate update) => MoveCamera(update);
 
     public void Clear()
     {
@@ -222,8 +218,6 @@ namespace Android.Gms.Maps.Model
   public static class BitmapDescriptorFactory
   {
     public static BitmapDescriptor FromBitmap(Bitmap image) => new BitmapDescriptor(image?.Name, image);
-
-    public static BitmapDescriptor FromResource(int resourceId) => new BitmapDescriptor(Phone.ResourceName(resourceId), null);
   }
 
   public class MarkerOptions : Java.Lang.Object
