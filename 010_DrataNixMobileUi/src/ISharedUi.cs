@@ -10,6 +10,11 @@ using DrataNix.Mobile.Ui.Modules;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using Asset = DrataNix.Mobile.Core.Model.Asset;
+using AssetDetailed = DrataNix.Mobile.Core.Model.AssetDetailed;
+using Organisation = DrataNix.Api.Model.v2.Organisation;
+using TaggedAssetDetailed = DrataNix.Api.Model.v2.TaggedAssetDetailed;
+using ChecklistSubmissionRequest = DrataNix.Mobile.Common.Models.ChecklistSubmissionRequest;
 
 namespace DrataNix.Mobile.Ui
 {

@@ -1,6 +1,5 @@
 using DrataNix.Api.Model;
 using DrataNix.Api.Model.v3;
-using DrataNix.Mobile.Common.Enumerators;
 using DrataNix.Mobile.Common.Models;
 using DrataNix.Mobile.Core.Infrastructure;
 using DrataNix.Mobile.Core.Model;
@@ -79,9 +78,9 @@ namespace DrataNix.Mobile.Ui
                             LoadChecklists(context,
                                 isOnline,
                                 response.Result.Versions.ChecklistTemplateVersion,
-                                showLoading: false,
+                                showLoader: false,
                                 onError: onError,
-                                onSuccess: (checklists) => onSuccess.Invoke(response.Result),
+                                onLoaded: (checklists) => onSuccess.Invoke(response.Result),
                                 onCancelled: onCancelled,
                                 forceRefresh: false);
                         }
@@ -494,7 +493,7 @@ namespace DrataNix.Mobile.Ui
                 : TaskScheduler.Current;
 
             Task
-                .Run(() => _assetExpenseProvider.LoadForAsset(assetId, _organisationProvider.GetCurrentOrganisation().Id, startDateUtc, endDateUtc, forceRefresh))
+                .Run(() => _assetExpenseProvider.LoadForAsset(assetId, _userProvider.GetAuthenticatedUser().Id, startDateUtc, endDateUtc, forceRefresh))
                 .ContinueWith((response) =>
                 {
                     if (response.IsFaulted)

@@ -10,7 +10,6 @@ using DrataNix.Mobile.Common.Models;
 using DrataNix.Mobile.Core.Infrastructure;
 using DrataNix.Mobile.Core.Providers;
 using DrataNix.Mobile.Core.Providers.Interface;
-using DrataNix.Mobile.Storage.Helpers;
 
 namespace DrataNix.Mobile.Ui
 {
@@ -259,7 +258,7 @@ namespace DrataNix.Mobile.Ui
 
 			DebugLog("SharedUI: RegisterForNotifications");
 
-			var scheduler = TaskScheduler.FromCurrentSynchronizationContext();
+			var scheduler = GetTaskScheduler();
 
 			Task.Run(() => _notificationProvider.RegisterUpdateDevice(deviceInfo)).ContinueWith((response) => {
 
@@ -292,7 +291,7 @@ namespace DrataNix.Mobile.Ui
 				_platformUi.ShowLoader(context, "Loading Notification Settings");
 			}
 
-			var scheduler = TaskScheduler.FromCurrentSynchronizationContext();
+			var scheduler = GetTaskScheduler();
 
 			Task.Run(() => _notificationProvider.GetRegistrationStatus(deviceIdentifier, appName)).ContinueWith((response) => {
 
@@ -324,7 +323,7 @@ namespace DrataNix.Mobile.Ui
 				_platformUi.ShowLoader(context, "Loading Notification Settings");
 			}
 
-			var scheduler = TaskScheduler.FromCurrentSynchronizationContext();
+			var scheduler = GetTaskScheduler();
 
 			Task.Run(() => _notificationProvider.GetEnabledPushNotificationTypes(deviceIdentifier, appName)).ContinueWith((response) => {
 
@@ -353,7 +352,7 @@ namespace DrataNix.Mobile.Ui
 
 			DebugLog("SharedUI: SetEnabledNotificationTypes");
 
-			var scheduler = TaskScheduler.FromCurrentSynchronizationContext();
+			var scheduler = GetTaskScheduler();
 
 			Task.Run(() => _notificationProvider.SetEnabledPushNotificationTypes(deviceIdentifier, appName, notificationTypes)).ContinueWith((response) => {
 
@@ -380,7 +379,7 @@ namespace DrataNix.Mobile.Ui
 
 			DebugLog("SharedUI: UpdateNotificationEnabledStatus");
 
-			var scheduler = TaskScheduler.FromCurrentSynchronizationContext();
+			var scheduler = GetTaskScheduler();
 
 			Task.Run(() => _notificationProvider.SetEnabledStatus(deviceIdentifier, appName, desiredState)).ContinueWith((response) => {
 
@@ -406,7 +405,7 @@ namespace DrataNix.Mobile.Ui
 
 			DebugLog("SharedUI: ConfigureUserMappingForNotifications");
 
-			var scheduler = TaskScheduler.FromCurrentSynchronizationContext();
+			var scheduler = GetTaskScheduler();
 
 			Task.Run(() => _notificationProvider.ConfigureAddressBookMapping()).ContinueWith((response) => {
 
@@ -629,7 +628,7 @@ namespace DrataNix.Mobile.Ui
 			var scheduler = inForeground ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Current;
 			bool allowCacheUse = false;
 
-			Task.Run(() => _tripProvider.LoadAssetDailyCoveragePoints(assetId, dateLocal, nightMode, allowCacheUse)).ContinueWith((response) => {
+			Task.Run(() => _tripProvider.LoadAssetDailyCoveragePoints(assetId, dateLocal, nightMode, forceRefresh)).ContinueWith((response) => {
 
 				if (response.IsFaulted)
 				{

@@ -14,6 +14,8 @@ using Xamarin.Essentials;
 using ZXing;
 using ZXing.QrCode;
 using Organisation = DrataNix.Api.Model.v2.Organisation;
+using Asset = DrataNix.Mobile.Core.Model.Asset;
+using AssetDetailed = DrataNix.Mobile.Core.Model.AssetDetailed;
 
 namespace DrataNix.Mobile.Ui
 {
@@ -255,10 +257,11 @@ namespace DrataNix.Mobile.Ui
             var isForeground = SynchronizationContext.Current != null && _platformUi.IsForeground();
             var scheduler = isForeground ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Current;
 
-            await Task.Run(() =>
+            var authentication = Task.Run(() =>
             {
                 return _userProvider.Authenticate(deviceName, username, password, otp, _configurationClient.AppVersion, _apiProvider.CurrentApiUrl);
-            }).ContinueWith(response =>
+            });
+            await authentication.ContinueWith(response =>
             {
                 if (response.IsFaulted)
                 {
@@ -290,6 +293,11 @@ namespace DrataNix.Mobile.Ui
                     }
                 }
             }, CancellationToken.None, TaskContinuationOptions.None, scheduler);
+
+            if (authentication.IsFaulted)
+            {
+                return;
+            }
 
             _userProvider.ResetFailedLogins();
 

@@ -8,7 +8,6 @@ using TripApi = DrataNix.Api.Model.v3.Trip;
 using DrataNix.Mobile.Ui.Model;
 using DrataNix.Mobile.Core.Providers.Interface;
 using DrataNix.Mobile.Core.Model;
-using DrataNix.Mobile.Ui.Models.Cached;
 
 namespace DrataNix.Mobile.Ui.Modules
 {
@@ -115,11 +114,11 @@ namespace DrataNix.Mobile.Ui.Modules
 				context: _context,
 				isOnline: Xamarin.Essentials.Connectivity.NetworkAccess == NetworkAccess.Internet,
 				assetId: _targetAsset.Id,
-				localDate: _selectedDateLocal,
-				nightModeEnabled: nightModeEnabled,
+				dateLocal: _selectedDateLocal,
+				nightMode: nightModeEnabled,
 				onError: _onLoadingError,
 				onLoaded: (pointsAndTruncationState) => LoadAssetDailyCoveragePoints_onLoaded(pointsAndTruncationState, nightModeEnabled),
-				isInTrip: _targetAsset.InTrip ?? false);
+				forceRefresh: _targetAsset.InTrip ?? false);
 		}
 
 		public void StopInTripAssetTimer()
@@ -153,9 +152,9 @@ namespace DrataNix.Mobile.Ui.Modules
 				context: _context,
 				isOnline: Xamarin.Essentials.Connectivity.NetworkAccess == NetworkAccess.Internet,
 				assetId: _targetAsset.Id,
-				fromDateTimeUtc: nightModeEnabled ? fromDateTimeUtc.AddHours(12) : fromDateTimeUtc,
-				toDateTimeUtc: nightModeEnabled ? toDateTimeUtc.AddHours(12) : toDateTimeUtc,
-				isInTrip: _targetAsset.InTrip ?? false,
+				startDateUtc: nightModeEnabled ? fromDateTimeUtc.AddHours(12) : fromDateTimeUtc,
+				endDateUtc: nightModeEnabled ? toDateTimeUtc.AddHours(12) : toDateTimeUtc,
+				forceRefresh: _targetAsset.InTrip ?? false,
 				onError: _onLoadingError,
 				onLoaded: (trips) => LoadAssetTrips_onLoaded(trips, pointsAndTruncationState));
 		}
@@ -252,8 +251,8 @@ namespace DrataNix.Mobile.Ui.Modules
 			var pointEntries = pointCoordinatesList?.ToArray();
 			for (int i = 0; i < pointEntries.Length; i++)
 			{
-				if (i >= pointCoordinatesList.Count)
-					break;
+				if (!pointCoordinatesList.Remove(pointEntries[i]))
+					continue;
 
 				var pointLat = pointEntries[i][1];
 				var pointLon = pointEntries[i][2];
