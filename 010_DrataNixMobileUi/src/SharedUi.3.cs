@@ -626,7 +626,6 @@ namespace DrataNix.Mobile.Ui
 
 			bool inForeground = (SynchronizationContext.Current != null) && _platformUi.IsForeground();
 			var scheduler = inForeground ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Current;
-			bool allowCacheUse = false;
 
 			Task.Run(() => _tripProvider.LoadAssetDailyCoveragePoints(assetId, dateLocal, nightMode, forceRefresh)).ContinueWith((response) => {
 
