@@ -1,11 +1,9 @@
 // Stand-in for Xamarin.Essentials' Android platform parts: Platform.Init records the main
-// thread's synchronization context for MainThread; FileSystem and DeviceInfo answer from the
-// device the app runs on (the device stand-in and its data folder).
+// thread's synchronization context for MainThread; DeviceInfo answers from the device the app
+// runs on (the device stand-in).
 using System;
-using System.IO;
 using Android.App;
 using Android.OS;
-using Android.StandIn;
 
 namespace Xamarin.Essentials
 {
@@ -14,19 +12,6 @@ namespace Xamarin.Essentials
     public static void Init(Activity activity, Bundle bundle)
     {
       MainThread.MainContext = System.Threading.SynchronizationContext.Current;
-    }
-  }
-
-  public static class FileSystem
-  {
-    public static string AppDataDirectory
-    {
-      get
-      {
-        var path = Path.Combine(Phone.DataFolder, "files");
-        Directory.CreateDirectory(path);
-        return path;
-      }
     }
   }
 
