@@ -56,10 +56,13 @@ namespace Android.OS
     // Raised on the main thread for an exception that escapes posted work.
     public static event Action<Exception> UncaughtException;
 
+    internal SynchronizationContext Context { get; private set; }
+
     public static void PrepareMainLooper()
     {
       MainLooper = new Looper { Thread = Thread.CurrentThread };
-      SynchronizationContext.SetSynchronizationContext(new LooperSynchronizationContext(MainLooper));
+      MainLooper.Context = new LooperSynchronizationContext(MainLooper);
+      SynchronizationContext.SetSynchronizationContext(MainLooper.Context);
     }
 
     internal bool IsCurrentThread => Thread == Thread.CurrentThread;

@@ -85,7 +85,17 @@ namespace Google.Android.Material.Tabs
 
     public Tab GetTabAt(int index) => index >= 0 && index < _tabs.Count ? _tabs[index] : null;
 
-    internal event Action<int> TabSelected;
+    public event EventHandler<TabSelectedEventArgs> TabSelected;
+
+    public Tab NewTab() => new Tab(this, _tabs.Count);
+
+    // The first tab added is selected.
+    public void AddTab(Tab tab)
+    {
+      _tabs.Add(tab);
+      if (_tabs.Count == 1)
+        SelectTab(tab);
+    }
 
     // Tabs named by the pager's page titles; choosing a tab moves the pager and the pager's page selects the tab.
     public void SetupWithViewPager(ViewPager viewPager)
@@ -94,7 +104,7 @@ namespace Google.Android.Material.Tabs
       for (var i = 0; i < (viewPager.Adapter?.Count ?? 0); i++)
         _tabs.Add(new Tab(this, i) { Text = viewPager.PageTitle(i) });
       SelectedTabPosition = _tabs.Count > 0 ? viewPager.CurrentItem : -1;
-      TabSelected += position => viewPager.CurrentItem = position;
+      TabSelected += (s, e) => viewPager.CurrentItem = e.Tab.Position;
       viewPager.CurrentItemChanged += () => SelectedTabPosition = viewPager.CurrentItem;
     }
 
@@ -103,7 +113,14 @@ namespace Google.Android.Material.Tabs
       if (SelectedTabPosition == tab.Position)
         return;
       SelectedTabPosition = tab.Position;
-      TabSelected?.Invoke(tab.Position);
+      TabSelected?.Invoke(this, new TabSelectedEventArgs(tab));
+    }
+
+    public class TabSelectedEventArgs : EventArgs
+    {
+      public TabSelectedEventArgs(Tab tab) => Tab = tab;
+
+      public Tab Tab { get; }
     }
 
     public class Tab : Java.Lang.Object

@@ -1,5 +1,6 @@
 // Stand-in for Xamarin.Essentials.MainThread: posts to the app's main thread, whose
-// synchronization context Platform.Init records; with none recorded the action runs at once.
+// synchronization context Platform.Init records (before that, the device's main looper's);
+// with none the action runs at once.
 using System;
 using System.Threading;
 
@@ -11,10 +12,11 @@ namespace Xamarin.Essentials
 
     public static void BeginInvokeOnMainThread(Action action)
     {
-      if (MainContext == null || SynchronizationContext.Current == MainContext)
+      var context = MainContext ?? Android.OS.Looper.MainLooper?.Context;
+      if (context == null || SynchronizationContext.Current == context)
         action();
       else
-        MainContext.Post(_ => action(), null);
+        context.Post(_ => action(), null);
     }
   }
 }
