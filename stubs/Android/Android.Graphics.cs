@@ -184,15 +184,18 @@ namespace Android.Graphics
       }
       var raw = new MemoryStream();
       using (var zlib = new ZLibStream(raw, CompressionLevel.Optimal, true))
+      {
+        var line = new byte[1 + Width * 4];
         for (var row = 0; row < Height; row++)
         {
-          zlib.WriteByte(0);
           for (var col = 0; col < Width; col++)
           {
             var p = _pixels?[row * Width + col] ?? 0;
-            zlib.Write(new[] { (byte)(p >> 16), (byte)(p >> 8), (byte)p, (byte)(p >> 24) });
+            (line[1 + col * 4], line[2 + col * 4], line[3 + col * 4], line[4 + col * 4]) = ((byte)(p >> 16), (byte)(p >> 8), (byte)p, (byte)(p >> 24));
           }
+          zlib.Write(line);
         }
+      }
       stream.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
       var header = new byte[13];
       WriteInt(header, 0, Width);

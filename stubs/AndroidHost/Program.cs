@@ -85,7 +85,7 @@ namespace AndroidHost
 
       Looper.MainLooper.Post(() => Phone.StartActivity(null, new Intent(Application.Context, launcher).SetAction("android.intent.action.MAIN"), -1));
       WaitIdle();
-      Task.Run(Phone.DeliverToken);
+      InBackground(Phone.DeliverToken);
       WaitIdle();
       Print("<idle>");
 
@@ -120,6 +120,19 @@ namespace AndroidHost
       }
       throw new InvalidOperationException($"no assembly beside the host defines {name}");
     }
+
+    // The messaging service's work, on a thread of its own as the system runs it.
+    static void InBackground(Action action) => Task.Run(() =>
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception ex)
+      {
+        Print("exception: " + Describe(ex));
+      }
+    });
 
     static void Print(string text)
     {
@@ -175,7 +188,7 @@ namespace AndroidHost
       if (command == "push")
       {
         var data = Regex.Matches(rest, @"(\w+)=(.*?)(?=\s+\w+=|$)").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
-        Task.Run(() => Phone.Push(data));
+        InBackground(() => Phone.Push(data));
         WaitIdle();
         return;
       }
