@@ -60,8 +60,6 @@ namespace Android.App
 
   public class Activity : ContextThemeWrapper
   {
-    View _content;
-    bool _started;
 
     public Activity()
     {
@@ -80,7 +78,9 @@ namespace Android.App
 
     public bool IsFinishing { get; private set; }
 
-    public bool IsResumed { get; private set; }
+    internal bool IsResumed { get; private set; }
+
+    internal bool IsStarted { get; private set; }
 
     internal IMenu OptionsMenu { get; private set; }
 
@@ -134,7 +134,6 @@ namespace Android.App
 
     public virtual void SetContentView(View view)
     {
-      _content = view;
       Window.DecorView.RemoveAllViews();
       Window.DecorView.AddView(view);
     }
@@ -184,9 +183,9 @@ namespace Android.App
 
     internal virtual void PerformResume()
     {
-      if (!_started)
+      if (!IsStarted)
       {
-        _started = true;
+        IsStarted = true;
         OnStart();
       }
       IsResumed = true;
@@ -203,13 +202,13 @@ namespace Android.App
 
     internal virtual void PerformStop()
     {
-      _started = false;
+      IsStarted = false;
       OnStop();
     }
 
     internal virtual void PerformDestroy()
     {
-      if (_started)
+      if (IsStarted)
         PerformStop();
       OnDestroy();
     }
@@ -261,7 +260,7 @@ namespace Android.App
     public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent);
 
     // Opening the notification starts its activity.
-    public void Send() => Phone.StartActivity(null, Intent, -1);
+    internal void Send() => Phone.StartActivity(null, Intent, -1);
   }
 
   public class Notification : Java.Lang.Object

@@ -144,7 +144,8 @@ namespace Android.Content
     // The device holds an app for every action: maps, browser, viewer, camera.
     public ComponentName ResolveActivity(PackageManager packageManager) => new ComponentName(Package ?? Action);
 
-    public override string ToString() => Component?.FullName ?? $"{Action} {Data}".Trim();
+    // What an intent for another app opens: its data's address, or else its action.
+    public override string ToString() => Component?.FullName ?? Data?.ToString() ?? Action;
   }
 
   public class ComponentName : Java.Lang.Object

@@ -212,12 +212,6 @@ namespace Android.Views
       animation.Run();
     }
 
-    public bool Post(Action action)
-    {
-      Phone.Post(action);
-      return true;
-    }
-
     public interface IOnClickListener : Runtime.IJavaObject
     {
       void OnClick(View v);

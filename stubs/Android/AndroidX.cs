@@ -54,10 +54,11 @@ namespace AndroidX.Fragment.App
 
     internal override void PerformDestroy()
     {
-      base.PerformDestroy();
+      if (IsStarted)
+        PerformStop();
       SupportFragmentManager.MoveTo(Fragment.Initial);
+      base.PerformDestroy();
     }
-
   }
 
   public class Fragment : Java.Lang.Object
@@ -182,7 +183,7 @@ namespace AndroidX.Fragment.App
     {
       if (_parent == null)
         State = state;
-      IsDestroyed = state == Fragment.Initial && _parent == null;
+      IsDestroyed = state == Fragment.Initial;
       foreach (var fragment in state > Fragment.Initial ? _added.ToList() : _added.AsEnumerable().Reverse().ToList())
         fragment.MoveTo(state);
     }

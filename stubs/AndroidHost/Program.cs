@@ -326,6 +326,13 @@ namespace AndroidHost
         case "back":
           Phone.Back();
           return null;
+        case "notification":
+        {
+          if (!Phone.Notifications.Remove(int.Parse(rest), out var notification))
+            throw new HostError($"no notification {rest}");
+          notification.ContentIntent?.Send();
+          return null;
+        }
         case "camera":
           if (Phone.PendingCamera == null)
             throw new HostError("the camera is not open");
