@@ -40,6 +40,8 @@ namespace DrataNix.Api.Model
             ZenroVio = 20,
             ElneVan = 21,
             IxteNex = 22,
+            Fip = 23,
+            TripGuard = 24,
         }
 
         public enum AppInstallationPlatforms

@@ -1,5 +1,5 @@
 // Stand-in for Mono.Android's Android.OS and Android.Runtime: the main thread's message loop
-// (Looper, with the SynchronizationContext that Xamarin installs on it), Bundle, Build.
+// (Looper, with the SynchronizationContext that Xamarin installs on it), Bundle, Build; Android.Security.Keystore's UserNotAuthenticatedException.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -205,5 +205,12 @@ namespace Android.OS
 
       public static string Release => "10";
     }
+  }
+}
+
+namespace Android.Security.Keystore
+{
+  public class UserNotAuthenticatedException : Exception
+  {
   }
 }

@@ -438,6 +438,10 @@ namespace AndroidX.AppCompat.App
     public void SetHomeAsUpIndicator(int resId)
     {
     }
+
+    public void SetHomeAsUpIndicator(Android.Graphics.Drawables.Drawable indicator)
+    {
+    }
   }
 }
 

@@ -144,10 +144,10 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 return;
             }
 
-            _lytInputLayout = view.FindViewById<TextInputLayout>(Resource.Id.lytInputLayout);
+            _lytInputLayout = view.FindViewById<TextInputLayout>(Resource.Id.lytTextOtp);
             _lytInputLayout.CounterMaxLength = 6;
             _lytInputLayout.CounterEnabled = true;
-            _edtInput = view.FindViewById<EditText>(Resource.Id.edtInput);
+            _edtInput = view.FindViewById<EditText>(Resource.Id.edtTextOtp);
             _edtInput.SetRawInputType(InputTypes.ClassNumber);
             _edtInput.FocusChange += edtInput_FocusChanged;
             _edtInput.RequestFocus();

@@ -21,6 +21,7 @@ using AndroidX.Core.Content;
 using Android.OS;
 using System.Text.RegularExpressions;
 using AndroidX.Core.App;
+using ChecklistAnswer = DrataNix.Mobile.Common.Models.ChecklistAnswer;
 
 namespace DrataNix.Mobile.Droid.Ui.Activities
 {
@@ -288,11 +289,11 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
             switch (_checklistQuestion.ChecklistQuestionTypeEnum)
             {
-                case ChecklistQuestionTypes.PhotoCapture:
+                case ChecklistQuestionTypes.Photo:
                     _photoConfiguration = JsonConvert.DeserializeObject<ChecklistPhotoQuestionConfiguration>(_checklistQuestion.ConfigurationJson);
                     break;
 
-                case ChecklistQuestionTypes.SignatureConfirm:
+                case ChecklistQuestionTypes.Signature:
                     _signatureConfiguration = JsonConvert.DeserializeObject<ChecklistSignatureQuestionConfiguration>(_checklistQuestion.ConfigurationJson);
                     break;
             }
@@ -375,14 +376,14 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                     _savedImageBytes = stream.ToArray();
                     SaveChecklistAnswer(Convert.ToBase64String(_savedImageBytes), _photoConfiguration.SeverityIfAnswered);
 
-                    bool hasInspectionFailed = _photoConfiguration.SeverityIfAnswered == ChecklistSeverityFlags.Error;
-                    PlatformUi.LoadNextChecklistQuestion(this, Common.Enums.ChecklistStages.Photo, hasInspectionFailed);
+                    bool hasInspectionFailed = _photoConfiguration.SeverityIfAnswered == ChecklistSeverityFlags.Critical;
+                    PlatformUi.LoadNextChecklistQuestion(this, Common.Enums.ChecklistStages.Question, hasInspectionFailed);
                 }
             }
             else
             {
                 SaveChecklistAnswer(Convert.ToBase64String(_savedImageBytes), _signatureConfiguration.GetSeverityForAnswer(true.ToString()));
-                PlatformUi.LoadNextChecklistQuestion(this, Common.Enums.ChecklistStages.Photo, false);
+                PlatformUi.LoadNextChecklistQuestion(this, Common.Enums.ChecklistStages.Question, false);
             }
         }
 
@@ -391,7 +392,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             UpdateChecklistProgress(CalculateNextQuestionIndex());
             SaveChecklistAnswer(null, _photoConfiguration.GetSeverityForAnswer(null));
 
-            PlatformUi.LoadNextChecklistQuestion(this, Common.Enums.ChecklistStages.Photo, false);
+            PlatformUi.LoadNextChecklistQuestion(this, Common.Enums.ChecklistStages.Question, false);
         }
 
         private int CalculateNextQuestionIndex()

@@ -81,10 +81,8 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                     Xamarin.Essentials.Connectivity.NetworkAccess == Xamarin.Essentials.NetworkAccess.Internet,
                     pushNotification.Value.Value.OrganisationId.GetValueOrDefault(),
                     LoadCurrentOrganisationInfo_onError,
-                    onLoadingComplete: null,
-                    onOfflineMode: null,
-                    requestAndSaveMapDataOnlyWhenOnline: true,
-                    invalidateCurrentAssetOnReload: false);
+                    onSuccess: null,
+                    onCancelled: null);
 
                 // Load the relevant organisation
                 SharedUi.SelectOrganisation(
@@ -135,10 +133,8 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 Xamarin.Essentials.Connectivity.NetworkAccess == Xamarin.Essentials.NetworkAccess.Internet,
                 selectedOrganisation.Id, 
                 LoadCurrentOrganisationInfo_onError,
-                onLoadingComplete: null,
-                onOfflineMode: null,
-                requestAndSaveMapDataOnlyWhenOnline: true,
-                invalidateCurrentAssetOnReload: false);
+                onSuccess: null,
+                onCancelled: null);
 
             SharedUi.SelectOrganisation(this,
                 Xamarin.Essentials.Connectivity.NetworkAccess == Xamarin.Essentials.NetworkAccess.Internet,

@@ -6,9 +6,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
     using Android.Views;
     using Android.Widget;
     using Unity;
-    using DrataNix.Api.Enumerators;
     using DrataNix.Api.Model;
-    using DrataNix.Mobile.Core.Infrastructure.Helper;
     using DrataNix.Mobile.Ui;
     using DrataNix.Mobile.Droid.Ui.Infrastructure;
 

@@ -54,6 +54,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
         protected ISettingProvider SettingProvider { get; set; }
         protected IGeocodingProvider GeocodingProvider { get; set; }
         protected IDispatchProvider DispatchProvider { get; set; }
+        protected ILogger Logger { get; set; }
 
         private static string _dbPath;
 
@@ -79,6 +80,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
             SettingProvider = Unity.Container.Resolve<ISettingProvider>();
             GeocodingProvider = Unity.Container.Resolve<IGeocodingProvider>();
             DispatchProvider = Unity.Container.Resolve<IDispatchProvider>();
+            Logger = Unity.Container.Resolve<ILogger>();
         }
 
         protected override void OnPause()
@@ -146,7 +148,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
             this.Finish();
         }
 
-        protected void NavigateTo(Type activity, string parameter = null, int enterAnimation = Resource.Animation.slide_in_right, int exitAnimation = Resource.Animation.slide_out_left, bool shouldClearBackStack = false)
+        protected void NavigateTo(Type activity, string parameter = null, int enterAnimation = Resource.Animation.slide_in_right, int exitAnimation = Resource.Animation.slide_out_left, bool shouldClearBackStack = false, bool isFinishCurrent = false)
         {
             var intent = new Android.Content.Intent(this, activity);
 
@@ -162,6 +164,11 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
 
             StartActivity(intent);
             OverridePendingTransition(enterAnimation, exitAnimation);
+
+            if (isFinishCurrent)
+            {
+                Finish();
+            }
         }
 
         private string GetAndroidDbPath()

@@ -18,6 +18,7 @@ using DrataNix.Mobile.Droid.Ui.Adapters;
 using DrataNix.Mobile.Ui;
 using Unity;
 using Xamarin.Essentials;
+using User = DrataNix.Mobile.Core.Model.User;
 
 namespace DrataNix.Mobile.Droid.Ui.Infrastructure
 {
@@ -129,8 +130,8 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
 
         private void lstAssetExpenses_ItemClick(object sender, AdapterView.ItemClickEventArgs e)
         {
-            var viewPager = ParentContext.FindViewById<ViewPager>(Resource.Id.pager);
-            var tabLayout = ParentContext.FindViewById<TabLayout>(Resource.Id.tabLayout);
+            var viewPager = ParentContext.FindViewById<ViewPager>(Resource.Id.assetExpenseTabsViewPager);
+            var tabLayout = ParentContext.FindViewById<TabLayout>(Resource.Id.assetExpenseTabs);
 
             var parent = (AssetExpensesActivity)tabLayout.Context;
 
@@ -143,7 +144,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
 
         private void imgAddExpense_OnClick(object sender, EventArgs e)
         {
-            var viewPager = ParentContext.FindViewById<ViewPager>(Resource.Id.pager);
+            var viewPager = ParentContext.FindViewById<ViewPager>(Resource.Id.assetExpenseTabsViewPager);
 
             viewPager.SetCurrentItem(1, true);
         }

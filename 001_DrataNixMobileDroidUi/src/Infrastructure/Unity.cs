@@ -32,6 +32,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
             Container.RegisterInstance(database);
             Container.RegisterType<IConfigurationClient, Client>(new ContainerControlledLifetimeManager());
             Container.RegisterType<IConfigurationHelper, ConfigurationHelper>(new ContainerControlledLifetimeManager());
+            Container.RegisterType<ILogger, Logger>(new ContainerControlledLifetimeManager());
             Container.RegisterType<DrataNix.Mobile.Ui.IPlatformUi, PlatformUi>(new ContainerControlledLifetimeManager());
             Container.RegisterType<DrataNix.Mobile.Storage.Interface.IStringClient, DrataNix.Mobile.Storage.StringClient>(new ContainerControlledLifetimeManager());
             Container.RegisterType<DrataNix.Mobile.Storage.Interface.IFavouriteClient, DrataNix.Mobile.Storage.FavouriteClient>(new ContainerControlledLifetimeManager());
@@ -67,6 +68,10 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
             Container.RegisterType<ITaggedAssetProvider, TaggedAssetProvider>(new ContainerControlledLifetimeManager());
             Container.RegisterType<IGeocodingProvider, GeocodingProvider>(new ContainerControlledLifetimeManager());
             Container.RegisterType<IDispatchProvider, DispatchProvider>(new ContainerControlledLifetimeManager());
+            Container.RegisterType<IAssetReadingProvider, AssetReadingProvider>(new ContainerControlledLifetimeManager());
+            Container.RegisterType<IAssetTelemetryProvider, AssetTelemetryProvider>(new ContainerControlledLifetimeManager());
+            Container.RegisterType<IChecklistFileProvider, ChecklistFileProvider>(new ContainerControlledLifetimeManager());
+            Container.RegisterType<IAssetFilterProvider, AssetFilterProvider>(new ContainerControlledLifetimeManager());
 
             Container.RegisterType<IUserService, UserService>();
 
@@ -85,6 +90,8 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
             Container.RegisterType<ITaggedAssetService, TaggedAssetService>();
             Container.RegisterType<IGeocodingService, GeocodingService>();
             Container.RegisterType<IDispatchService, DispatchService>();
+            Container.RegisterType<IAssetReadingService, AssetReadingService>();
+            Container.RegisterType<IChecklistFileService, ChecklistFileService>();
         }
     }
 }

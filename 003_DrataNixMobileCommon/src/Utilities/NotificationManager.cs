@@ -29,6 +29,11 @@ namespace DrataNix.Mobile.Common.Utilities
       return InAppNotificationId;
     }
 
+    public static int GetNotificationCount()
+    {
+      return _pendingNotifications.Values.Sum(notifications => notifications.Count);
+    }
+
     static NotificationManager()
     {
       _pendingNotifications = new Dictionary<PushNotificationTypes, List<Notification>>();

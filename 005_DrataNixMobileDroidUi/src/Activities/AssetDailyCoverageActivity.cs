@@ -14,7 +14,6 @@ using DrataNix.Mobile.Common.Enums;
 using DrataNix.Mobile.Droid.Ui.Adapters;
 using DrataNix.Mobile.Droid.Ui.Helper;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
-using DrataNix.Mobile.Ui.Enums;
 using DrataNix.Mobile.Ui.Model;
 using DrataNix.Mobile.Ui.Modules;
 using AndroidX.AppCompat.Widget;

@@ -38,7 +38,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
         public AssetExpense SelectedAssetExpense { get; set; }
         public bool EditExpense { get; set; }
-        public IAssetExpenseProvider AssetExpenseProvider => _assetExpenseProvider ?? (_assetExpenseProvider = Unity.Container.Resolve<IAssetExpenseProvider>());
+        public IAssetExpenseProvider AssetExpenseProvider => _assetExpenseProvider ?? (_assetExpenseProvider = Infrastructure.Unity.Container.Resolve<IAssetExpenseProvider>());
 
         public int AssetExpensesCount
         {

@@ -14,7 +14,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using DrataNix.Api.Model.v2;
-using DrataNix.Mobile.Common.Exceptions;
 using DrataNix.Mobile.Common.Utilities;
 using DrataNix.Mobile.Core.Model;
 using DrataNix.Mobile.Core.Providers.Interface;
@@ -25,6 +24,8 @@ using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using Xamarin.Essentials;
 using Unity;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
+using User = DrataNix.Mobile.Core.Model.User;
+using AssetDetailed = DrataNix.Mobile.Core.Model.AssetDetailed;
 
 namespace DrataNix.Mobile.Droid.Ui.Activities
 {
@@ -63,7 +64,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             Xamarin.Essentials.Platform.Init(this, bundle);
             SetContentView(Resource.Layout.AssetRadarLayout);
 
-            _userProvider = Unity.Container.Resolve<IUserProvider>();
+            _userProvider = Infrastructure.Unity.Container.Resolve<IUserProvider>();
 
             _user = _userProvider.GetAuthenticatedUser();
             _asset = JsonConvert.DeserializeObject<AssetDetailed>(Intent.GetStringExtra("SerializedParameter"));
@@ -172,9 +173,9 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
                 if (location == null || !_asset.LastLatitude.HasValue || !_asset.LastLongitude.HasValue) return;
 
-                _lastTargetBearing = (float)new Coordinates(location.Latitude, location.Longitude).AngleTo(new Coordinates(_asset.LastLatitude.Value, _asset.LastLongitude.Value));
+                _lastTargetBearing = (float)new Coordinates(location.Latitude, location.Longitude).AngleTo(new Coordinates((double)_asset.LastLatitude.Value, (double)_asset.LastLongitude.Value));
 
-                var distanceToAsset = UnitConverters.CoordinatesToKilometers(location.Latitude, location.Longitude, _asset.LastLatitude.Value, _asset.LastLongitude.Value);
+                var distanceToAsset = UnitConverters.CoordinatesToKilometers(location.Latitude, location.Longitude, (double)_asset.LastLatitude.Value, (double)_asset.LastLongitude.Value);
 
                 if (distanceToAsset > 5)
                 {
@@ -267,7 +268,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
         {
             if (Connectivity.NetworkAccess != NetworkAccess.Internet) return;
 
-            SharedUi.LoadDetailedAsset(this, showLoading: true, _asset.Id, silent: true, LoadDetailedAsset_onError, LoadDetailedAsset_onLoaded, null, false);
+            SharedUi.LoadDetailedAsset(this, isOnline: true, _asset.Id, forceRefresh: true, LoadDetailedAsset_onError, LoadDetailedAsset_onLoaded, null, false);
         }); }, null, 0, TimerAssetRefreshMilliseconds);
 
         private void LoadDetailedAsset_onError(Exception ex)

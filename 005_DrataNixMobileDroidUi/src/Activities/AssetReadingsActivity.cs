@@ -20,13 +20,14 @@ using DrataNix.Api.Model.v2;
 using DrataNix.Mobile.Core.Model;
 using DrataNix.Mobile.Core.Providers.Interface;
 using DrataNix.Mobile.Droid.Ui.Adapters;
-using DrataNix.Mobile.Droid.Ui.Context;
 using DrataNix.Mobile.Droid.Ui.Helper;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using DrataNix.Mobile.Ui;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 using Xamarin.Essentials;
 using Button = Android.Widget.Button;
+using User = DrataNix.Mobile.Core.Model.User;
+using AssetDetailed = DrataNix.Mobile.Core.Model.AssetDetailed;
 
 namespace DrataNix.Mobile.Droid.Ui.Activities
 {

@@ -24,8 +24,6 @@ using DrataNix.Mobile.Core.Providers.Interface;
 using DrataNix.Mobile.Droid.Ui.Adapters;
 using DrataNix.Mobile.Droid.Ui.Helper;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
-using DrataNix.Mobile.Droid.Ui.Infrastructure.Extensions;
-using DrataNix.Mobile.Storage.Model;
 using DrataNix.Mobile.Ui;
 using Unity;
 using AndroidDialog = Android.App.Dialog;
@@ -284,7 +282,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             {
                 // Otherwise update
                 _sharedUi.LoadAssetIOData(
-                this, Connectivity.NetworkAccess == NetworkAccess.Internet, _selectedAsset.Id, _assetTelemetryProvider.IsAssetIOMapDigital(_selectedAssetIO), (int)_selectedAssetIO.Id, _datePicked.AddDays(DateRangeDecrementDays), _datePicked,
+                this, Connectivity.NetworkAccess == NetworkAccess.Internet, _selectedAsset.Id, _selectedAssetIO, _datePicked.AddDays(DateRangeDecrementDays), _datePicked,
                 UpdateAssetIODataList_onError, UpdateAssetIODataList_onLoaded, null, false, true);
             }
         }

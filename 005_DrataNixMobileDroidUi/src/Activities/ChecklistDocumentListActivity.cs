@@ -7,6 +7,7 @@ using Google.Android.Material.Button;
 using System;
 using System.Collections.Generic;
 using DrataNix.Api.Model;
+using DrataNix.Api.Model.Enums;
 using DrataNix.Mobile.Common.Enums;
 using DrataNix.Mobile.Core.Providers.Interface;
 using DrataNix.Mobile.Droid.Ui.Adapters;
@@ -114,15 +115,15 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
             if (_checklist.RequireAssetSelection)
             {
-                progress.NextStage = ChecklistStages.SelectAsset;
+                progress.NextStage = ChecklistStages.AssetSelection;
             }
             else if (_checklist.RequireProjectSelection)
             {
-                progress.NextStage = ChecklistStages.SelectProject;
+                progress.NextStage = ChecklistStages.ProjectSelection;
             }
             else
             {
-                progress.NextStage = ChecklistStages.SelectQuestion;
+                progress.NextStage = ChecklistStages.Question;
             }
             ChecklistProvider.SaveProgress(progress);
             PlatformUi.LoadNextChecklistQuestion(this, progress.NextStage);
@@ -139,12 +140,12 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
             if (localFilePath != string.Empty && _sharedUi.VerifyLocalDocument(localFilePath, selectedChecklistDocument.FileSize))
             {
-                if (selectedChecklistDocument.FileTypeId == ChecklistFileTypeEnum.Pdf)
+                if ((ChecklistFileTypeEnum)selectedChecklistDocument.FileTypeId == ChecklistFileTypeEnum.PDF)
                 {
                     //open localfile in device pdf viewer
                     PlatformUi.LaunchExternalDocumentViewer(localFilePath);
                 }
-                else if (selectedChecklistDocument.FileTypeId == ChecklistFileTypeEnum.Image || selectedChecklistDocument.FileTypeId == ChecklistFileTypeEnum.Video)
+                else if ((ChecklistFileTypeEnum)selectedChecklistDocument.FileTypeId == ChecklistFileTypeEnum.JPG || (ChecklistFileTypeEnum)selectedChecklistDocument.FileTypeId == ChecklistFileTypeEnum.PNG)
                 {
                     var documentTitle = selectedChecklistDocument.Name;
                     PlatformUi.ShowWebView(this, documentTitle, localFilePath);

@@ -21,6 +21,7 @@ using DrataNix.Mobile.Droid.Ui.Helper;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using Xamarin.Essentials;
 using AToolbar = AndroidX.AppCompat.Widget.Toolbar;
+using ChecklistAnswer = DrataNix.Mobile.Common.Models.ChecklistAnswer;
 
 namespace DrataNix.Mobile.Droid.Ui.Activities
 {
@@ -290,7 +291,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             SaveChecklistAnswer(_optionsConfiguration.SelectListOptions[0].Text, _optionsConfiguration.SelectListOptions[0].SeverityIfSelected);
 
             var isCritical = _optionsConfiguration.SelectListOptions[0].SeverityIfSelected == ChecklistSeverityFlags.Critical;
-            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Debrief, isCritical);
+            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Question, isCritical);
         }
 
         private void btnOption2_Click(object sender, EventArgs e)
@@ -301,7 +302,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
 
             var isCritical = _optionsConfiguration.SelectListOptions[1].SeverityIfSelected == ChecklistSeverityFlags.Critical;
-            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Debrief, isCritical);
+            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Question, isCritical);
         }
 
         private void btnOption3_Click(object sender, EventArgs e)
@@ -312,7 +313,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
 
             var isCritical = _optionsConfiguration.SelectListOptions[2].SeverityIfSelected == ChecklistSeverityFlags.Critical;
-            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Debrief, isCritical);
+            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Question, isCritical);
         }
 
         private void btnOption4_Click(object sender, EventArgs e)
@@ -323,7 +324,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
 
             var isCritical = _optionsConfiguration.SelectListOptions[3].SeverityIfSelected == ChecklistSeverityFlags.Critical;
-            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Debrief, isCritical);
+            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Question, isCritical);
         }
 
         private void btnNA_Click(object sender, EventArgs e)
@@ -333,7 +334,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             SaveChecklistAnswer(null, _yesNoConfiguration.SeverityOnNA);
 
             var isCritical = _yesNoConfiguration.SeverityOnNA == ChecklistSeverityFlags.Critical;
-            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Debrief, isCritical);
+            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Question, isCritical);
         }
 
         private void btnNo_Click(object sender, EventArgs e)
@@ -343,7 +344,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             SaveChecklistAnswer(false.ToString(), _yesNoConfiguration.SeverityOnNo);
 
             var isCritical = _yesNoConfiguration.SeverityOnNo == ChecklistSeverityFlags.Critical;
-            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Debrief, isCritical);
+            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Question, isCritical);
         }
 
         private void btnYes_Click(object sender, EventArgs e)
@@ -353,13 +354,13 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             SaveChecklistAnswer(true.ToString(), _yesNoConfiguration.SeverityOnYes);
 
             var isCritical = _yesNoConfiguration.SeverityOnYes == ChecklistSeverityFlags.Critical;
-            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Debrief, isCritical);
+            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Question, isCritical);
         }
 
         private void btnSubmit_Click(object sender, EventArgs e)
         {
             UpdateChecklistProgress(_checklistIndex + 1 + _informConfiguration.SkipAhead);
-            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Debrief, false);
+            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Question, false);
         }
 
         private void btnFinish_Click(object sender, EventArgs args)
@@ -415,7 +416,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 onError: UploadPendingChecklists_onError,
                 onUploaded: UploadPendingChecklists_onUploaded,
                 onCancelled: UploadPendingChecklists_onCancelled,
-                attemptedOverride: true);
+                isOnline: true);
         }
 
         private void btnLogOn_Click(object sender, EventArgs e)
@@ -423,7 +424,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             var nextQuestionIndex = _checklistIndex + 1 + _logOnlogOffConfiguration.SkipAheadOnLogOn;
             UpdateChecklistProgress(nextQuestionIndex);
             SaveChecklistAnswer(true.ToString(), _logOnlogOffConfiguration.GetSeverityForAnswer(true));
-            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Debrief, false);
+            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Question, false);
         }
 
         private void btnLogOff_Click(object sender, EventArgs e)
@@ -431,7 +432,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             var nextQuestionIndex = _checklistIndex + 1 + _logOnlogOffConfiguration.SkipAheadOnLogOff;
             UpdateChecklistProgress(nextQuestionIndex);
             SaveChecklistAnswer(false.ToString(), _logOnlogOffConfiguration.GetSeverityForAnswer(false));
-            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Debrief, false);
+            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Question, false);
         }
 
         private void UploadPendingChecklists_onError(Exception ex)
@@ -468,7 +469,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             var q = _checklistQuestion.ConfigurationJson;
             switch (_checklistQuestion.ChecklistQuestionTypeEnum)
             {
-                case ChecklistQuestionTypes.Information:
+                case ChecklistQuestionTypes.Informational:
                     _informConfiguration = JsonConvert.DeserializeObject<ChecklistInformationalQuestionConfiguration>(q);
                     break;
                 case ChecklistQuestionTypes.YesNo:

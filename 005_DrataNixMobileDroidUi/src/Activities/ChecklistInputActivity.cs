@@ -23,6 +23,7 @@ using DrataNix.Mobile.Droid.Ui.Helper;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using Google.Android.Material.Button;
 using Google.Android.Material.TextField;
+using ChecklistAnswer = DrataNix.Mobile.Common.Models.ChecklistAnswer;
 
 namespace DrataNix.Mobile.Droid.Ui.Activities
 {
@@ -355,7 +356,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             if (_textConfiguration is not null)
             {
                 SaveChecklistAnswer(_edtInput!.Text, _textConfiguration.SeverityIfAnswered);
-                skipNextQuestion = _textConfiguration.SeverityIfAnswered == ChecklistSeverityFlags.SkipNextQuestion;
+                skipNextQuestion = _textConfiguration.SeverityIfAnswered == ChecklistSeverityFlags.Critical;
             }
             else
             {
@@ -363,14 +364,14 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 if (_numberConfiguration is not null && decimal.TryParse(_edtInput!.Text!.Replace(" ", string.Empty), NumberStyles.Number, new CultureInfo("en-GB"), out var value))
                 {
                     var severity = _numberConfiguration.GetSeverityForAnswer((double)value);
-                    skipNextQuestion = severity == ChecklistSeverityFlags.SkipNextQuestion;
+                    skipNextQuestion = severity == ChecklistSeverityFlags.Critical;
                     SaveChecklistAnswer(value.ToString(new CultureInfo("en-GB")), severity);
                 }
             }
 
             PlatformUi.HideKeyboard(this);
             _txtToolbarSubmit!.Visibility = ViewStates.Gone;
-            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Questions, skipNextQuestion);
+            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Question, skipNextQuestion);
         }
 
         private void btnSkip_Click(object? sender, EventArgs e)
@@ -381,7 +382,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             SaveChecklistAnswer(null, severity);
             PlatformUi.HideKeyboard(this);
             _txtToolbarSubmit!.Visibility = ViewStates.Gone;
-            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Questions, false);
+            PlatformUi.LoadNextChecklistQuestion(this, ChecklistStages.Question, false);
         }
 
         private void btnDocumentList_Click(object? sender, EventArgs e)

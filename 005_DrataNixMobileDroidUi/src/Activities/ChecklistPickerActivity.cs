@@ -15,14 +15,14 @@ using DrataNix.Mobile.Common.Enums;
 using DrataNix.Mobile.Common.Models;
 using DrataNix.Mobile.Core.Infrastructure;
 using DrataNix.Mobile.Core.Model;
-using DrataNix.Mobile.Droid.Ui.Extensions;
 using DrataNix.Mobile.Droid.Ui.Helper;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using DrataNix.Mobile.Ui;
-using DrataNix.Mobile.Ui.Infrastructure;
 using Xamarin.Essentials;
 using Environment = System.Environment;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
+using Asset = DrataNix.Mobile.Core.Model.Asset;
+using ChecklistAnswer = DrataNix.Mobile.Common.Models.ChecklistAnswer;
 
 namespace DrataNix.Mobile.Droid.Ui.Activities
 {
@@ -367,7 +367,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             }
             else
             {
-                _checklistProgress.NextStage = ChecklistStages.Questions;
+                _checklistProgress.NextStage = ChecklistStages.Question;
                 ChecklistProvider.SaveProgress(_checklistProgress);
                 if (_optionsConfiguration != null)
                 {
@@ -375,7 +375,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
                     SaveChecklistAnswer(_selectedOption.Text, _optionsConfiguration.GetSeverityForAnswer(_selectedOption.Text));
 
-                    showGoodLink = _selectedOption.SeverityIfSelected == ChecklistSeverityFlags.GOOD;
+                    showGoodLink = _selectedOption.SeverityIfSelected == ChecklistSeverityFlags.None;
                 }
             }
 

@@ -20,8 +20,6 @@ using DrataNix.Mobile.Droid.Ui.Fragments;
 using DrataNix.Mobile.Droid.Ui.Helper;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using DrataNix.Mobile.Ui;
-using DrataNix.Mobile.Ui.Helper;
-using DrataNix.Mobile.Ui.Infrastructure;
 using Xamarin.Essentials;
 using Environment = System.Environment;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;

@@ -9,7 +9,6 @@ using DrataNix.Mobile.Core.Model;
 using DrataNix.Mobile.Droid.Ui.Fragments;
 using DrataNix.Mobile.Droid.Ui.Helper;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
-using DrataNix.Mobile.Ui.Infrastructure;
 using Xamarin.Essentials;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 

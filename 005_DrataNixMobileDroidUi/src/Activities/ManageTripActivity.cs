@@ -19,7 +19,6 @@ using Newtonsoft.Json;
 using DrataNix.Api.Model.v2;
 using DrataNix.Mobile.Common.Enums;
 using DrataNix.Mobile.Core.Infrastructure;
-using DrataNix.Mobile.Core.Infrastructure.Logging;
 using DrataNix.Mobile.Core.Utils;
 using DrataNix.Mobile.Droid.Ui.Helper;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;

@@ -1,5 +1,4 @@
 using Android.Views;
-using mobile.droid;
 using System.Collections.Generic;
 using Android.Widget;
 using DrataNix.Api.Model;

@@ -14,7 +14,6 @@ using DrataNix.Mobile.Core.Providers.Interface;
 using DrataNix.Mobile.Core.Utils;
 using DrataNix.Mobile.Droid.Ui.Fragments;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
-using DrataNix.Mobile.Droid.Ui.Infrastructure.Interface;
 using DrataNix.Mobile.Ui;
 using TripModel = DrataNix.Api.Model.v3.Trip;
 

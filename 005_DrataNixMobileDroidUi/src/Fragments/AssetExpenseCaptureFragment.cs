@@ -21,11 +21,11 @@ using DrataNix.Mobile.Common.Interfaces;
 using DrataNix.Mobile.Core.Model;
 using DrataNix.Mobile.Core.Providers.Interface;
 using DrataNix.Mobile.Droid.Ui.Activities;
-using DrataNix.Mobile.Droid.Ui.Extensions;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using DrataNix.Mobile.Ui;
 using Unity;
 using Xamarin.Essentials;
+using User = DrataNix.Mobile.Core.Model.User;
 
 namespace DrataNix.Mobile.Droid.Ui.Fragments
 {
@@ -441,7 +441,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             if (_targetAsset == null)
             {
                 isValid = false;
-                PlatformUi.ShowInformation(ParentContext, title: "Invalid Asset");
+                PlatformUi.ShowInformation(ParentContext, null, "Invalid Asset");
             }
 
             if (!decimal.TryParse(_edtAmount.Text.Replace(" ", string.Empty), NumberStyles.Number, new CultureInfo("en-GB"), out decimal _))
@@ -455,7 +455,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
                 !DateTime.TryParse(_edtDate.Text.Split('-')[1], new CultureInfo("en-GB"), DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal, out DateTime _))
             {
                 isValid = false;
-                PlatformUi.ShowInformation(ParentContext, title: "Invalid Date");
+                PlatformUi.ShowInformation(ParentContext, null, "Invalid Date");
             }
 
             return isValid;
@@ -526,7 +526,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
             PlatformUi.HideLoader();
             var result = success ? "Expense Captured" : "Insufficient Permissions";
-            PlatformUi.ShowInformation(ParentContext, title: result);
+            PlatformUi.ShowInformation(ParentContext, null, result);
 
             CleanForm();
         }
@@ -559,9 +559,9 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
             PlatformUi.HideLoader();
             var result = success ? "Expense Deleted" : "Insufficient Permissions";
-            PlatformUi.ShowInformation(ParentContext, title: result);
+            PlatformUi.ShowInformation(ParentContext, null, result);
 
-            ParentContext.FindViewById<Google.Android.Material.Tabs.TabLayout>(Resource.Id.tabExpensesTypes).GetTabAt(1).SetText("Add Expense");
+            ParentContext.FindViewById<Google.Android.Material.Tabs.TabLayout>(Resource.Id.assetExpenseTabs).GetTabAt(1).SetText("Add Expense");
             CleanForm();
             ToggleEditMode(false);
         }
@@ -630,7 +630,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
             PlatformUi.HideLoader();
             var result = success ? "Expense Updated" : "Insufficient Permissions";
-            PlatformUi.ShowInformation(ParentContext, title: result);
+            PlatformUi.ShowInformation(ParentContext, null, result);
         }
 
         private void LoadAssetExpenses_onLoaded(List<AssetExpense> assetExpenses)

@@ -45,13 +45,13 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         #region Dependency Injection
 
-        public ISharedUi SharedUi => _sharedUi ??= Unity.Container.Resolve<ISharedUi>();
+        public ISharedUi SharedUi => _sharedUi ??= Infrastructure.Unity.Container.Resolve<ISharedUi>();
 
-        public IPlatformUi PlatformUi => _platformUi ??= Unity.Container.Resolve<IPlatformUi>();
-        public ILogger Logger => _logger ??= Unity.Container.Resolve<ILogger>();
-        public IChecklistProvider ChecklistProvider => _checklistProvider ??= Unity.Container.Resolve<IChecklistProvider>();
-        public IUserProvider UserProvider => _userProvider ??= Unity.Container.Resolve<IUserProvider>();
-        public IOrganisationProvider OrganisationProvider => _organisationProvider ??= Unity.Container.Resolve<IOrganisationProvider>();
+        public IPlatformUi PlatformUi => _platformUi ??= Infrastructure.Unity.Container.Resolve<IPlatformUi>();
+        public ILogger Logger => _logger ??= Infrastructure.Unity.Container.Resolve<ILogger>();
+        public IChecklistProvider ChecklistProvider => _checklistProvider ??= Infrastructure.Unity.Container.Resolve<IChecklistProvider>();
+        public IUserProvider UserProvider => _userProvider ??= Infrastructure.Unity.Container.Resolve<IUserProvider>();
+        public IOrganisationProvider OrganisationProvider => _organisationProvider ??= Infrastructure.Unity.Container.Resolve<IOrganisationProvider>();
 
         #endregion
 
@@ -136,7 +136,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
             var dateFrom = DateTime.UtcNow.AddHours(-Time.HoursInMonth); //1 months ago
             var dateTo = DateTime.UtcNow;
-            SharedUi.LoadAssetChecklistSubmissions(ParentContext, Connectivity.NetworkAccess == NetworkAccess.Internet, _asset.Id, dateFrom, dateTo, forceRefresh,
+            SharedUi.LoadChecklistSubmissionsByAsset(ParentContext, Connectivity.NetworkAccess == NetworkAccess.Internet, _asset.Id, dateFrom, dateTo, forceRefresh,
                 LoadChecklistSubmission_onError,
                 LoadChecklistSubmission_onLoaded, showLoader: showLoader);
         }

@@ -19,6 +19,7 @@ using Unity;
 using Xamarin.Essentials;
 using DispatchRequest = DrataNix.Mobile.Common.Models.DispatchRequest;
 using Environment = System.Environment;
+using Asset = DrataNix.Mobile.Core.Model.Asset;
 
 namespace DrataNix.Mobile.Droid.Ui.Fragments
 {
@@ -159,9 +160,9 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
 			foreach (var request in requests)
 			{
-				if (request.DispatchState == DestinationDispatchStateEnum.Issued)
+				if (request.DispatchState == DestinationDispatchStateEnum.Sent)
 				{
-					Task.Run(() => DispatchProvider.ChangeDispatchState(request.DestinationRequestId, DestinationDispatchStateEnum.Read, waitForUpload: false, showProgress: false, string.Empty)).ContinueWith(response =>
+					Task.Run(() => DispatchProvider.ChangeDispatchState(request.DestinationRequestId, DestinationDispatchStateEnum.Read, shouldDeleteOnSuccess: false, isLoggingOut: false, string.Empty)).ContinueWith(response =>
 					{
 						if (response.IsFaulted)
 						{
@@ -198,7 +199,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
 			switch (selectedRequest.DispatchState)
 			{
-				case DestinationDispatchStateEnum.Issued:
+				case DestinationDispatchStateEnum.Sent:
 					SharedUi.ReadDispatchRequest(ParentContext, Connectivity.NetworkAccess == NetworkAccess.Internet, selectedRequest.DestinationRequestId, () => SelectPendingRequestCell(selectedRequest), () => RefreshDispatch());
 					break;
 				case DestinationDispatchStateEnum.Read:
@@ -206,11 +207,11 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 					break;
 
 				case DestinationDispatchStateEnum.Accepted:
-					PlatformUi.ShowConfirmation(ParentContext, string.Empty, selectedRequest.Title ?? "", () => BeginRequest(selectedRequest), () => RejectRequest(selectedRequest), () => SendComment(selectedRequest), showTwoActions: true, showThreeActions: true, actionTextOne: "Begin", actionTextTwo: "Reject", actionTextThree: "Send Comment");
+					PlatformUi.ShowConfirmation(ParentContext, string.Empty, selectedRequest.Title ?? "", () => BeginRequest(selectedRequest), () => RejectRequest(selectedRequest), () => SendComment(selectedRequest), showNeutralOption: true, yesOption: "Begin", noOption: "Reject", neutralOption: "Send Comment");
 					break;
 
-				case DestinationDispatchStateEnum.Commenced:
-					PlatformUi.ShowConfirmation(ParentContext, string.Empty, selectedRequest.Title ?? "", () => CompleteRequest(selectedRequest), () => RejectRequest(selectedRequest), () => ShowMoreOptions(selectedRequest), showTwoActions: true, showThreeActions: true, actionTextOne: "Mark as Complete", actionTextTwo: "Reject", actionTextThree: "More");
+				case DestinationDispatchStateEnum.InProgress:
+					PlatformUi.ShowConfirmation(ParentContext, string.Empty, selectedRequest.Title ?? "", () => CompleteRequest(selectedRequest), () => RejectRequest(selectedRequest), () => ShowMoreOptions(selectedRequest), showNeutralOption: true, yesOption: "Mark as Complete", noOption: "Reject", neutralOption: "More");
 					break;
 
 				case DestinationDispatchStateEnum.Cancelled:
@@ -245,10 +246,10 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 				ParentContext,
 				Connectivity.NetworkAccess == NetworkAccess.Internet,
 				dispatchRequest.DestinationRequestId,
-				showProgress: false,
-				onClosed: () => ParentContext.RunOnUiThread(() => RefreshDispatch()),
-				onNotAllowed: () => RefreshDispatch(),
-				onNotFound: null
+				shouldForceCancel: false,
+				onLoaded: () => ParentContext.RunOnUiThread(() => RefreshDispatch()),
+				onError: () => RefreshDispatch(),
+				onCancelled: null
 			);
 		}
 
@@ -259,7 +260,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 				Connectivity.NetworkAccess == NetworkAccess.Internet,
 				dispatchRequest.DestinationRequestId,
 				() => ParentContext.RunOnUiThread(() => RefreshDispatch()),
-				onNotFound: () => RefreshDispatch()
+				onError: () => RefreshDispatch()
 			);
 		}
 
@@ -269,8 +270,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 				ParentContext,
 				Connectivity.NetworkAccess == NetworkAccess.Internet,
 				dispatchRequest.DestinationRequestId,
-				onResumed: () => ParentContext.RunOnUiThread(() => RefreshDispatch()),
-				onNotFound: () => RefreshDispatch()
+				onLoaded: () => ParentContext.RunOnUiThread(() => RefreshDispatch()),
+				onError: () => RefreshDispatch()
 			);
 		}
 
@@ -282,8 +283,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 				dispatchRequest.Title ?? "",
 				() => PauseRequest(dispatchRequest),
 				() => SendComment(dispatchRequest),
-				showThreeActions: true,
-				actionTextOne: "Pause", actionTextTwo: "Send Comment", actionTextThree: "Maybe"
+				showNeutralOption: true,
+				yesOption: "Pause", noOption: "Send Comment", neutralOption: "Maybe"
 			);
 		}
 
@@ -298,11 +299,11 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 					ParentContext.RunOnUiThread(() => RefreshDispatch());
 					SharedUi.OpenExternalMapLink(
 						ParentContext,
-						dispatchRequest.Latitude / (double)10000000,
-						dispatchRequest.Longitude / (double)10000000,
+						(double)dispatchRequest.Latitude / (double)10000000,
+						(double)dispatchRequest.Longitude / (double)10000000,
 						dispatchRequest.Location);
 				},
-				onNotFound: () => RefreshDispatch()
+				onError: () => RefreshDispatch()
 			);
 		}
 
@@ -314,11 +315,10 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 				string.Empty,
 				"Reason for rejection",
 				(reason) => RejectRequest_onReject(selectedRequest, reason),
-				okShouldTryAndClose: true,
-				cancelShouldTryAndClose: true,
-				actionTextOne: "Submit",
-				actionTextTwo: "Cancel",
-				onCancelAction: () => ParentContext.RunOnUiThread(() => RefreshDispatch()));
+				showCancelButton: true,
+				yesOption: "Submit",
+				noOption: "Cancel",
+				denyCallback: () => ParentContext.RunOnUiThread(() => RefreshDispatch()));
 		}
 
 		private void RejectRequest_onReject(DispatchRequest dispatchRequest, string reason)
@@ -328,9 +328,9 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 				Connectivity.NetworkAccess == NetworkAccess.Internet,
 				dispatchRequest.DestinationRequestId,
 				reason,
-				showProgress: false,
-				onRejected: () => ParentContext.RunOnUiThread(() => RefreshDispatch()),
-				onNotFound: () => RefreshDispatch()
+				shouldForceRejection: false,
+				onLoaded: () => ParentContext.RunOnUiThread(() => RefreshDispatch()),
+				onError: () => RefreshDispatch()
 			);
 		}
 
@@ -342,8 +342,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 				selectedRequest.Title ?? "",
 				() => SelectPendingRequestCell_onAccept(selectedRequest),
 				() => RejectRequest(selectedRequest),
-				showThreeActions: true,
-				actionTextOne: "Accept", actionTextTwo: "Reject", actionTextThree: "Maybe"
+				showNeutralOption: true,
+				yesOption: "Accept", noOption: "Reject", neutralOption: "Maybe"
 			);
 		}
 
@@ -367,8 +367,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 				dispatchRequest.Title ?? "",
 				() => BeginRequest(dispatchRequest),
 				() => ParentContext.RunOnUiThread(() => RefreshDispatch()),
-				showThreeActions: true,
-				actionTextOne: "Begin", actionTextTwo: "Later", actionTextThree: "Maybe"
+				showNeutralOption: true,
+				yesOption: "Begin", noOption: "Later", neutralOption: "Maybe"
 			);
 		}
 
@@ -384,10 +384,9 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 				string.Empty,
 				"Comment for dispatch manager",
 				(comment) => SendComment_onSubmitComment(selectedRequest, comment),
-				okShouldTryAndClose: true,
-				cancelShouldTryAndClose: true,
-				actionTextOne: "Submit",
-				actionTextTwo: "Cancel"
+				showCancelButton: true,
+				yesOption: "Submit",
+				noOption: "Cancel"
 			);
 		}
 

@@ -6,6 +6,7 @@ using DrataNix.Mobile.Common.Models;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using DrataNix.Mobile.Core.Model;
 using Exception = System.Exception;
+using Asset = DrataNix.Mobile.Core.Model.Asset;
 
 namespace DrataNix.Mobile.Droid.Ui.Fragments
 {

@@ -22,6 +22,7 @@ using Unity;
 using Xamarin.Essentials;
 using Exception = System.Exception;
 using Type = System.Type;
+using User = DrataNix.Mobile.Core.Model.User;
 
 namespace DrataNix.Mobile.Droid.Ui.Fragments
 {
@@ -115,7 +116,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
             if (_user.DriverId == null)
             {
-                PlatformUi.ShowInformation(ParentContext, "You don't appear to be a driver");
+                PlatformUi.ShowInformation(ParentContext, "You don't appear to be a driver", null);
                 return;
             }
 

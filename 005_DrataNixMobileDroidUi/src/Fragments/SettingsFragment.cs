@@ -23,6 +23,7 @@ using DrataNix.Mobile.Droid.Ui.Activities;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using DrataNix.Mobile.Ui;
 using Xamarin.Essentials;
+using Unity;
 
 namespace DrataNix.Mobile.Droid.Ui.Fragments
 {
@@ -182,8 +183,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             {
                 _swtEnabledSatelliteView.Checked = SettingProvider.GetDefaultMapType() == MapTypes.Satellite;
                 _swtEnablePanToAssetPosition.Checked = SettingProvider.GetDefaultPanToAssetPosition();
-                _swtEnableLiveViewAssetCodeLabels.Checked = SettingProvider.GetDefaultLiveViewLabelType() == LiveViewLabelTypes.Code;
-                _swtNewMapsRenderer.Checked = SettingProvider.GetDefaultMapRendererType() == MapRendererTypes.New;
+                _swtEnableLiveViewAssetCodeLabels.Checked = SettingProvider.GetDefaultLiveViewLabelType() == LiveViewLabelTypes.AssetCode;
+                _swtNewMapsRenderer.Checked = SettingProvider.GetDefaultMapRendererType() == MapRendererTypes.Latest;
                 _swtEnableMapOverlays.Checked = SettingProvider.GetMapOverlaysEnabled();
 
                 _sldrSelectedAssetRefreshPeriod.Value = SettingProvider.GetDefaultSelectedAssetRefreshPeriod();
@@ -309,7 +310,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
         {
             if (UserProvider.IsAuthenticated())
             {
-                SettingProvider.SetDefaultMapRendererType(e.IsChecked ? MapRendererTypes.New : MapRendererTypes.Legacy);
+                SettingProvider.SetDefaultMapRendererType(e.IsChecked ? MapRendererTypes.Latest : MapRendererTypes.Legacy);
             }
         }
 
@@ -325,7 +326,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
         {
             if (UserProvider.IsAuthenticated())
             {
-                SettingProvider.SetDefaultLiveViewLabelType(e.IsChecked ? LiveViewLabelTypes.Code : LiveViewLabelTypes.Registration);
+                SettingProvider.SetDefaultLiveViewLabelType(e.IsChecked ? LiveViewLabelTypes.AssetCode : LiveViewLabelTypes.AssetName);
             }
         }
 
@@ -409,9 +410,9 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void swtEnabledStatus_OnCheckedChange()
         {
-            if (_pendingUpdates.HasFlag(PushNotificationTypes.Enabled))
+            if (_pendingUpdates.HasFlag(PushNotificationTypes.AssetAlert))
             {
-                _pendingUpdates &= ~PushNotificationTypes.Enabled;
+                _pendingUpdates &= ~PushNotificationTypes.AssetAlert;
             }
             else
             {
@@ -446,10 +447,10 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void UpdateUserSettings()
         {
-            PushNotificationTypes settings = PushNotificationTypes.Disabled;
+            PushNotificationTypes settings = PushNotificationTypes.None;
             if (_isNotificationsEnabled)
             {
-                settings |= PushNotificationTypes.Enabled;
+                settings |= PushNotificationTypes.AssetAlert;
             }
 
             if (_isEndOfTripNotificationsEnabled)
@@ -550,13 +551,13 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
         private void GetEnabledNotificationTypes_onLoaded(PushNotificationTypes enabledNotificationTypes)
         {
             PlatformUi.HideLoader();
-            bool notificationsEnabled = enabledNotificationTypes.HasFlag(PushNotificationTypes.Enabled);
+            bool notificationsEnabled = enabledNotificationTypes.HasFlag(PushNotificationTypes.AssetAlert);
             bool endOfTripEnabled = enabledNotificationTypes.HasFlag(PushNotificationTypes.EndOfTrip);
 
-            _pendingUpdates = PushNotificationTypes.Disabled;
+            _pendingUpdates = PushNotificationTypes.None;
             if (notificationsEnabled != _isNotificationsEnabled)
             {
-                _pendingUpdates |= PushNotificationTypes.Enabled;
+                _pendingUpdates |= PushNotificationTypes.AssetAlert;
             }
 
             if (endOfTripEnabled != _isEndOfTripNotificationsEnabled)

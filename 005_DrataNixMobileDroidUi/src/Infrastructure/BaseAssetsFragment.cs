@@ -16,7 +16,6 @@ using DrataNix.Api.Model;
 using DrataNix.Api.Model.v2;
 using DrataNix.Api.Model.v3;
 using DrataNix.Mobile.Common;
-using DrataNix.Mobile.Common.Extensions;
 using DrataNix.Mobile.Common.Interfaces;
 using DrataNix.Mobile.Common.Utilities;
 using DrataNix.Mobile.Core.Model;
@@ -25,9 +24,11 @@ using DrataNix.Mobile.Droid.Ui.Activities;
 using DrataNix.Mobile.Droid.Ui.Adapters;
 using DrataNix.Mobile.Ui;
 using Xamarin.Essentials;
+using Unity;
 using Activity = Android.App.Activity;
 using Object = Java.Lang.Object;
 using Connectivity = Xamarin.Essentials.Connectivity;
+using AssetDetailed = DrataNix.Mobile.Core.Model.AssetDetailed;
 
 namespace DrataNix.Mobile.Droid.Ui.Infrastructure
 {
@@ -307,7 +308,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
                         {
                             ChecklistProvider.SetTargetSubmissionAsset(_selectedAsset);
 
-                            SharedUi.LoadAssetChecklistSubmissions(
+                            SharedUi.LoadChecklistSubmissionsByAsset(
                                 ParentContext,
                                 Connectivity.NetworkAccess == NetworkAccess.Internet,
                                 _selectedAsset.Id,
@@ -371,11 +372,11 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
                 ParentContext,
                 Connectivity.NetworkAccess == NetworkAccess.Internet,
                 _selectedAsset.Id,
-                includeLastReportedLocation: true,
+                forceRefresh: true,
                 LoadDetailedAsset_onError,
                 LoadDetailedAsset_onLoaded,
                 null,
-                autoHideProgress: true);
+                showLoader: true);
         }
 
         private void LogOffCurrentDispatchAndLogOnNew(Core.Model.Asset newlyDispatchedAsset)
@@ -434,7 +435,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
                                 true,
                                 LoadAssetTrips_onError,
                                 LoadAssetTrips_onLoaded,
-                                autoHideProgress: true);
+                                showLoader: true);
                             break;
                         }
                     case Resource.Id.menuItemAssetsListTripsDailyCoverage:
@@ -448,7 +449,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
                                 true,
                                 LoadAssetTripsForDailyCoverage_onError,
                                 (trips) => LoadAssetTripsForDailyCoverage_onLoaded(_selectedAsset, trips),
-                                autoHideProgress: true);
+                                showLoader: true);
                             break;
                         }
                 }
@@ -517,11 +518,11 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
                                 ParentContext,
                                 Connectivity.NetworkAccess == NetworkAccess.Internet,
                                 _selectedAsset.Id,
-                                includeLastReportedLocation: false,
+                                forceRefresh: false,
                                 LoadDetailedAssetForReadings_onError,
                                 LoadDetailedAssetForReadings_onLoaded,
                                 null,
-                                autoHideProgress: true);
+                                showLoader: true);
                             break;
                         }
                     case Resource.Id.action_assetDisable:
@@ -642,12 +643,12 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
                 Connectivity.NetworkAccess == NetworkAccess.Internet,
                 asset.Id,
                 DateTime.Now,
-                useCurrentTripsData: false,
+                nightMode: false,
                 LoadAssetDailyCoveragePoints_onError,
                 LoadAssetDailyCoveragePoints_onLoaded,
                 null,
-                useTripsData: false,
-                autoHideProgress: true);
+                forceRefresh: false,
+                showLoader: true);
         }
 
         private void LoadAssetDailyCoveragePoints_onError(Exception ex)
@@ -680,7 +681,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
                 false,
                 LoadChecklistSubmissions_onError,
                 templates => LoadChecklistSubmissions_onLoaded(),
-                onComplete: () => { this.PlatformUi.HideLoader(); });
+                onCancelled: () => { this.PlatformUi.HideLoader(); });
         }
 
         private void LoadChecklistSubmissions_onLoaded()

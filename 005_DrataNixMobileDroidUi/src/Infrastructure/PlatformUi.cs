@@ -389,6 +389,82 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
             Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
         }
 
+        public void HandleUnauthorizedException(object context, Exception ex)
+        {
+        }
+
+        public void LogExceptionAndSignOut(object context, Exception ex)
+        {
+        }
+
+        public void SignOut(object context)
+        {
+        }
+
+        public void ShowAssetFilterDialog(object context, string title, List<DrataNix.Api.Model.v3.Department> departments, List<DrataNix.Api.Model.v3.Project> projects, DrataNix.Mobile.Core.Model.AssetFilter assetFilter, Action confirmCallback, Action denyCallback = null, bool setAssetFilterAsCurrent = true)
+        {
+            BaseActivity convertedContext = context as BaseActivity;
+            HideLoader();
+
+            if (convertedContext == null)
+            {
+                denyCallback?.Invoke();
+                return;
+            }
+
+            var view = convertedContext.LayoutInflater.Inflate(Resource.Layout.DialogAssetFilter, null);
+            var spnDepartment = view.FindViewById<Spinner>(Resource.Id.spnFilterDepartment);
+            var spnProject = view.FindViewById<Spinner>(Resource.Id.spnFilterProject);
+
+            var departmentNames = new List<string> { "All Departments" }.Concat(departments.Select(d => d.Name)).ToList();
+            spnDepartment.Adapter = new ArrayAdapter<string>(convertedContext, Resource.Layout.spinner_item, departmentNames);
+            spnDepartment.SetSelection(departments.FindIndex(d => d.DepartmentId == assetFilter?.DepartmentId) + 1);
+
+            var projectNames = new List<string> { "All Projects" }.Concat(projects.Select(p => p.Name)).ToList();
+            spnProject.Adapter = new ArrayAdapter<string>(convertedContext, Resource.Layout.spinner_item, projectNames);
+            spnProject.SetSelection(projects.FindIndex(p => p.ProjectId == assetFilter?.ProjectId) + 1);
+
+            if (departments.Count == 0)
+            {
+                view.FindViewById<TextView>(Resource.Id.txtFilterDepartment).Visibility = ViewStates.Gone;
+                spnDepartment.Visibility = ViewStates.Gone;
+            }
+
+            if (projects.Count == 0)
+            {
+                view.FindViewById<TextView>(Resource.Id.txtFilterProject).Visibility = ViewStates.Gone;
+                spnProject.Visibility = ViewStates.Gone;
+            }
+
+            var alert = new AlertDialog.Builder(convertedContext)
+                .SetTitle(title)
+                .SetView(view)
+                .SetPositiveButton("Apply", (sender, args) =>
+                {
+                    var filter = new DrataNix.Mobile.Core.Model.AssetFilter
+                    {
+                        DepartmentId = spnDepartment.SelectedItemPosition > 0 ? departments[spnDepartment.SelectedItemPosition - 1].DepartmentId : (int?)null,
+                        ProjectId = spnProject.SelectedItemPosition > 0 ? projects[spnProject.SelectedItemPosition - 1].ProjectId : (int?)null
+                    };
+                    Unity.Container.Resolve<IAssetFilterProvider>().SetAssetFilter(filter, setAssetFilterAsCurrent);
+                    confirmCallback?.Invoke();
+                })
+                .SetNegativeButton("Cancel", (sender, args) =>
+                {
+                    denyCallback?.Invoke();
+                })
+                .SetCancelable(true);
+
+            try
+            {
+                _loader = alert.Show();
+            }
+            catch
+            {
+                alert.Dispose();
+            }
+        }
+
         public bool OpenExternalMapLink(object context, double latitude, double longitude, string name)
         {
             if (!(context is BaseActivity convertedContext) || _mapIntentUnavailable)
@@ -467,16 +543,16 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
 
             switch (nextStage)
             {
-                case ChecklistStages.NoChecklistsAvailable:
+                case ChecklistStages.DocumentList:
                     NavigateTo(convertedContext, typeof(ChecklistDocumentListActivity), JsonConvert.SerializeObject(true), null, Resource.Animation.activity_open_translate, Resource.Animation.activity_close_translate);
                     break;
-                case ChecklistStages.NoChecklistQuestionsAvailable:
+                case ChecklistStages.AssetSelection:
                     NavigateTo(convertedContext, typeof(ChecklistPickerActivity), JsonConvert.SerializeObject(true), null, Resource.Animation.activity_open_translate, Resource.Animation.activity_close_translate);
                     break;
-                case ChecklistStages.CompletedChecklist:
+                case ChecklistStages.ProjectSelection:
                     NavigateTo(convertedContext, typeof(ChecklistPickerActivity), null, JsonConvert.SerializeObject(true), Resource.Animation.activity_open_translate, Resource.Animation.activity_close_translate);
                     break;
-                case ChecklistStages.QuestionsActive:
+                case ChecklistStages.Question:
                     if (activeChecklistIndex >= activeChecklist.ChecklistQuestions.Count || isCritical)
                     {
                         NavigateTo(convertedContext, typeof(ChecklistInformYesNoActivity), JsonConvert.SerializeObject(true), JsonConvert.SerializeObject(isCritical), Resource.Animation.activity_open_translate, Resource.Animation.activity_close_translate);
@@ -493,11 +569,11 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
                         switch (nextQuestion.ChecklistQuestionTypeEnum)
                         {
                             case ChecklistQuestionTypes.YesNo:
-                            case ChecklistQuestionTypes.Inform:
-                            case ChecklistQuestionTypes.VerifyCode:
+                            case ChecklistQuestionTypes.Informational:
+                            case ChecklistQuestionTypes.LogOnOrOff:
                                 NavigateTo(convertedContext, typeof(ChecklistInformYesNoActivity), null, null, Resource.Animation.activity_open_translate, Resource.Animation.activity_close_translate);
                                 break;
-                            case ChecklistQuestionTypes.FreeText:
+                            case ChecklistQuestionTypes.Text:
                             case ChecklistQuestionTypes.Number:
                                 NavigateTo(convertedContext, typeof(ChecklistInputActivity), null, null, Resource.Animation.activity_open_translate, Resource.Animation.activity_close_translate);
                                 break;
@@ -513,7 +589,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
                                     NavigateTo(convertedContext, typeof(ChecklistPickerActivity), null, null, Resource.Animation.activity_open_translate, Resource.Animation.activity_close_translate);
                                 }
                                 break;
-                            case ChecklistQuestionTypes.DigiSignature:
+                            case ChecklistQuestionTypes.Signature:
                             case ChecklistQuestionTypes.Photo:
                                 NavigateTo(convertedContext, typeof(ChecklistPhotoActivity), null, null, Resource.Animation.activity_open_translate, Resource.Animation.activity_close_translate);
                                 break;
@@ -575,7 +651,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
             View otpView = LayoutInflater.From(convertedContext).Inflate(Resource.Layout.AlertDialogOtpInput, null);
             view = otpView;
 
-            EditText otpInput = otpView.FindViewById<EditText>(Resource.Id.editText_otp_input);
+            EditText otpInput = otpView.FindViewById<EditText>(Resource.Id.edtTextOtp);
 
             var alert = new AlertDialog.Builder(convertedContext)
             .SetTitle(title)

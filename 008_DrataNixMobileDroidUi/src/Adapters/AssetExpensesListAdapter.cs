@@ -10,6 +10,7 @@ using System.Globalization;
 using DrataNix.Mobile.Core.Providers.Interface;
 using Unity;
 using Xamarin.Essentials;
+using User = DrataNix.Mobile.Core.Model.User;
 
 namespace DrataNix.Mobile.Droid.Ui.Adapters
 {

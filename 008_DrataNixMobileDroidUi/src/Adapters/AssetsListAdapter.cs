@@ -214,8 +214,8 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                 holder.DriverName.Visibility = ViewStates.Gone;
             }
 
-            var batteryWarningColor = asset.BatteryLevelStatus == AssetBatteryLevelStatus.Critical ? Color.Red : 
-                                      asset.BatteryLevelStatus == AssetBatteryLevelStatus.Low ? Color.Orange : 
+            var batteryWarningColor = asset.BatteryLevelStatus == (byte)Api.Model.Enums.BatteryLevelStatus.Critical ? Color.Red : 
+                                      asset.BatteryLevelStatus == (byte)Api.Model.Enums.BatteryLevelStatus.Low ? Color.Orange : 
                                       Color.Transparent;
 
             if (batteryWarningColor != Color.Transparent)

@@ -86,7 +86,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                 case ChecklistFilter.Asset:
                     holder.ChecklistTemplateNameLabel.Text = item.AssetName ?? $"Submission at {item.FinishedDateTimeUtc.ToLocalTime()}";
                     break;
-                case ChecklistFilter.ChecklistTemplate:
+                case ChecklistFilter.Template:
                     holder.ChecklistTemplateNameLabel.Text = item.ChecklistTemplateName ?? $"Submission at {item.FinishedDateTimeUtc.ToLocalTime()}";
                     break;
                 default:
@@ -97,15 +97,15 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             switch (item.SeverityFlagEnum)
             {
-                case ChecklistSeverityFlags.Low:
+                case ChecklistSeverityFlags.Attention:
                     holder.SeverityLayout.Visibility = ViewStates.Visible;
                     holder.SeverityImage.SetColorFilter(Color.Gray);
                     break;
-                case ChecklistSeverityFlags.Medium:
+                case ChecklistSeverityFlags.Severe:
                     holder.SeverityLayout.Visibility = ViewStates.Visible;
                     holder.SeverityImage.SetColorFilter(Color.Orange);
                     break;
-                case ChecklistSeverityFlags.High:
+                case ChecklistSeverityFlags.Critical:
                     holder.SeverityLayout.Visibility = ViewStates.Visible;
                     holder.SeverityImage.SetColorFilter(Color.Red);
                     break;
@@ -120,7 +120,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             var completedTime = _checklistSubmissionsList[position].FinishedDateTimeUtc.ToLocalTime();
 
-            if (checklistSort == ChecklistSort.Time)
+            if (checklistSort == ChecklistSort.Date)
             {
                 holder.CompletedTimeLabel.Text = $"{completedTime.ToString("dddd", CultureInfo.InvariantCulture)}, {completedTime.Day} {completedTime.ToString("MMM", CultureInfo.InvariantCulture)} {completedTime.Year}";
             }
@@ -131,7 +131,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             holder.LocationLabel.Text = item.GeoFenceName;
 
-            if (string.IsNullOrEmpty(item.ProjectName) || checklistSort == ChecklistSort.Time)
+            if (string.IsNullOrEmpty(item.ProjectName) || checklistSort == ChecklistSort.Date)
             {
                 holder.ProjectLabel.Visibility = ViewStates.Gone;
                 holder.ProjectImage.Visibility = ViewStates.Gone;
@@ -182,7 +182,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             var checklistSort = ChecklistProvider.GetChecklistSubmissionSort();
 
-            if (checklistSort == ChecklistSort.Time)
+            if (checklistSort == ChecklistSort.Date)
             {
                 var projectName = _checklistSubmissionsList[position].ProjectName ?? "No Project";
                 holder.Date.Text = projectName;
@@ -210,7 +210,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             var checklistSort = ChecklistProvider.GetChecklistSubmissionSort();
 
-            if (checklistSort == ChecklistSort.Time)
+            if (checklistSort == ChecklistSort.Date)
             {
                 var projectName = _checklistSubmissionsList[position].ProjectName ?? "No Project";
                 sortName = projectName;
@@ -306,7 +306,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             {
                 string sortName;
 
-                if (checklistSort == ChecklistSort.Time)
+                if (checklistSort == ChecklistSort.Date)
                 {
                     sortName = submissionsList[i].ProjectName ?? "No Project";
                     sortName = sortName ?? "";
@@ -339,7 +339,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             foreach (var k in day)
             {
-                if (checklistSort == ChecklistSort.Time)
+                if (checklistSort == ChecklistSort.Date)
                 {
                     sortedorderList[k] = sortedorderList[k].OrderBy(t => t.ProjectName).ToList();
                 }

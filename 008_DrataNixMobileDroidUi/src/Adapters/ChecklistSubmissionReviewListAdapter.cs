@@ -94,7 +94,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             if (answer == null || answer.Value == null)
             {
-                if (selectedQuestion.ChecklistQuestionTypeEnum == ChecklistQuestionTypes.Acknowledgement)
+                if (selectedQuestion.ChecklistQuestionTypeEnum == ChecklistQuestionTypes.Informational)
                     answerString = "Acknowledged";
                 else
                     answerString = "N/A";
@@ -122,7 +122,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
                     break;
 
-                case ChecklistQuestionTypes.Numeric:
+                case ChecklistQuestionTypes.Number:
                     ChecklistNumberQuestionConfiguration numberQuestionConfiguration = Newtonsoft.Json.JsonConvert.DeserializeObject<ChecklistNumberQuestionConfiguration>(selectedQuestion.ConfigurationJson);
                     try
                     {
@@ -164,7 +164,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                     itemViewHolder.ChecklistAnswerLabel.SetTextColor(new Color(ContextCompat.GetColor(_context, Resource.Color.link_font_colour)));
                     break;
 
-                case ChecklistQuestionTypes.Acknowledgement:
+                case ChecklistQuestionTypes.Informational:
                     answerString = "Acknowledged";
                     break;
 
@@ -187,17 +187,17 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             switch (answer.Severity)
             {
-                case ChecklistSeverityFlags.Info:
+                case ChecklistSeverityFlags.Attention:
                     itemViewHolder.SeverityLayout.Visibility = ViewStates.Visible;
                     itemViewHolder.SeverityImage.SetColorFilter(Color.Gray);
                     break;
 
-                case ChecklistSeverityFlags.Warning:
+                case ChecklistSeverityFlags.Severe:
                     itemViewHolder.SeverityLayout.Visibility = ViewStates.Visible;
                     itemViewHolder.SeverityImage.SetColorFilter(Color.Orange);
                     break;
 
-                case ChecklistSeverityFlags.Error:
+                case ChecklistSeverityFlags.Critical:
                     itemViewHolder.SeverityLayout.Visibility = ViewStates.Visible;
                     itemViewHolder.SeverityImage.SetColorFilter(Color.Red);
                     break;

@@ -23,6 +23,7 @@ using Android.Content;
 using Plugin.CurrentActivity;
 using Newtonsoft.Json;
 using Unity;
+using Asset = DrataNix.Mobile.Core.Model.Asset;
 
 namespace DrataNix.Mobile.Droid.Ui.Fragments
 {
@@ -224,14 +225,14 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             _pulAssetTrips.Refreshing = false;
             _pulAssetNoTrips.Refreshing = false;
 
-            if (NotificationManager.GetPendingNotificationByType(Api.Model.Enums.PushNotificationTypes.NEW_TRIP_VIOLATIONS) != null)
+            if (NotificationManager.GetPendingNotificationByType(Api.Model.Enums.PushNotificationTypes.EndOfTrip) != null)
             {
                 CheckPendingTripNotification();
             }
 
             if (_lstAssetTrips.Adapter == null)
             {
-                _lstAssetTrips.Adapter = new TripsListAdapter(ParentContext, assetTrips);
+                _lstAssetTrips.Adapter = new TripsListAdapter(ParentContext, assetTrips, false);
             }
             else
             {
@@ -241,7 +242,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void CheckPendingTripNotification()
         {
-            var notification = NotificationManager.GetPendingNotificationByType(Api.Model.Enums.PushNotificationTypes.NEW_TRIP_VIOLATIONS);
+            var notification = NotificationManager.GetPendingNotificationByType(Api.Model.Enums.PushNotificationTypes.EndOfTrip);
             if (notification == null)
             {
                 return;
@@ -260,7 +261,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
                     default:
                         {
                             PlatformUi.ShowInformation(ParentContext, "Unable to load trip", "Error");
-                            NotificationManager.ClearPendingNotificationByType(Api.Model.Enums.PushNotificationTypes.NEW_TRIP_VIOLATIONS);
+                            NotificationManager.ClearPendingNotificationByType(Api.Model.Enums.PushNotificationTypes.EndOfTrip);
                             break;
                         }
                 }
@@ -281,11 +282,11 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             if (!UserProvider.CanManageTrips())
             {
                 PlatformUi.ShowInformation(ParentContext, "Insufficient permissions to view trip", "Error");
-                NotificationManager.ClearPendingNotificationByType(Api.Model.Enums.PushNotificationTypes.NEW_TRIP_VIOLATIONS);
+                NotificationManager.ClearPendingNotificationByType(Api.Model.Enums.PushNotificationTypes.EndOfTrip);
                 return;
             }
 
-            NotificationManager.ClearPendingNotificationByType(Api.Model.Enums.PushNotificationTypes.NEW_TRIP_VIOLATIONS);
+            NotificationManager.ClearPendingNotificationByType(Api.Model.Enums.PushNotificationTypes.EndOfTrip);
 
             SharedUi.LoadAssetTrips(ParentContext, Connectivity.NetworkAccess == NetworkAccess.Internet, notification.AssetId.GetValueOrDefault(), DateTime.UtcNow.AddHours(-Time.HoursInDay), DateTime.UtcNow, false, LoadNotificationTrip_onError, trips =>
             {

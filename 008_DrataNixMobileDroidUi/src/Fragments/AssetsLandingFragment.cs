@@ -130,9 +130,9 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
             var adapter = new FragmentAdapter(ChildFragmentManager);
 
-            adapter.AddFragment(new AssetsFragment(ParentContext), "All Assets");
+            adapter.AddFragment(new AssetsFragment(ParentContext, false, false), "All Assets");
             adapter.AddFragment(new FavouritesFragment(ParentContext), "Favourites");
-            adapter.AddFragment(new AssetsFragment(ParentContext, true), "In Trip");
+            adapter.AddFragment(new AssetsFragment(ParentContext, true, false), "In Trip");
 
             // if user has permissions to view disabled assets
             if (UserProvider.CanEnableDisableAssets())

@@ -25,7 +25,9 @@ using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using DrataNix.Mobile.Ui;
 using Xamarin.Essentials;
 using Path = System.IO.Path;
-using Unity = DrataNix.Mobile.Droid.Ui.Infrastructure.Unity;
+using Unity;
+using ChecklistSubmissionRequest = DrataNix.Mobile.Common.Models.ChecklistSubmissionRequest;
+using ChecklistAnswer = DrataNix.Api.Model.ChecklistAnswer;
 
 namespace DrataNix.Mobile.Droid.Ui.Fragments
 {
@@ -50,18 +52,18 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
         private readonly ChecklistSubmission? _submission;
         private readonly ChecklistTemplateWithQuestions? _checklist;
         protected BaseActivity? ParentContext { get; set; }
-        public IPlatformUi PlatformUi => _platformUi ??= Unity.Container.Resolve<IPlatformUi>();
+        public IPlatformUi PlatformUi => _platformUi ??= Infrastructure.Unity.Container.Resolve<IPlatformUi>();
 
-        public ISharedUi SharedUi => _sharedUi ??= Unity.Container.Resolve<ISharedUi>();
+        public ISharedUi SharedUi => _sharedUi ??= Infrastructure.Unity.Container.Resolve<ISharedUi>();
 
 
         public IOrganisationProvider OrganisationProvider =>
-            _organisationProvider ??= Unity.Container.Resolve<IOrganisationProvider>();
+            _organisationProvider ??= Infrastructure.Unity.Container.Resolve<IOrganisationProvider>();
 
         public IChecklistProvider ChecklistProvider =>
-            _checklistResponse ??= Unity.Container.Resolve<IChecklistProvider>();
+            _checklistResponse ??= Infrastructure.Unity.Container.Resolve<IChecklistProvider>();
 
-        public ILogger Logger => _logger ??= Unity.Container.Resolve<ILogger>();
+        public ILogger Logger => _logger ??= Infrastructure.Unity.Container.Resolve<ILogger>();
 
         public ChecklistSubmissionReviewFragment(BaseActivity parentContext) : this()
         {
@@ -152,8 +154,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
         {
             _selectedQuestion = _template!.ChecklistQuestions.FirstOrDefault(a => a.Sequence == e.Position + 1);
             if (_selectedQuestion == null ||
-                (_selectedQuestion.ChecklistQuestionTypeEnum != ChecklistQuestionTypes.GetPhoto &&
-                 _selectedQuestion.ChecklistQuestionTypeEnum != ChecklistQuestionTypes.GetSignature))
+                (_selectedQuestion.ChecklistQuestionTypeEnum != ChecklistQuestionTypes.Photo &&
+                 _selectedQuestion.ChecklistQuestionTypeEnum != ChecklistQuestionTypes.Signature))
             {
                 return;
             }
@@ -167,10 +169,10 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             string title;
             switch (_selectedQuestion.ChecklistQuestionTypeEnum)
             {
-                case ChecklistQuestionTypes.GetPhoto:
+                case ChecklistQuestionTypes.Photo:
                     title = "Photo";
                     break;
-                case ChecklistQuestionTypes.GetSignature:
+                case ChecklistQuestionTypes.Signature:
                     title = "Signature";
                     break;
                 default:
@@ -318,18 +320,18 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
         {
             ChecklistProvider.DeleteProgress(_checklist!.ChecklistTemplateId);
 
-            ChecklistStages nextStage = ChecklistStages.SelectExtraDetails;
+            ChecklistStages nextStage = ChecklistStages.Question;
             if (ChecklistProvider.GetDocumentsListHintsVisibility())
             {
-                nextStage = ChecklistStages.ConfirmUserManual;
+                nextStage = ChecklistStages.DocumentList;
             }
             else if (_checklist.RequireAssetSelection)
             {
-                nextStage = ChecklistStages.SelectAsset;
+                nextStage = ChecklistStages.AssetSelection;
             }
             else if (_checklist.RequireProjectSelection)
             {
-                nextStage = ChecklistStages.SelectProject;
+                nextStage = ChecklistStages.ProjectSelection;
             }
 
             PlatformUi.ShowLoader(ParentContext, "Obtaining Location");

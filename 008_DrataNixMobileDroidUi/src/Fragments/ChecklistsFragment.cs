@@ -28,6 +28,7 @@ using Java.Lang.Reflect;
 using ZXing;
 using Parser = DrataNix.Mobile.Core.Utils.Parser;
 using Organisation = DrataNix.Api.Model.v2.Organisation;
+using ChecklistSubmissionRequest = DrataNix.Mobile.Common.Models.ChecklistSubmissionRequest;
 
 namespace DrataNix.Mobile.Droid.Ui.Fragments
 {
@@ -409,19 +410,19 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
             if (ChecklistProvider.GetDocumentsListHintsVisibility())
             {
-                startingStage = ChecklistStages.Documents;
+                startingStage = ChecklistStages.DocumentList;
             }
             else if (selectedChecklist.RequireAssetSelection)
             {
-                startingStage = ChecklistStages.Asset;
+                startingStage = ChecklistStages.AssetSelection;
             }
             else if (selectedChecklist.RequireProjectSelection) 
             {
-                startingStage = ChecklistStages.Project;
+                startingStage = ChecklistStages.ProjectSelection;
             }
             else
             {
-                startingStage = ChecklistStages.Questions;
+                startingStage = ChecklistStages.Question;
             }
 
             PlatformUi.ShowLoader(ParentContext, "Obtaining Location");
@@ -521,7 +522,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
             if (_lstChecklists.Adapter == null)
             {
-                _lstChecklists.Adapter = new ChecklistsListAdapter(ParentContext, this, checklists.ChecklistTemplates);
+                _lstChecklists.Adapter = new ChecklistsListAdapter(ParentContext, checklists.ChecklistTemplates);
             }
             else
             {
@@ -789,7 +790,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
         {
             PlatformUi.HideLoader();
 
-            ChecklistProvider.SetChecklistSubmissionSort(ChecklistSort.DateStart);
+            ChecklistProvider.SetChecklistSubmissionSort(ChecklistSort.Date);
 
             Logger.LogEvent("ChecklistFrag: Navigate to checklist submissions");
 
