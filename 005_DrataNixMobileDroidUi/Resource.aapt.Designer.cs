@@ -547,6 +547,7 @@ namespace DrataNix.Mobile.Droid.Ui {
 			public const int menu_asset_daily_coverage_point_history_bottom_toolbar = 0x7f0a0003;
 			public const int menu_asset_management = 0x7f0a0004;
 			public const int menu_assettrips = 0x7f0a0005;
+			public const int menu_landing_page = 0x7f0a0006;
 		}
 		public partial class Id {
 			public const int AssetImageView = 0x7f0b011f;
@@ -596,6 +597,7 @@ namespace DrataNix.Mobile.Droid.Ui {
 			public const int action_assetsExpenseView = 0x7f0b014c;
 			public const int action_assetsRemoveFavourite = 0x7f0b0149;
 			public const int action_assetsTrips = 0x7f0b014a;
+			public const int action_signOut = 0x7f0b0159;
 			public const int activityHoursHeader__DailyActivityHours__ImageView = 0x7f0b0030;
 			public const int activityHoursHeader__DailyActivityHours__TextView = 0x7f0b0031;
 			public const int activityHoursHeader__date__TextView = 0x7f0b002c;

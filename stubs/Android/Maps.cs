@@ -68,6 +68,8 @@ namespace Android.Gms.Maps
   {
     public static CameraUpdate NewLatLng(LatLng latLng) => new CameraUpdate(c => new CameraPosition(latLng, c.Zoom));
 
+    public static CameraUpdate NewLatLngZoom(LatLng latLng, float zoom) => new CameraUpdate(c => new CameraPosition(latLng, zoom));
+
     // The bounds' centre, at the zoom that shows them on the device's screen.
     public static CameraUpdate NewLatLngBounds(LatLngBounds bounds, int padding) => new CameraUpdate(c =>
     {

@@ -25,6 +25,7 @@ using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using DrataNix.Mobile.Ui;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 using Xamarin.Essentials;
+using Unity;
 using Button = Android.Widget.Button;
 using User = DrataNix.Mobile.Core.Model.User;
 using AssetDetailed = DrataNix.Mobile.Core.Model.AssetDetailed;
@@ -81,6 +82,24 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
         #region Activity Lifecycle
 
+        protected override void OnCreate(Bundle bundle)
+        {
+            base.OnCreate(bundle);
+            SetContentView(Resource.Layout.AssetReadingsLayout);
+
+            _assetReadingProvider = Infrastructure.Unity.Container.Resolve<IAssetReadingProvider>();
+            _userProvider = UserProvider;
+            _platformUi = PlatformUi;
+            _sharedUi = SharedUi;
+
+            _user = _userProvider.GetAuthenticatedUser();
+            _asset = _assetReadingProvider.GetAssetForAssetReadings();
+
+            SetupUi();
+            UpdateOdoRunEstimates();
+
+            _sharedUi.LoadAssetReadings(this, Connectivity.NetworkAccess == NetworkAccess.Internet, _asset.Id, UpdateHistoryList_onError, UpdateHistoryList_onLoaded);
+        }
 
         protected override void OnResume()
         {

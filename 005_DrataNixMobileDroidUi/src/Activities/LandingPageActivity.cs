@@ -70,6 +70,23 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             SharedUi.GenerateWhatsNewPopUp(this);
         }
 
+        public override bool OnCreateOptionsMenu(IMenu menu)
+        {
+            MenuInflater.Inflate(Resource.Menu.menu_landing_page, menu);
+            return base.OnCreateOptionsMenu(menu);
+        }
+
+        public override bool OnOptionsItemSelected(IMenuItem item)
+        {
+            if (item.ItemId == Resource.Id.action_signOut)
+            {
+                SignOut();
+                return true;
+            }
+
+            return base.OnOptionsItemSelected(item);
+        }
+
         private int AddTab(string title, Func<Fragment> createFragment)
         {
             _tabFragments.Add(createFragment);

@@ -616,6 +616,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
 
         private void LoadAssetExpenseTypes_onLoaded(List<AssetExpenseType> assetExpenseTypes)
         {
+            this.PlatformUi.HideLoader();
         }
 
         private void LoadAssetTrips_onError(Exception ex)
