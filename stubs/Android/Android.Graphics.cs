@@ -391,6 +391,11 @@ namespace Android.Graphics.Drawables
   public class RotateDrawable : Drawable
   {
     public Drawable Drawable { get; set; }
+
+    // As Android's drawable wrappers: the size of the drawable it rotates.
+    public override int IntrinsicWidth => Drawable?.IntrinsicWidth ?? -1;
+
+    public override int IntrinsicHeight => Drawable?.IntrinsicHeight ?? -1;
   }
 
   public class ShapeDrawable : Drawable

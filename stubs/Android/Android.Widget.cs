@@ -221,15 +221,12 @@ namespace Android.Widget
     public IListAdapter Adapter { get; set; }
   }
 
+  // A button has its theme's background drawable.
   public class Button : TextView
   {
-    public Button(Context context) : base(context)
-    {
-    }
+    public Button(Context context) : base(context) => Background = new Graphics.Drawables.GradientDrawable();
 
-    public Button(Context context, IAttributeSet attrs) : base(context, attrs)
-    {
-    }
+    public Button(Context context, IAttributeSet attrs) : base(context, attrs) => Background = new Graphics.Drawables.GradientDrawable();
   }
 
   public class CompoundButton : Button
