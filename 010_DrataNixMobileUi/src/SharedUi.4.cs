@@ -1396,6 +1396,7 @@ namespace DrataNix.Mobile.Ui
                 }
                 else
                 {
+                    _platformUi.HideLoader();
                     onLoaded?.Invoke();
                 }
             }, CancellationToken.None, TaskContinuationOptions.None, taskScheduler);
@@ -1437,6 +1438,7 @@ namespace DrataNix.Mobile.Ui
                 }
                 else
                 {
+                    _platformUi.HideLoader();
                     onLoaded?.Invoke();
                 }
             }, CancellationToken.None, TaskContinuationOptions.None, taskScheduler);
@@ -1680,6 +1682,7 @@ namespace DrataNix.Mobile.Ui
                 }
                 else
                 {
+                    _platformUi.HideLoader();
                     onLoaded?.Invoke();
                 }
             }, CancellationToken.None, TaskContinuationOptions.None, taskScheduler);

@@ -290,7 +290,7 @@ namespace DrataNix.Mobile.Core.Providers
 
             var existingDispatchState = existingDispatchRequest.DispatchState;
             if (existingDispatchState == DestinationDispatchStateEnum.Accepted &&
-                newDispatchState == DestinationDispatchStateEnum.Accepted)
+                newDispatchState == DestinationDispatchStateEnum.Accepted && string.IsNullOrEmpty(reason))
             {
                 return;
             }

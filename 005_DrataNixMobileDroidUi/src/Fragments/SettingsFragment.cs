@@ -353,7 +353,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
             Activity.RunOnUiThread(() => _txtSurroundingAssetsRefreshValue.Text = surroundingAssetsRefreshValue.ToString("N", _sliderLabelNumberFormat) + " min");
 
-            SettingProvider.SetDefaultSurroundingAssetsRefreshPeriod((int)surroundingAssetsRefreshValue);
+            SettingProvider.SetDefaultSurroundingAssetsRefreshPeriod((int)_sldrSurroundingAssetsRefreshPeriod.Value);
         }
 
         private void UpdateTripsHistoryPeriodSlider()
@@ -484,8 +484,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
             if (SharedUi.GetCurrentStoredFcmToken() != null)
             {
-                _isNotificationsEnabled = true;
                 _swtEnabledStatus.Checked = true;
+                _isNotificationsEnabled = true;
 
                 var appInstallation = new AppInstallation
                 {
