@@ -19,7 +19,7 @@ namespace DrataNix.Mobile.Tests
     public void Dispose() => _server.Dispose();
 
     [Fact]
-    public void APushedRequestIsAcceptedBegunAndCompletedAndTheServerFollows()
+    public void APushedRequestIsReadAcceptedBegunPausedAndCompletedAndTheServerFollows()
     {
       using var phone = new DeviceHost(_server);
       phone.SignInToNorthwind();
@@ -36,6 +36,7 @@ namespace DrataNix.Mobile.Tests
 
       phone.Send("row lstDispatchRequests 0");
       Assert.Contains("\"Accept assigned dispatch?\"", phone.Until("button positive \"Accept\""));
+      Assert.Equal((byte)DestinationDispatchStateEnum.Read, request.DestinationDispatchStateId);
       phone.Send("dialog Accept");
       Assert.Contains("DispatchState TextView \"Accepted\"", phone.Until("\"Begin assigned dispatch now?\""));
       Assert.Equal((byte)DestinationDispatchStateEnum.Accepted, request.DestinationDispatchStateId);
@@ -44,6 +45,19 @@ namespace DrataNix.Mobile.Tests
       var begun = phone.Until("DispatchState TextView \"In Progress\"");
       Assert.Contains("opened geo:0,0?q=52.3105000,4.7683000(Schiphol Airport, Haarlemmermeer, Netherlands)", begun);
       Assert.Equal((byte)DestinationDispatchStateEnum.InProgress, request.DestinationDispatchStateId);
+
+      // Paused, the request is accepted again, from where it is begun again.
+      phone.Send("row lstDispatchRequests 0");
+      phone.Until("button neutral \"More\"");
+      phone.Send("dialog More");
+      phone.Until("button positive \"Pause\"");
+      phone.Send("dialog Pause");
+      phone.Until("DispatchState TextView \"Accepted\"");
+      Assert.Equal((byte)DestinationDispatchStateEnum.Accepted, request.DestinationDispatchStateId);
+      phone.Send("row lstDispatchRequests 0");
+      phone.Until("button positive \"Begin\"");
+      phone.Send("dialog Begin");
+      phone.Until("DispatchState TextView \"In Progress\"");
 
       phone.Send("row lstDispatchRequests 0");
       phone.Until("button positive \"Mark as Complete\"");
@@ -188,7 +202,7 @@ namespace DrataNix.Mobile.Tests
     public static string Until(this DeviceHost phone, Func<string, bool> shown)
     {
       var screen = phone.Screen();
-      for (var i = 0; i < 200 && !shown(screen); i++)
+      for (var i = 0; i < 100 && !shown(screen); i++)
       {
         phone.Send("wait 50");
         screen = phone.Screen();
