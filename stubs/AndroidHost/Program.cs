@@ -146,17 +146,23 @@ namespace AndroidHost
     static string Describe(Exception ex) => ex is TargetInvocationException { InnerException: { } inner } ? Describe(inner) : $"{ex.GetType().FullName}: {ex.Message}\n{ex.StackTrace}";
 
     // Idle: nothing on the main thread's queue due within the quiet period, no thread-pool thread
-    // busy and no work item waiting, all of it holding for the quiet period.
+    // busy and no work item waiting, all of it holding for the quiet period and seen so at least ten
+    // times in a row (a stalled host thread must not take one busy look for a quiet period).
     static void WaitIdle()
     {
       var since = DateTime.UtcNow;
       var deadline = DateTime.UtcNow.AddSeconds(60);
-      while (DateTime.UtcNow - since < Quiet)
+      var idleLooks = 0;
+      while (DateTime.UtcNow - since < Quiet || idleLooks < 10)
       {
         ThreadPool.GetAvailableThreads(out var available, out _);
         ThreadPool.GetMaxThreads(out var max, out _);
+        idleLooks++;
         if (!Looper.MainLooper.IsIdle(Quiet) || available < max || ThreadPool.PendingWorkItemCount > 0)
+        {
           since = DateTime.UtcNow;
+          idleLooks = 0;
+        }
         if (DateTime.UtcNow > deadline)
         {
           Print("busy: the app did not come to rest within 60 s");
