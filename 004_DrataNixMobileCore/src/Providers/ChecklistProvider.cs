@@ -731,7 +731,7 @@ namespace DrataNix.Mobile.Core.Providers
 
                         break;
                     case ChecklistQuestionTypes.Signature:
-                        newAnswerType[i].Value = String.IsNullOrWhiteSpace(answers[i].Value) ? false : Boolean.Parse(answers[i].Value);
+                        newAnswerType[i].Value = !String.IsNullOrWhiteSpace(answers[i].Value);
                         break;
 
                 }

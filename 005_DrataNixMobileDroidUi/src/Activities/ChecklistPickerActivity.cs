@@ -375,7 +375,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
                     SaveChecklistAnswer(_selectedOption.Text, _optionsConfiguration.GetSeverityForAnswer(_selectedOption.Text));
 
-                    showGoodLink = _selectedOption.SeverityIfSelected == ChecklistSeverityFlags.None;
+                    showGoodLink = _selectedOption.SeverityIfSelected == ChecklistSeverityFlags.Critical;
                 }
             }
 

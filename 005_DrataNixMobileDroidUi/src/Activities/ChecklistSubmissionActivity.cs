@@ -5,6 +5,7 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using System;
+using DrataNix.Mobile.Common.Enums;
 using DrataNix.Mobile.Core.Model;
 using DrataNix.Mobile.Droid.Ui.Fragments;
 using DrataNix.Mobile.Droid.Ui.Helper;
@@ -47,7 +48,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             SetContentView(Resource.Layout.ChecklistSubmission);
 
             //Get the target asset selected by the user on the asset list page
-            _asset = ChecklistProvider.GetTargetSubmissionAsset();
+            _asset = ChecklistProvider.GetChecklistSubmissionFilter() == ChecklistFilter.Asset ? ChecklistProvider.GetTargetSubmissionAsset() : null;
 
             _toolbar = FindViewById<Toolbar>(Resource.Id.checklist_submission_toolbar);
             _txtToolbarTitle = FindViewById<TextView>(Resource.Id.txt_toolbar_title);
@@ -90,7 +91,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 SupportActionBar.SetDisplayShowTitleEnabled(false);
                 SupportActionBar.SetHomeAsUpIndicator(DrataNix.Mobile.Droid.Ui.Helper.StyleHelper.TintedDrawableFromResource(this, Resource.Drawable.ic_action_navigation_arrow_back_24dp, Resource.Color.colorWhite));
                 SupportActionBar.SetDisplayHomeAsUpEnabled(true);
-                _txtToolbarTitle.Text = "Checklist Submissions - " + _asset.Name;
+                _txtToolbarTitle.Text = "Checklist Submissions - " + (_asset?.Name ?? ChecklistProvider.GetActiveChecklist().Name);
 
                 LoadFragment();
             }

@@ -128,6 +128,14 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
             RenderResult(true, false);
 
+            if (_asset == null && ChecklistProvider.GetActiveChecklist() != null)
+            {
+                SharedUi.LoadChecklistSubmissionsByTemplate(ParentContext, Connectivity.NetworkAccess == NetworkAccess.Internet, ChecklistProvider.GetActiveChecklist().ChecklistTemplateId, DateTime.UtcNow.AddHours(-Time.HoursInMonth), DateTime.UtcNow, forceRefresh,
+                    LoadChecklistSubmission_onError,
+                    LoadChecklistSubmission_onLoaded, showLoader: showLoader);
+                return;
+            }
+
             if (_asset == null)
             {
                 PlatformUi.ShowInformation(ParentContext, "Unable to retrieve checklist submissions for selected asset", "Error", () => { ParentContext.OnBackPressed(); });

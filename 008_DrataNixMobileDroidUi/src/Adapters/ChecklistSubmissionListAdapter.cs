@@ -120,7 +120,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             var completedTime = _checklistSubmissionsList[position].FinishedDateTimeUtc.ToLocalTime();
 
-            if (checklistSort == ChecklistSort.Date)
+            if (checklistSort == ChecklistSort.Project)
             {
                 holder.CompletedTimeLabel.Text = $"{completedTime.ToString("dddd", CultureInfo.InvariantCulture)}, {completedTime.Day} {completedTime.ToString("MMM", CultureInfo.InvariantCulture)} {completedTime.Year}";
             }
@@ -131,7 +131,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             holder.LocationLabel.Text = item.GeoFenceName;
 
-            if (string.IsNullOrEmpty(item.ProjectName) || checklistSort == ChecklistSort.Date)
+            if (string.IsNullOrEmpty(item.ProjectName) || checklistSort == ChecklistSort.Project)
             {
                 holder.ProjectLabel.Visibility = ViewStates.Gone;
                 holder.ProjectImage.Visibility = ViewStates.Gone;
@@ -182,7 +182,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             var checklistSort = ChecklistProvider.GetChecklistSubmissionSort();
 
-            if (checklistSort == ChecklistSort.Date)
+            if (checklistSort == ChecklistSort.Project)
             {
                 var projectName = _checklistSubmissionsList[position].ProjectName ?? "No Project";
                 holder.Date.Text = projectName;
@@ -210,7 +210,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             var checklistSort = ChecklistProvider.GetChecklistSubmissionSort();
 
-            if (checklistSort == ChecklistSort.Date)
+            if (checklistSort == ChecklistSort.Project)
             {
                 var projectName = _checklistSubmissionsList[position].ProjectName ?? "No Project";
                 sortName = projectName;
@@ -306,7 +306,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             {
                 string sortName;
 
-                if (checklistSort == ChecklistSort.Date)
+                if (checklistSort == ChecklistSort.Project)
                 {
                     sortName = submissionsList[i].ProjectName ?? "No Project";
                     sortName = sortName ?? "";
@@ -339,7 +339,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             foreach (var k in day)
             {
-                if (checklistSort == ChecklistSort.Date)
+                if (checklistSort == ChecklistSort.Project)
                 {
                     sortedorderList[k] = sortedorderList[k].OrderBy(t => t.ProjectName).ToList();
                 }

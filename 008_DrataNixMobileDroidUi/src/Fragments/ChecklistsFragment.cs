@@ -537,6 +537,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void LoadSubmissionRequests_onLoaded(List<ChecklistSubmissionRequest> submissionRequests)
         {
+            PlatformUi.HideLoader();
             if (submissionRequests == null || submissionRequests.Count == 0)
             {
                 return;
