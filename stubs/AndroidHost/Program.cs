@@ -553,6 +553,10 @@ namespace AndroidHost
               details.Add("image=" + image.Drawable.Name);
             else if (image.Bitmap != null)
               details.Add($"bitmap={image.Bitmap.Width}x{image.Bitmap.Height}");
+            // Where it points: its rotation and that of a rotation it was left at.
+            var rotation = ((image.Rotation + (image.Animation is Android.Views.Animations.RotateAnimation { FillAfter: true } turn ? turn.ToDegrees : 0)) % 360 + 360) % 360;
+            if (Math.Round(rotation) % 360 != 0)
+              details.Add("rotation=" + rotation.ToString("0", CultureInfo.InvariantCulture));
             break;
           case Google.Android.Material.TextField.TextInputLayout layout:
             if (!string.IsNullOrEmpty(layout.Hint))

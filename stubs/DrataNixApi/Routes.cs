@@ -74,7 +74,9 @@ namespace DrataNixApi
             Command(app, "DELETE", "recoverymode", new[] { 65 }, (c, a) => a.InRecoveryMode = false);
             Command(app, "POST", "immobiliser", new[] { 65 }, (c, a) => Immobilise(a, true, null));
             Command(app, "DELETE", "immobiliser", new[] { 65 }, (c, a) => Immobilise(a, false, null));
-            Command(app, "POST", "immobiliser/scheduled", new[] { 65 }, (c, a) => Immobilise(a, c.Flag("setActive"), null));
+            // A scheduled start makes the asset about to be immobilised; a scheduled end keeps it so until then.
+            Command(app, "POST", "immobiliser/scheduled", new[] { 65 }, (c, a) =>
+                Immobilise(a, c.Flag("setActive") || a.Immobilised, c.Flag("setActive") ? (DateTime?)null : DateTime.UtcNow.AddSeconds(c.QueryInt("secondsToStart"))));
             Command(app, "POST", "immobiliser/timed", new[] { 65 }, (c, a) => Immobilise(a, c.Flag("setActive"), DateTime.UtcNow.AddSeconds(c.QueryInt("secondsToEnd"))));
             Command(app, "POST", "enable", new[] { 74 }, (c, a) => a.IsEnabled = c.Flag("enable"));
 

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Android.App;
+using Android.Content;
 using Android.Content.PM;
 using Android.Gms.Maps;
 using Android.Gms.Maps.Model;
@@ -14,7 +15,9 @@ using Android.Widget;
 using Com.Google.Maps.Android.Clustering;
 using Newtonsoft.Json;
 using StickyListHeaders;
+using DrataNix.Api.Model;
 using DrataNix.Mobile.Common.Enums;
+using DrataNix.Mobile.Common.Utilities;
 using DrataNix.Mobile.Droid.Ui.Adapters;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using Xamarin.Essentials;
@@ -22,16 +25,19 @@ using Asset = DrataNix.Mobile.Core.Model.Asset;
 using AssetDetailed = DrataNix.Mobile.Core.Model.AssetDetailed;
 using ClusterItem = DrataNix.Mobile.Droid.Ui.Infrastructure.ClusterItem;
 using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
+using Button = Android.Widget.Button;
 
 namespace DrataNix.Mobile.Droid.Ui.Activities
 {
     /// <summary>
-    /// The live view of the asset the asset list hands over, kept current at the selected asset refresh period.
+    /// The live view of the asset the asset list hands over, kept current at the selected asset refresh period,
+    /// with the asset's remote commands (on the asset the provider loaded last: this one) and its radar.
     /// </summary>
     [Activity(Theme = "@style/TelematicsTheme", ScreenOrientation = ScreenOrientation.Portrait)]
     public class LiveTrackingActivity : BaseActivity, IOnMapReadyCallback
     {
         private const float AssetZoom = 15;
+        private const int RadarRequestCode = 1;
 
         private AssetDetailed _asset;
         private GoogleMap _map;
@@ -46,6 +52,11 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
         private TextView _txtAssetDriver;
         private TextView _txtAssetLocation;
         private TextView _txtLastUpdate;
+        private Button _btnMovementAlert;
+        private Button _btnRecoveryMode;
+        private Button _btnImmobiliser;
+        private Button _btnRadar;
+        private Button _btnEditDetails;
 
         private TextView TxtToolbarTitle => _txtToolbarTitle ?? (_txtToolbarTitle = FindViewById<TextView>(Resource.Id.txtToolbarTitle));
         private EditText TxtSearch => _txtSearch ?? (_txtSearch = FindViewById<EditText>(Resource.Id.txtSearch));
@@ -55,6 +66,11 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
         private TextView TxtAssetDriver => _txtAssetDriver ?? (_txtAssetDriver = FindViewById<TextView>(Resource.Id.txtAssetDriver));
         private TextView TxtAssetLocation => _txtAssetLocation ?? (_txtAssetLocation = FindViewById<TextView>(Resource.Id.txtAssetLocation));
         private TextView TxtLastUpdate => _txtLastUpdate ?? (_txtLastUpdate = FindViewById<TextView>(Resource.Id.txtLastUpdate));
+        private Button BtnMovementAlert => _btnMovementAlert ?? (_btnMovementAlert = FindViewById<Button>(Resource.Id.btnMovementAlert));
+        private Button BtnRecoveryMode => _btnRecoveryMode ?? (_btnRecoveryMode = FindViewById<Button>(Resource.Id.btnRecoveryMode));
+        private Button BtnImmobiliser => _btnImmobiliser ?? (_btnImmobiliser = FindViewById<Button>(Resource.Id.btnImmobiliser));
+        private Button BtnRadar => _btnRadar ?? (_btnRadar = FindViewById<Button>(Resource.Id.btnRadar));
+        private Button BtnEditDetails => _btnEditDetails ?? (_btnEditDetails = FindViewById<Button>(Resource.Id.btnEditDetails));
 
         protected override void OnCreate(Bundle bundle)
         {
@@ -71,6 +87,13 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             LstSearchResults.Adapter = new LiveAssetListAdapter(this, new List<Asset> { _asset });
             LstSearchResults.ItemClick += lstSearchResults_ItemClick;
             TxtSearch.AfterTextChanged += txtSearch_afterTextChanged;
+
+            BtnMovementAlert.Click += btnMovementAlert_Click;
+            BtnRecoveryMode.Click += btnRecoveryMode_Click;
+            BtnImmobiliser.Click += btnImmobiliser_Click;
+            BtnRadar.Click += btnRadar_Click;
+            BtnEditDetails.Click += btnEditDetails_Click;
+            ShowAssetCommands();
 
             ((SupportMapFragment)SupportFragmentManager.FindFragmentById(Resource.Id.mapFragment)).GetMapAsync(this);
         }
@@ -98,6 +121,17 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             }
 
             return base.OnOptionsItemSelected(item);
+        }
+
+        protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
+        {
+            base.OnActivityResult(requestCode, resultCode, data);
+
+            // The radar hands back the asset as it last loaded it
+            if (requestCode == RadarRequestCode && resultCode == Result.Ok && data != null)
+            {
+                ShowAsset(JsonConvert.DeserializeObject<AssetDetailed>(data.GetStringExtra("SerializedParameter")), false);
+            }
         }
 
         public void OnMapReady(GoogleMap googleMap)
@@ -129,10 +163,12 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
         {
             _asset = asset;
 
+            TxtToolbarTitle.Text = asset.Name;
             TxtAssetName.Text = asset.Name;
             TxtAssetStatus.Text = asset.StatusHumanized;
             TxtAssetDriver.Text = OrganisationProvider.GetCurrentOrganisationInfo()?.Drivers?.FirstOrDefault(d => d.DriverId == asset.AllocatedDriverId)?.Name ?? string.Empty;
             TxtLastUpdate.Text = asset.LastConnectedUtc?.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) ?? string.Empty;
+            ShowAssetCommands();
 
             if (_map == null || !asset.LastLatitude.HasValue || !asset.LastLongitude.HasValue)
             {
@@ -151,6 +187,104 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             {
                 _map.MoveCamera(CameraUpdateFactory.NewLatLngZoom(position, AssetZoom));
             }
+        }
+
+        private void ShowAssetCommands()
+        {
+            // Each command offers the step the asset's state allows
+            BtnMovementAlert.Text = _asset.HasMovementAlert ? "Remove Movement Alert" : "Set Movement Alert";
+            BtnRecoveryMode.Text = _asset.InOrEnteringRecoveryMode ? "Leave Recovery Mode" : "Enter Recovery Mode";
+            BtnImmobiliser.Text = _asset.ImmobilisedOrAboutToBeImmobilised ? "Remove Immobilisation" : "Immobilise";
+            BtnRecoveryMode.Visibility = _asset.SupportsRecoveryMode ? ViewStates.Visible : ViewStates.Gone;
+            BtnImmobiliser.Visibility = _asset.SupportsImmobilisation ? ViewStates.Visible : ViewStates.Gone;
+        }
+
+        private void AssetCommand_onDone(bool state)
+        {
+            PlatformUi.HideLoader();
+            SharedUi.LoadDetailedAsset(this, Connectivity.NetworkAccess == NetworkAccess.Internet, _asset.Id, true, LoadDetailedAsset_onError, asset => ShowAsset(asset, false), null, false);
+        }
+
+        private void ChooseOption(string title, string[] labels, Action<int> onChosen)
+        {
+            new AlertDialog.Builder(this)
+                .SetTitle(title)
+                .SetItems(labels, (sender, args) => onChosen(args.Which))
+                .SetNegativeButton("Cancel", (sender, args) => { })
+                .Show();
+        }
+
+        private void btnMovementAlert_Click(object sender, EventArgs e)
+        {
+            var isOnline = Connectivity.NetworkAccess == NetworkAccess.Internet;
+            if (_asset.HasMovementAlert)
+                SharedUi.RemoveMovementAlert(this, isOnline, LoadDetailedAsset_onError, AssetCommand_onDone);
+            else
+                SharedUi.SetMovementAlert(this, isOnline, _asset.InTrip ?? false, LoadDetailedAsset_onError, AssetCommand_onDone);
+        }
+
+        private void btnRecoveryMode_Click(object sender, EventArgs e)
+        {
+            var isOnline = Connectivity.NetworkAccess == NetworkAccess.Internet;
+            if (_asset.InOrEnteringRecoveryMode)
+            {
+                SharedUi.LeaveRecoveryMode(this, isOnline, LoadDetailedAsset_onError, AssetCommand_onDone);
+                return;
+            }
+
+            ChooseOption("Recovery Mode Duration", RecoveryMode.GetOptionLabels(), which =>
+                SharedUi.EnterRecoveryMode(this, isOnline, LoadDetailedAsset_onError, AssetCommand_onDone,
+                    RecoveryMode.GetSecondsForRecoveryDuration((RecoveryMode.RecoveryModeDuration)which)));
+        }
+
+        private void btnImmobiliser_Click(object sender, EventArgs e)
+        {
+            var isOnline = Connectivity.NetworkAccess == NetworkAccess.Internet;
+            var setActive = !_asset.ImmobilisedOrAboutToBeImmobilised;
+
+            ChooseOption(setActive ? "Immobilise" : "Remove Immobilisation", new[] { "Now", "Scheduled", "Timed" }, which =>
+            {
+                switch (which)
+                {
+                    case 0:
+                        if (setActive)
+                            SharedUi.ActivateImmobiliser(this, isOnline, LoadDetailedAsset_onError, AssetCommand_onDone);
+                        else
+                            SharedUi.DeactivateImmobiliser(this, isOnline, LoadDetailedAsset_onError, AssetCommand_onDone);
+                        break;
+                    case 1:
+                        ChooseOption(setActive ? "Immobilise In" : "Remove Immobilisation In", ImmobilisationScheduled.GetOptionLabels(), offset =>
+                            SharedUi.SetScheduledImmobilisation(this, isOnline, setActive, LoadDetailedAsset_onError, () => AssetCommand_onDone(setActive),
+                                ImmobilisationScheduled.GetSecondsToScheduledStart((ImmobilisationScheduled.ScheduledStartTimeOffset)offset)));
+                        break;
+                    case 2:
+                        var labels = ImmobilisationAdvanced.GetOptionLabels();
+                        ChooseOption(setActive ? "Immobilise For" : "Remove Immobilisation For", labels, offset =>
+                            SharedUi.SetTimedImmobilisation(this, isOnline, setActive, LoadDetailedAsset_onError, AssetCommand_onDone,
+                                ImmobilisationAdvanced.GetSecondsToStartOrEnd(ImmobilisationAdvanced.GetScheduledAdvancedTimeOffsetFromLabel(labels[offset]).Value)));
+                        break;
+                }
+            });
+        }
+
+        private void btnRadar_Click(object sender, EventArgs e)
+        {
+            var intent = new Intent(this, typeof(AssetRadarActivity));
+            intent.PutExtra("SerializedParameter", JsonConvert.SerializeObject(_asset));
+            StartActivityForResult(intent, RadarRequestCode);
+        }
+
+        private void btnEditDetails_Click(object sender, EventArgs e)
+        {
+            PlatformUi.ShowInputDialog(this, "Edit Details", null, _asset.Name, name =>
+                SharedUi.UpdateAssetDetails(this, Connectivity.NetworkAccess == NetworkAccess.Internet, _asset.Id,
+                    new AssetDetails { AssetTypeId = _asset.AssetTypeId, Name = name, Description = _asset.Description, DepartmentId = _asset.DepartmentId, AssetCode = _asset.Code },
+                    LoadDetailedAsset_onError,
+                    asset =>
+                    {
+                        PlatformUi.HideLoader();
+                        ShowAsset(asset, false);
+                    }));
         }
 
         private void txtSearch_afterTextChanged(object sender, AfterTextChangedEventArgs e)
