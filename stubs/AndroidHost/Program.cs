@@ -151,8 +151,10 @@ namespace AndroidHost
     {
       var since = DateTime.UtcNow;
       var deadline = DateTime.UtcNow.AddSeconds(60);
+      // The last look before coming to rest finds it idle: a slow wake-up does not end the wait unseen.
       while (DateTime.UtcNow - since < Quiet)
       {
+        Thread.Sleep(10);
         ThreadPool.GetAvailableThreads(out var available, out _);
         ThreadPool.GetMaxThreads(out var max, out _);
         if (!Looper.MainLooper.IsIdle(Quiet) || available < max || ThreadPool.PendingWorkItemCount > 0)
@@ -162,7 +164,6 @@ namespace AndroidHost
           Print("busy: the app did not come to rest within 60 s");
           return;
         }
-        Thread.Sleep(10);
       }
     }
 

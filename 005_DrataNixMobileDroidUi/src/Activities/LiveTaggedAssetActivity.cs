@@ -129,6 +129,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             TxtTaggedAssetStatus.Text = taggedAsset.TaggedAssetStatusHumanized;
             TxtLastGateway.Text = taggedAsset.LastGWName;
             TxtLastUpdate.Text = taggedAsset.LastConnected?.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) ?? string.Empty;
+            ((LiveTaggedAssetListAdapter)LstSearchResults.Adapter).Refresh(new List<TaggedAssetDetailed> { taggedAsset }, TxtSearch.Text);
 
             if (_map == null || !taggedAsset.Latitude.HasValue || !taggedAsset.Longitude.HasValue)
             {

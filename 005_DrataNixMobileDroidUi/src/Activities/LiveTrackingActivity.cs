@@ -168,6 +168,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             TxtAssetStatus.Text = asset.StatusHumanized;
             TxtAssetDriver.Text = OrganisationProvider.GetCurrentOrganisationInfo()?.Drivers?.FirstOrDefault(d => d.DriverId == asset.AllocatedDriverId)?.Name ?? string.Empty;
             TxtLastUpdate.Text = asset.LastConnectedUtc?.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) ?? string.Empty;
+            ((LiveAssetListAdapter)LstSearchResults.Adapter).Refresh(new List<Asset> { asset }, TxtSearch.Text);
             ShowAssetCommands();
 
             if (_map == null || !asset.LastLatitude.HasValue || !asset.LastLongitude.HasValue)
