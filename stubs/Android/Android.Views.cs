@@ -154,6 +154,19 @@ namespace Android.Views
       return HasOnClickListeners;
     }
 
+    // A finger down and up on the view, as its touch listener gets them; true when the listener took them.
+    internal bool DispatchTouch()
+    {
+      var handled = false;
+      foreach (var action in new[] { MotionEventActions.Down, MotionEventActions.Up })
+      {
+        var args = new TouchEventArgs(true, new MotionEvent(action));
+        Touch?.Invoke(this, args);
+        handled |= Touch != null && args.Handled;
+      }
+      return handled;
+    }
+
     public bool PerformLongClick()
     {
       var args = new LongClickEventArgs(true);

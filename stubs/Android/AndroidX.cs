@@ -337,14 +337,15 @@ namespace AndroidX.ViewPager.Widget
     internal string PageTitle(int position) => _adapter?.PageTitle(position);
 
     // A smooth move settles on the page, selects it and comes to rest, as a swipe does; a jump only selects it.
+    // The page is made before the move starts.
     public void SetCurrentItem(int item, bool smoothScroll)
     {
       if (_adapter == null || item < 0 || item >= _adapter.Count || item == _currentItem)
         return;
       _currentItem = item;
+      ShowPage();
       if (smoothScroll)
         PageScrollStateChanged?.Invoke(this, new PageScrollStateChangedEventArgs(2));
-      ShowPage();
       PageSelected?.Invoke(this, new PageSelectedEventArgs(item));
       CurrentItemChanged?.Invoke();
       if (smoothScroll)

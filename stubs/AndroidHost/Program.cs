@@ -392,7 +392,7 @@ namespace AndroidHost
       if (view is TextView text && text.TextFormatted is Android.Text.SpannableString spans && text.MovementMethod is Android.Text.Method.LinkMovementMethod
           && spans.Spans.Select(s => s.Span).OfType<Android.Text.Style.ClickableSpan>().FirstOrDefault() is Android.Text.Style.ClickableSpan link)
         link.OnClick(view);
-      else
+      else if (!view.DispatchTouch())
         view.PerformClick();
     }
 
