@@ -261,9 +261,9 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             }
             else
             {
-                _yAnalogAxis.Maximum = _selectedAssetIO.AnalogMap.Maximum ?? double.NaN;
-                _yAnalogAxis.Minimum = _selectedAssetIO.AnalogMap.Minimum ?? 0;
-                _yAnalogAxis.Unit = _selectedAssetIO.AnalogMap.Unit;
+                _yAnalogAxis.Maximum = _selectedAssetIO.AnalogMap?.Maximum ?? _selectedAssetIO.GeneralMap?.Maximum ?? double.NaN;
+                _yAnalogAxis.Minimum = _selectedAssetIO.AnalogMap?.Minimum ?? _selectedAssetIO.GeneralMap?.Minimum ?? 0;
+                _yAnalogAxis.Unit = _selectedAssetIO.AnalogMap?.Unit ?? _selectedAssetIO.GeneralMap?.Unit;
                 _plotModel.Axes.Add(_yAnalogAxis);
             }
 
@@ -397,8 +397,8 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 }
                 else // analog
                 {
-                    conversionFactor = _selectedAssetIO.AnalogMap.ConversionFactor.Value;
-                    conversionOffset = _selectedAssetIO.AnalogMap.ConversionOffset.Value;
+                    conversionFactor = (_selectedAssetIO.AnalogMap?.ConversionFactor ?? _selectedAssetIO.GeneralMap.ConversionFactor).Value;
+                    conversionOffset = (_selectedAssetIO.AnalogMap?.ConversionOffset ?? _selectedAssetIO.GeneralMap.ConversionOffset).Value;
                     valueAsInt = data.Value;
                 }
             }

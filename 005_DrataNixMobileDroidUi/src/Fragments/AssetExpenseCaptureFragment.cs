@@ -635,6 +635,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void LoadAssetExpenses_onLoaded(List<AssetExpense> assetExpenses)
         {
+            PlatformUi.HideLoader();
             var lastComments = assetExpenses.Select(a => a.Comment).Where(c => !string.IsNullOrWhiteSpace(c))
                     .GroupBy(c => c)
                     .OrderByDescending(g => g.Count())
