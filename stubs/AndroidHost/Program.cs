@@ -151,12 +151,15 @@ namespace AndroidHost
     {
       var since = DateTime.UtcNow;
       var deadline = DateTime.UtcNow.AddSeconds(60);
-      while (DateTime.UtcNow - since < Quiet)
+      // Rest is only taken from a look that finds the app idle: this thread may get no time for a while.
+      while (true)
       {
         ThreadPool.GetAvailableThreads(out var available, out _);
         ThreadPool.GetMaxThreads(out var max, out _);
         if (!Looper.MainLooper.IsIdle(Quiet) || available < max || ThreadPool.PendingWorkItemCount > 0)
           since = DateTime.UtcNow;
+        else if (DateTime.UtcNow - since >= Quiet)
+          return;
         if (DateTime.UtcNow > deadline)
         {
           Print("busy: the app did not come to rest within 60 s");
