@@ -266,6 +266,9 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 tripAnnotationAndMarker.Value?.Remove();
             }
 
+            _currentTripAnnotationAndMarker.Value?.Remove();
+            _currentTripAnnotationAndMarker = default;
+
             _tripPolylines = new List<Polyline>();
             _tripAnnotationsAndMarkers = new List<KeyValuePair<TripMarkerAnnotation, Marker>>();
 

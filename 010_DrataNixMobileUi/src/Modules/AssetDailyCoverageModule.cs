@@ -339,6 +339,7 @@ namespace DrataNix.Mobile.Ui.Modules
 
 		private void LoadTripPoints_onLoaded(KeyValuePair<double[][], bool> pointsAndTruncationState)
 		{
+			_platformUi.HideLoader();
 			var coordinates = new List<Coordinate>();
 			foreach (var pointCoordinate in pointsAndTruncationState.Key)
 			{
