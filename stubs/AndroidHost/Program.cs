@@ -146,17 +146,22 @@ namespace AndroidHost
     static string Describe(Exception ex) => ex is TargetInvocationException { InnerException: { } inner } ? Describe(inner) : $"{ex.GetType().FullName}: {ex.Message}\n{ex.StackTrace}";
 
     // Idle: nothing on the main thread's queue due within the quiet period, no thread-pool thread
-    // busy and no work item waiting, all of it holding for the quiet period.
+    // busy and no work item waiting, all of it holding for the quiet period: seen idle at its start
+    // and still at its end (a busy machine may leave this thread asleep longer than that).
     static void WaitIdle()
     {
-      var since = DateTime.UtcNow;
+      DateTime? since = null;
       var deadline = DateTime.UtcNow.AddSeconds(60);
-      while (DateTime.UtcNow - since < Quiet)
+      while (true)
       {
         ThreadPool.GetAvailableThreads(out var available, out _);
         ThreadPool.GetMaxThreads(out var max, out _);
         if (!Looper.MainLooper.IsIdle(Quiet) || available < max || ThreadPool.PendingWorkItemCount > 0)
+          since = null;
+        else if (since == null)
           since = DateTime.UtcNow;
+        else if (DateTime.UtcNow - since >= Quiet)
+          return;
         if (DateTime.UtcNow > deadline)
         {
           Print("busy: the app did not come to rest within 60 s");
