@@ -80,6 +80,17 @@ namespace DrataNix.Mobile.Tests
       Assert.Contains("icon=\"End\"", manage);
       Assert.Contains("\"Dam Square\"", DeviceHost.View(manage, "txtTo"));
     }
+
+    [Fact]
+    public void AnAssetWithoutTripsSaysSo()
+    {
+      using var phone = TripScreens.LandingPage(_server);
+      phone.Send("tab tabTasks 3");
+      var trips = TripScreens.AssetTrips(phone, "Trailer 03", "menuItemAssetsListTripsDay");
+      Assert.Contains("\"(0)\"", DeviceHost.View(trips, "txt_toolbar_count"));
+      Assert.Contains("\"No trips\"", DeviceHost.View(trips, "txtNoTrips"));
+      Assert.Contains("gone", DeviceHost.View(trips, "pulAssetTrips"));
+    }
   }
 
   public class MyTripsTests : IDisposable
