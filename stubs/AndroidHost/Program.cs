@@ -146,17 +146,19 @@ namespace AndroidHost
     static string Describe(Exception ex) => ex is TargetInvocationException { InnerException: { } inner } ? Describe(inner) : $"{ex.GetType().FullName}: {ex.Message}\n{ex.StackTrace}";
 
     // Idle: nothing on the main thread's queue due within the quiet period, no thread-pool thread
-    // busy and no work item waiting, all of it holding for the quiet period.
+    // busy and no work item waiting, all of it holding for the quiet period: seen idle at its start
+    // and still at its end (a busy machine may leave this thread asleep longer than that).
     static void WaitIdle()
     {
-      var since = DateTime.UtcNow;
+      DateTime? since = null;
       var deadline = DateTime.UtcNow.AddSeconds(60);
-      // Rest is only taken from a look that finds the app idle: this thread may get no time for a while.
       while (true)
       {
         ThreadPool.GetAvailableThreads(out var available, out _);
         ThreadPool.GetMaxThreads(out var max, out _);
         if (!Looper.MainLooper.IsIdle(Quiet) || available < max || ThreadPool.PendingWorkItemCount > 0)
+          since = null;
+        else if (since == null)
           since = DateTime.UtcNow;
         else if (DateTime.UtcNow - since >= Quiet)
           return;
