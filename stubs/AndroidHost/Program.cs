@@ -146,17 +146,22 @@ namespace AndroidHost
     static string Describe(Exception ex) => ex is TargetInvocationException { InnerException: { } inner } ? Describe(inner) : $"{ex.GetType().FullName}: {ex.Message}\n{ex.StackTrace}";
 
     // Idle: nothing on the main thread's queue due within the quiet period, no thread-pool thread
-    // busy and no work item waiting, all of it holding for the quiet period.
+    // busy and no work item waiting, all of it holding for the quiet period: seen idle at its start
+    // and still at its end (a busy machine may leave this thread asleep longer than that).
     static void WaitIdle()
     {
-      var since = DateTime.UtcNow;
+      DateTime? since = null;
       var deadline = DateTime.UtcNow.AddSeconds(60);
-      while (DateTime.UtcNow - since < Quiet)
+      while (true)
       {
         ThreadPool.GetAvailableThreads(out var available, out _);
         ThreadPool.GetMaxThreads(out var max, out _);
         if (!Looper.MainLooper.IsIdle(Quiet) || available < max || ThreadPool.PendingWorkItemCount > 0)
+          since = null;
+        else if (since == null)
           since = DateTime.UtcNow;
+        else if (DateTime.UtcNow - since >= Quiet)
+          return;
         if (DateTime.UtcNow > deadline)
         {
           Print("busy: the app did not come to rest within 60 s");
@@ -392,7 +397,7 @@ namespace AndroidHost
       if (view is TextView text && text.TextFormatted is Android.Text.SpannableString spans && text.MovementMethod is Android.Text.Method.LinkMovementMethod
           && spans.Spans.Select(s => s.Span).OfType<Android.Text.Style.ClickableSpan>().FirstOrDefault() is Android.Text.Style.ClickableSpan link)
         link.OnClick(view);
-      else
+      else if (!view.DispatchTouch())
         view.PerformClick();
     }
 
@@ -553,6 +558,10 @@ namespace AndroidHost
               details.Add("image=" + image.Drawable.Name);
             else if (image.Bitmap != null)
               details.Add($"bitmap={image.Bitmap.Width}x{image.Bitmap.Height}");
+            // Where it points: its rotation and that of a rotation it was left at.
+            var rotation = ((image.Rotation + (image.Animation is Android.Views.Animations.RotateAnimation { FillAfter: true } turn ? turn.ToDegrees : 0)) % 360 + 360) % 360;
+            if (Math.Round(rotation) % 360 != 0)
+              details.Add("rotation=" + rotation.ToString("0", CultureInfo.InvariantCulture));
             break;
           case Google.Android.Material.TextField.TextInputLayout layout:
             if (!string.IsNullOrEmpty(layout.Hint))
