@@ -44,5 +44,29 @@ namespace DrataNix.Mobile.Tests
         Assert.Contains("txtTripsHistoryPeriod TextView \"14 days\"", settings);
       }
     }
+
+    // The settings' upload of pending checklists offers to clear one the server will not take.
+    [Fact]
+    public void APendingChecklistTheServerRefusesIsClearedFromTheSettings()
+    {
+      using var phone = new DeviceHost(_server);
+      Checklists.Open(phone);
+      Checklists.Do(phone, "row lstChecklists 1");
+      Checklists.Do(phone, "click btn_submit");
+      Checklists.Do(phone, "click btn_submit");
+      Checklists.Do(phone, "type edtInput 2.4");
+      Checklists.Do(phone, "click btnSubmit");
+      Checklists.Do(phone, "click btnOption1");
+      Checklists.Permit(_server, 91, false);
+      Checklists.Do(phone, "click btnOption1");
+
+      Checklists.Do(phone, "tab tabLandingNavigation 4");
+      Assert.Contains("txtChecklists TextView \"Pending checklists: 1\"", phone.Until("txtChecklists"));
+      Checklists.Do(phone, "click btnChecklistSync");
+      Assert.Contains("dialog \"Error Uploading Checklists\" \"A compatibility issue may exist. Clear pending uploads?\"", phone.Until("\"Error Uploading Checklists\""));
+      Checklists.Do(phone, "dialog Yes");
+      Assert.Contains("txtChecklists TextView \"Pending checklists: 0\"", phone.Until("\"Pending checklists: 0\""));
+      Assert.Empty(Checklists.Uploaded(_server));
+    }
   }
 }
