@@ -55,11 +55,13 @@ namespace DrataNix.Mobile.Tests
   {
     readonly UnityContainer _container = new UnityContainer();
     readonly string _discoveryUrl;
+    readonly string _geocodingUrl;
     readonly string _folder;
 
     public Device(TestServer server)
     {
       _discoveryUrl = server.Address + "/regions";
+      _geocodingUrl = server.Address + "/geocode/json?address=";
       _folder = server.PhoneFolder;
       _container.RegisterInstance(new SQLiteConnection(GetDatabasePath("DrataNixDatabase.db3"), true));
       _container.RegisterInstance<ILogger>(this);
@@ -77,6 +79,8 @@ namespace DrataNix.Mobile.Tests
     }
 
     public T Get<T>() => _container.Resolve<T>();
+
+    public void Use<T>(T instance) => _container.RegisterInstance(instance);
 
     // SharedUi.StartApplication: the region list, then the stored session.
     public void Start()
@@ -113,7 +117,7 @@ namespace DrataNix.Mobile.Tests
     public void LogEvent(string message) { }
     public void LogError(Exception ex, Dictionary<string, string> sundryData = null) { }
 
-    public string GetValue(string name) => name == "ApiDiscoveryUrl" ? _discoveryUrl : null;
+    public string GetValue(string name) => name == "ApiDiscoveryUrl" ? _discoveryUrl : name == "GeocodingUrl" ? _geocodingUrl : null;
     public string GetDatabasePath(string databaseName) => Path.Combine(_folder, databaseName);
 
     public int? PartnerId => null;
