@@ -1,50 +1,25 @@
 using Android.App;
 using Android.Content.PM;
 using Android.OS;
-using Android.Views;
-using Android.Webkit;
-using DrataNix.Mobile.Droid.Ui.Infrastructure;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace DrataNix.Mobile.Droid.Ui.Activities
 {
     [Activity(Theme = "@style/TelematicsTheme", ScreenOrientation = ScreenOrientation.Portrait)]
-    public class PasswordResetActivity : BaseActivity
+    public class PasswordResetActivity : WebViewActivity
     {
         private const string PasswordResetUrl = "https://support.vendor.example/support/solutions/articles/password-reset";
 
-        private WebView _webview;
-
-        private WebView Webview => _webview ?? (_webview = FindViewById<WebView>(Resource.Id.webview));
-
-        protected override void OnCreate(Bundle bundle)
+        protected override void OnCreate(Bundle savedInstanceState)
         {
-            base.OnCreate(bundle);
-            SetContentView(Resource.Layout.ActivityPasswordReset);
-
-            SetSupportActionBar(FindViewById<Toolbar>(Resource.Id.toolbar));
-            SupportActionBar.SetDisplayShowTitleEnabled(false);
-            SupportActionBar.SetDisplayHomeAsUpEnabled(true);
-
-            Webview.SetWebViewClient(new WebViewClient());
-            Webview.LoadUrl(PasswordResetUrl);
+            Intent.PutExtra("url", PasswordResetUrl);
+            Intent.PutExtra("title", "Password Reset");
+            base.OnCreate(savedInstanceState);
         }
 
         // The login screen finished itself to come here: going back opens it again.
         public override void OnBackPressed()
         {
             NavigateTo(typeof(LoginActivity), isFinishCurrent: true);
-        }
-
-        public override bool OnOptionsItemSelected(IMenuItem item)
-        {
-            if (item.ItemId == Android.Resource.Id.Home)
-            {
-                OnBackPressed();
-                return true;
-            }
-
-            return base.OnOptionsItemSelected(item);
         }
     }
 }
