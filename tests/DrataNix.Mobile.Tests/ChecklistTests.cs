@@ -32,6 +32,20 @@ namespace DrataNix.Mobile.Tests
       return answer;
     }
 
+    // The trailer coupling check answered to its end once the server no longer takes checklists
+    // from Anna (permission 91 taken away): it stays pending.
+    public static void LeaveRefusedPending(DeviceHost phone, TestServer server)
+    {
+      Do(phone, "row lstChecklists 1");
+      Do(phone, "click btn_submit");
+      Do(phone, "click btn_submit");
+      Do(phone, "type edtInput 2.4");
+      Do(phone, "click btnSubmit");
+      Do(phone, "click btnOption1");
+      Permit(server, 91, false);
+      Do(phone, "click btnOption1");
+    }
+
     public static string Question(DeviceHost phone) => DeviceHost.View(phone.Screen(), "txtQuestion");
 
     // What the camera photographs: the seed's one-pixel PNG.
@@ -241,14 +255,7 @@ namespace DrataNix.Mobile.Tests
       using (var phone = new DeviceHost(_server))
       {
         Checklists.Open(phone);
-        Checklists.Do(phone, "row lstChecklists 1");
-        Checklists.Do(phone, "click btn_submit");
-        Checklists.Do(phone, "click btn_submit");
-        Checklists.Do(phone, "type edtInput 2.4");
-        Checklists.Do(phone, "click btnSubmit");
-        Checklists.Do(phone, "click btnOption1");
-        Checklists.Permit(_server, 91, false);
-        Checklists.Do(phone, "click btnOption1");
+        Checklists.LeaveRefusedPending(phone, _server);
         Checklists.Do(phone, "click btnSync");
         Assert.Contains("dialog \"Error Uploading Checklists\" \"A compatibility issue may exist. Clear pending uploads?\"", phone.Screen());
         Checklists.Do(phone, "dialog Yes");

@@ -51,14 +51,7 @@ namespace DrataNix.Mobile.Tests
     {
       using var phone = new DeviceHost(_server);
       Checklists.Open(phone);
-      Checklists.Do(phone, "row lstChecklists 1");
-      Checklists.Do(phone, "click btn_submit");
-      Checklists.Do(phone, "click btn_submit");
-      Checklists.Do(phone, "type edtInput 2.4");
-      Checklists.Do(phone, "click btnSubmit");
-      Checklists.Do(phone, "click btnOption1");
-      Checklists.Permit(_server, 91, false);
-      Checklists.Do(phone, "click btnOption1");
+      Checklists.LeaveRefusedPending(phone, _server);
 
       Checklists.Do(phone, "tab tabLandingNavigation 4");
       Assert.Contains("txtChecklists TextView \"Pending checklists: 1\"", phone.Until("txtChecklists"));
