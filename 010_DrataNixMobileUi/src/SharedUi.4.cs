@@ -48,7 +48,7 @@ namespace DrataNix.Mobile.Ui
                         onOtpRequired(true, isAutoLoginAttempt);
                         break;
                     default:
-                        _platformUi.ShowInformation(context, selectedApi.Value.UriMessage, "Authentication Error", onPasswordRequired);
+                        onError?.Invoke(new UserNotAuthenticatedException(selectedApi.Value.UriMessage));
                         break;
                 }
                 return;

@@ -17,7 +17,7 @@ namespace DrataNixApi
         static void MapRoutes(WebApplication app)
         {
             // ---- user and organisation (#2-#9, #11)
-            Map(app, "GET", "/{region}/v3/user", SignedIn, c => c.State.UserView(c.User, c.Query("roleIds")));
+            Map(app, "GET", "/{region}/v3/user", SignedIn, c => c.State.UserView(c.User, c.Region, c.Query("roleIds")));
             Map(app, "GET", "/{region}/v2/user/organisations", SignedIn, c => c.State.OrganisationsOf(c.User, c.Region));
             Map(app, "GET", "/{region}/v3/organisation/{orgId}/organisationinfo", SignedIn, c => c.State.OrganisationInfo(c.Organisation(c.Route("orgId"))));
             Map(app, "GET", "/{region}/v3/organisation/{orgId}/departments", new[] { 53, 54 }, c => c.OfOrganisation(c.State.Departments, d => d.OrganisationId));

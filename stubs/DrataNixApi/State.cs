@@ -412,7 +412,7 @@ namespace DrataNixApi
 
         static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
 
-        public v3.User UserView(UserRecord user, string roleIds)
+        public v3.User UserView(UserRecord user, string region, string roleIds)
         {
             var roles = string.IsNullOrEmpty(roleIds) ? null : roleIds.Split(',').Select(int.Parse).ToList();
             return new v3.User
@@ -427,7 +427,7 @@ namespace DrataNixApi
                 GroupSeparator = ",",
                 DecimalSeparator = ".",
                 PermissionIds = user.PermissionIds.Where(p => roles == null || roles.Contains(p)).ToList(),
-                DriverId = user.DriverId
+                DriverId = Drivers.Any(d => d.DriverId == user.DriverId && Organisation(d.OrganisationId)?.Region == region) ? user.DriverId : null
             };
         }
 

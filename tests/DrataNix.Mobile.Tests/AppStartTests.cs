@@ -56,6 +56,37 @@ namespace DrataNix.Mobile.Tests
       Assert.Equal("OrganisationsActivity", DeviceHost.Activity(organisations));
       Assert.Contains("\"Lone Star Haulage\"", organisations);
       Assert.DoesNotContain("\"Northwind Logistics\"", organisations);
+
+      // The United States knows Bea as a user of its organisation, not as Northwind's driver.
+      phone.Send("row lstOrganisations 0");
+      var landing = phone.Screen();
+      Assert.Equal("LandingPageActivity", DeviceHost.Activity(landing));
+      Assert.Contains("\"Lone Star Haulage\"", DeviceHost.View(landing, "txtToolbarTitle"));
+      Assert.Contains("\"Pickup 21 - F150\"", landing);
+    }
+
+    [Fact]
+    public void AWrongPasswordIsReportedOnceAndTheRightOneThenSignsIn()
+    {
+      using (var phone = new DeviceHost(_server))
+      {
+        Assert.Contains("dialog \"Authentication Error\" \"The email or password is incorrect.\"", phone.LogIn("anna.driver@northwind.example", "not-her-password"));
+        phone.Send("dialog positive");
+        var login = phone.Screen();
+        Assert.DoesNotContain("dialog ", login);
+        Assert.Contains("\"anna.driver@northwind.example\"", DeviceHost.View(login, "txtEmail"));
+        Assert.Contains("txtPassword EditText \"\"", login);
+      }
+
+      using (var phone = new DeviceHost(_server))
+      {
+        var restarted = phone.Screen();
+        Assert.Equal("LoginActivity", DeviceHost.Activity(restarted));
+        Assert.DoesNotContain("dialog ", restarted);
+        phone.Send("type txtPassword drive-safe-1");
+        phone.Send("click btnLogin");
+        Assert.Equal("OrganisationsActivity", DeviceHost.Activity(phone.Screen()));
+      }
     }
 
     [Fact]
