@@ -595,7 +595,8 @@ namespace DrataNix.Mobile.Droid.Ui {
 			public const int action_assetsExpenseView = 0x7f0b014c;
 			public const int action_assetsRemoveFavourite = 0x7f0b0149;
 			public const int action_assetsTrips = 0x7f0b014a;
-			public const int action_signOut = 0x7f0b0159;
+			public const int action_changeOrganisation = 0x7f0b0159;
+			public const int action_signOut = 0x7f0b015a;
 			public const int activityHoursHeader__DailyActivityHours__ImageView = 0x7f0b0030;
 			public const int activityHoursHeader__DailyActivityHours__TextView = 0x7f0b0031;
 			public const int activityHoursHeader__date__TextView = 0x7f0b002c;

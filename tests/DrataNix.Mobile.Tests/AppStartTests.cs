@@ -118,10 +118,18 @@ namespace DrataNix.Mobile.Tests
       Assert.Matches("row 0\\s+OrganisationName TextView \"Harbour Services\"\\s+row 1\\s+OrganisationName TextView \"Northwind Logistics\"", organisations);
       Assert.DoesNotContain("Northwind Archive", organisations);
 
+      phone.Send("row lstOrganisations 1");
+      Assert.Contains("\"Northwind Logistics\"", DeviceHost.View(phone.Screen(), "txtToolbarTitle"));
+
+      phone.Send("click buttonAppInfo_Dismiss");
+      phone.Send("menu action_changeOrganisation");
+      Assert.Equal("OrganisationsActivity", DeviceHost.Activity(phone.Screen()));
       phone.Send("row lstOrganisations 0");
       var landing = phone.Screen();
       Assert.Equal("LandingPageActivity", DeviceHost.Activity(landing));
       Assert.Contains("\"Harbour Services\"", DeviceHost.View(landing, "txtToolbarTitle"));
+      Assert.Contains("\"Forklift 1\"", landing);
+      Assert.Contains("\"Harbour Van\"", landing);
     }
   }
 

@@ -78,6 +78,12 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
         public override bool OnOptionsItemSelected(IMenuItem item)
         {
+            if (item.ItemId == Resource.Id.action_changeOrganisation)
+            {
+                SharedUi.ClearOrganisation(this, LogExceptionAndSignOut, () => { PlatformUi.HideLoader(); NavigateTo(typeof(OrganisationsActivity), isFinishCurrent: true); });
+                return true;
+            }
+
             if (item.ItemId == Resource.Id.action_signOut)
             {
                 SignOut();
