@@ -16,6 +16,7 @@ namespace DrataNix.Mobile.Storage {
 
                 if (existingAnswer != null) {
                     existingAnswer.Value = checklistAnswer.Value;
+                    existingAnswer.Severity = checklistAnswer.Severity;
                     Save(existingAnswer);
                 }
                 else {

@@ -143,6 +143,13 @@ namespace DrataNix.Mobile.Tests
       using var phone = AssetsOnDevice.Open(_server);
       phone.Send("row lstAssets 3");
       phone.Send("click btnEditDetails");
+      phone.Send("dialogtype ");
+      phone.Send("dialog Submit");
+      Assert.Contains("dialog \"Unable To Update Asset Details\"", phone.Screen());
+      phone.Send("dialog positive");
+      Assert.Contains("\"Van 01 - Sprinter\"", DeviceHost.View(phone.Screen(), "txtToolbarTitle"));
+
+      phone.Send("click btnEditDetails");
       phone.Send("dialogtype Van 01 - eSprinter");
       phone.Send("dialog Submit");
       Assert.Equal("Van 01 - eSprinter", Van.Name);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DrataNix.Api.Model;
+using DrataNix.Api.Model.Enums;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -124,6 +125,9 @@ namespace DrataNix.Mobile.Tests
         Checklists.Do(phone, "row spn_question_selector 1");
         Checklists.Do(phone, "click btn_submit");
         Assert.Contains("\"Goods delivered undamaged?\"", Checklists.Question(phone));
+        // "No" changed to "Yes": the answer given last is uploaded with its own severity.
+        Checklists.Do(phone, "click btnOption2");
+        Checklists.Do(phone, "back");
         Checklists.Do(phone, "click btnOption3");
         Checklists.Do(phone, "click btnOpenCameraOrSignature");
         Checklists.Do(phone, "camera " + picture);
@@ -164,21 +168,43 @@ namespace DrataNix.Mobile.Tests
       Assert.Equal((12, 1, (int?)2), (submission.ChecklistTemplateId, submission.UserId, submission.ProjectId));
       Assert.Equal(52.37, submission.Latitude);
       Assert.Equal(true, Checklists.Answer(submission, 201));
+      Assert.Equal(ChecklistSeverityFlags.None, submission.Answers.Single(a => a.ChecklistQuestionId == 201).Severity);
       Checklists.AssertPhoto(_server, Checklists.Answer(submission, 202));
       Assert.Equal(true, Checklists.Answer(submission, 203));
       Assert.Equal("J. de Boer", Checklists.Answer(submission, 204));
     }
 
     [Fact]
-    public void ACriticalOptionEndsTheChecklistWithItsCriticalMessage()
+    public void ARestartedChecklistEndsAtACriticalOptionWithOnlyItsOwnAnswers()
     {
-      using var phone = new DeviceHost(_server);
-      Checklists.Open(phone);
-      Checklists.Do(phone, "row lstChecklists 1");
-      Checklists.Do(phone, "click btn_submit");
-      Checklists.Do(phone, "row spn_question_selector 4");
-      Checklists.Do(phone, "click btn_submit");
-      Assert.Contains("\"Do not tow: have the coupling repaired first.\"", Checklists.Question(phone));
+      // A first run on the van, left at its third question.
+      using (var phone = new DeviceHost(_server))
+      {
+        Checklists.Open(phone);
+        Checklists.Do(phone, "row lstChecklists 1");
+        Checklists.Do(phone, "click btn_submit");
+        Checklists.Do(phone, "click btn_submit");
+        Checklists.Do(phone, "type edtInput 2.4");
+        Checklists.Do(phone, "click btnSubmit");
+      }
+
+      using (var phone = new DeviceHost(_server))
+      {
+        Checklists.Do(phone, "location 52.37 4.89");
+        Checklists.Do(phone, "tab tabLandingNavigation 2");
+        Checklists.Do(phone, "row lstChecklists 1");
+        Checklists.Do(phone, "dialog Restart");
+        Checklists.Do(phone, "row spn_question_selector 3");
+        Checklists.Do(phone, "click btn_submit");
+        Checklists.Do(phone, "row spn_question_selector 4");
+        Checklists.Do(phone, "click btn_submit");
+        Assert.Contains("\"Do not tow: have the coupling repaired first.\"", Checklists.Question(phone));
+        Checklists.Do(phone, "click btnOption1");
+      }
+
+      var submission = Assert.Single(Checklists.Uploaded(_server));
+      Assert.Equal(4, submission.AssetId);
+      Assert.Equal(401, Assert.Single(submission.Answers).ChecklistQuestionId);
     }
   }
 

@@ -64,6 +64,7 @@ namespace DrataNix.Mobile.Tests
       phone.Send("dialog Mark as Complete");
       var done = phone.Until(s => DeviceHost.View(s, "lstDispatchRequests") == null);
       Assert.Null(DeviceHost.View(done, "DispatchTitle"));
+      Assert.Equal("txtDispatchNoRequests TextView \"No dispatch requests\"", DeviceHost.View(done, "txtDispatchNoRequests"));
       Assert.Equal((byte)DestinationDispatchStateEnum.Completed, request.DestinationDispatchStateId);
     }
   }

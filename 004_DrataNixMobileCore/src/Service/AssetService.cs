@@ -39,6 +39,8 @@ namespace DrataNix.Mobile.Core.Service
             var response = PerformPost($"{apiUrl}v3/asset/{assetId}/details", payload, "application/json", token, null, "Bearer").Result;
             if (response == null || response.ResponseCode == HttpStatusCode.Forbidden)
                 return null;
+            if (response.ResponseCode != HttpStatusCode.OK)
+                throw new Exception(GetErrorMessage(response.Message));
             return JsonConvert.DeserializeObject<Api.Model.v3.AssetDetailed>(response.Message);
         }
 

@@ -404,6 +404,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private async void RestartChecklist(ChecklistTemplateWithQuestions selectedChecklist)
         {
+            ChecklistProvider.DeleteCurrentChecklistProgress(selectedChecklist.ChecklistTemplateId);
             ChecklistProvider.DeleteProgress(selectedChecklist.ChecklistTemplateId);
 
             ChecklistStages startingStage;
