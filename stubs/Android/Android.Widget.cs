@@ -90,7 +90,7 @@ namespace Android.Widget
     {
     }
 
-    // Setting the text raises TextChanged and AfterTextChanged, as the framework's watchers see it.
+    // Setting the text clears the error and raises TextChanged and AfterTextChanged, as the framework's watchers see it.
     public string Text
     {
       get => _text;
@@ -101,6 +101,7 @@ namespace Android.Widget
         _formatted = null;
         if (before == _text)
           return;
+        Error = null;
         TextChanged?.Invoke(this, new TextChangedEventArgs(_text, 0, before.Length, _text.Length));
         AfterTextChanged?.Invoke(this, new AfterTextChangedEventArgs(new SpannableStringBuilder(_text)));
       }

@@ -46,6 +46,9 @@ namespace Android.StandIn
 
     public static Activity CurrentActivity => Activities.LastOrDefault(a => !a.IsFinishing);
 
+    // The dialog in front: the newest of the activity in front, as a dialog belongs to its activity's window.
+    public static Dialog TopDialog => Dialogs.LastOrDefault(d => !(d.Context is Activity activity) || activity == CurrentActivity);
+
     public static void Post(Action action, long delayMillis = 0) => Looper.MainLooper.Post(action, delayMillis);
 
     static Dictionary<string, Type> _types;
@@ -196,7 +199,7 @@ namespace Android.StandIn
     // The host's commands, each run on the main thread.
     public static void Back()
     {
-      if (Dialogs.LastOrDefault() is Dialog dialog)
+      if (TopDialog is Dialog dialog)
       {
         if (dialog.Cancelable)
           dialog.Cancel();
@@ -204,7 +207,7 @@ namespace Android.StandIn
       }
       if (OpenPopup != null)
       {
-        OpenPopup = null;
+        OpenPopup.Dismiss();
         return;
       }
       if (PendingScan != null)

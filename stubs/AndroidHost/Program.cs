@@ -295,7 +295,7 @@ namespace AndroidHost
           return null;
         case "dialogtype":
         {
-          var dialog = Phone.Dialogs.LastOrDefault() ?? throw new HostError("no dialog is open");
+          var dialog = Phone.TopDialog ?? throw new HostError("no dialog is open");
           var input = Views(dialog.Window.DecorView).FirstOrDefault(v => v is EditText || v is DatePicker || v is TimePicker) ?? throw new HostError("the dialog has no input");
           if (input is DatePicker date)
           {
@@ -368,7 +368,7 @@ namespace AndroidHost
     // The views the user sees: the topmost dialog's, or else the current activity's.
     static View Root()
     {
-      if (Phone.Dialogs.LastOrDefault() is Android.App.Dialog dialog)
+      if (Phone.TopDialog is Android.App.Dialog dialog)
         return dialog.Window.DecorView;
       return Phone.CurrentActivity?.Window.DecorView ?? throw new HostError("no activity is showing");
     }
@@ -401,7 +401,7 @@ namespace AndroidHost
         view.PerformClick();
     }
 
-    static AlertDialog Dialog() => Phone.Dialogs.LastOrDefault() as AlertDialog ?? throw new HostError("no dialog is open");
+    static AlertDialog Dialog() => Phone.TopDialog as AlertDialog ?? throw new HostError("no dialog is open");
 
     static bool Matches(IMenuItem item, string name) =>
       item.IsVisible && (Phone.IdName(item.ItemId) == name || string.Equals(item.TitleFormatted, name, StringComparison.OrdinalIgnoreCase));
@@ -460,7 +460,7 @@ namespace AndroidHost
         }
         else
           _lines.Add("activity none");
-        if (Phone.Dialogs.LastOrDefault() is Android.App.Dialog dialog)
+        if (Phone.TopDialog is Android.App.Dialog dialog)
         {
           var alert = dialog as AlertDialog;
           _lines.Add($"dialog {Quote(alert?.Title)} {Quote(alert?.Message)}");
