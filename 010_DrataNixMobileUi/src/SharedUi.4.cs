@@ -48,6 +48,7 @@ namespace DrataNix.Mobile.Ui
                         onOtpRequired(true, isAutoLoginAttempt);
                         break;
                     default:
+                        _userProvider.ClearLastPassword();
                         onError?.Invoke(new UserNotAuthenticatedException(selectedApi.Value.UriMessage));
                         break;
                 }

@@ -70,6 +70,12 @@ namespace DrataNix.Mobile.Tests
     {
       using (var phone = new DeviceHost(_server))
       {
+        // Refused in the region chosen afterwards: back to the login screen, not to the regions.
+        phone.LogIn("bea.both@fleet.example", "not-her-password");
+        phone.Send("row lstSelectApi 0");
+        phone.Send("dialog positive");
+        Assert.Contains("txtPassword EditText \"\"", phone.Screen());
+
         Assert.Contains("dialog \"Authentication Error\" \"The email or password is incorrect.\"", phone.LogIn("anna.driver@northwind.example", "not-her-password"));
         phone.Send("dialog positive");
         var login = phone.Screen();
