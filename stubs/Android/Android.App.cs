@@ -357,7 +357,7 @@ namespace Android.App
     {
     }
 
-    internal string Title { get; private set; }
+    internal string Title { get; private protected set; }
 
     internal string Message { get; private set; }
 

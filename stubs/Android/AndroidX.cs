@@ -2,8 +2,8 @@
 // fragments with their manager and transactions (fragments follow their host's lifecycle),
 // ViewPager with FragmentPagerAdapter, SwipeRefreshLayout, ContextCompat/ActivityCompat
 // (permissions are granted), notifications kept by the phone, default shared preferences
-// kept in a file, DrawableCompat, FileProvider, and a BiometricManager of a device without
-// biometric hardware.
+// kept in a file, DrawableCompat, FileProvider, and the BiometricManager and BiometricPrompt of
+// a fingerprint sensor.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -587,16 +587,108 @@ namespace AndroidX.Preference
 
 namespace AndroidX.Biometric
 {
+  using AndroidX.Fragment.App;
+
   public class BiometricManager : Java.Lang.Object
   {
     public const int BiometricSuccess = 0;
-    public const int BiometricErrorNoHardware = 12;
+    public const int BiometricErrorNoneEnrolled = 11;
 
     public static BiometricManager From(Context context) => new BiometricManager();
 
-    // The device stand-in has no biometric sensor.
-    public int CanAuthenticate() => BiometricErrorNoHardware;
+    // The device stand-in has a fingerprint sensor; it can authenticate once a finger is enrolled.
+    public int CanAuthenticate() => Phone.FingerprintEnrolled ? BiometricSuccess : BiometricErrorNoneEnrolled;
+  }
 
-    public int CanAuthenticate(int authenticators) => BiometricErrorNoHardware;
+  // The system's prompt, shown as a dialog with its title and negative button until a finger the
+  // phone knows is put on the sensor, the negative button is pressed or back cancels it.
+  public class BiometricPrompt : Java.Lang.Object
+  {
+    public const int ErrorHwUnavailable = 1;
+    public const int ErrorUserCanceled = 10;
+    public const int ErrorNoBiometrics = 11;
+    public const int ErrorHwNotPresent = 12;
+    public const int ErrorNegativeButton = 13;
+
+    readonly FragmentActivity _activity;
+    readonly AuthenticationCallback _callback;
+
+    public BiometricPrompt(FragmentActivity activity, AuthenticationCallback callback)
+    {
+      _activity = activity;
+      _callback = callback;
+    }
+
+    public void Authenticate(PromptInfo info) => new PromptDialog(_activity, info, _callback).Show();
+
+    internal class PromptDialog : AlertDialog
+    {
+      readonly AuthenticationCallback _callback;
+
+      public PromptDialog(Context context, PromptInfo info, AuthenticationCallback callback) : base(context)
+      {
+        _callback = callback;
+        Title = info.Title;
+        AddButton(DialogButtonType.Negative, info.NegativeButtonText, (s, e) => callback.OnAuthenticationError(ErrorNegativeButton, new Java.Lang.String(info.NegativeButtonText)));
+        CancelEvent += (s, e) => callback.OnAuthenticationError(ErrorUserCanceled, new Java.Lang.String("Authentication canceled by user."));
+      }
+
+      // An enrolled finger closes the prompt and authenticates; another one fails and the prompt stays.
+      public void Touch(bool enrolled)
+      {
+        if (!enrolled)
+        {
+          _callback.OnAuthenticationFailed();
+          return;
+        }
+        Dismiss();
+        _callback.OnAuthenticationSucceeded(new AuthenticationResult());
+      }
+    }
+
+    public class PromptInfo : Java.Lang.Object
+    {
+      internal string Title { get; private set; }
+
+      internal string NegativeButtonText { get; private set; }
+
+      public class Builder : Java.Lang.Object
+      {
+        readonly PromptInfo _info = new PromptInfo();
+
+        public Builder SetTitle(string title)
+        {
+          _info.Title = title;
+          return this;
+        }
+
+        public Builder SetNegativeButtonText(string text)
+        {
+          _info.NegativeButtonText = text;
+          return this;
+        }
+
+        public PromptInfo Build() => _info;
+      }
+    }
+
+    public class AuthenticationResult : Java.Lang.Object
+    {
+    }
+
+    public abstract class AuthenticationCallback : Java.Lang.Object
+    {
+      public virtual void OnAuthenticationError(int errorCode, Java.Lang.ICharSequence errString)
+      {
+      }
+
+      public virtual void OnAuthenticationFailed()
+      {
+      }
+
+      public virtual void OnAuthenticationSucceeded(AuthenticationResult result)
+      {
+      }
+    }
   }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the phone itself: what the Android system keeps for the app (the installed
 // package and its resources, the activity stack, dialogs, toasts, notifications, intents
 // handed to other apps) and what the device host hands it (camera picture, scanned code,
-// position, push messages, signature).
+// position, push messages, signature, a finger on the sensor).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -41,6 +41,9 @@ namespace Android.StandIn
 
     // The position the host gave with its location command; null until then.
     public static (double Latitude, double Longitude)? Location { get; set; }
+
+    // The fingerprint sensor: whether the host's start enrolled a finger.
+    public static bool FingerprintEnrolled { get; set; }
 
     public static string FirebaseToken { get; } = Guid.NewGuid().ToString("N");
 
@@ -234,6 +237,13 @@ namespace Android.StandIn
       File.Copy(imageFile, output, true);
       caller.PerformActivityResult(code, Result.Ok, null);
       caller.PerformResume();
+    }
+
+    // A finger on the sensor of the open biometric prompt: the enrolled one, or another.
+    public static void Finger(bool enrolled)
+    {
+      var prompt = TopDialog as AndroidX.Biometric.BiometricPrompt.PromptDialog ?? throw new InvalidOperationException("no biometric prompt is open");
+      prompt.Touch(enrolled && FingerprintEnrolled);
     }
 
     public static void Scan(string text, ZXing.BarcodeFormat format)

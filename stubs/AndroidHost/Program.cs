@@ -41,6 +41,8 @@ namespace AndroidHost
           var pair = args[++i].Split('=', 2);
           meta[pair[0]] = pair[1];
         }
+        else if (args[i] == "--fingerprint")
+          Phone.FingerprintEnrolled = true;
         else
           manifestPath = args[i];
       }
@@ -351,6 +353,11 @@ namespace AndroidHost
           Phone.Scan(words.Length > 1 && rest.EndsWith(" " + format) ? rest.Substring(0, rest.Length - format.ToString().Length - 1) : rest, format);
           return null;
         }
+        case "finger":
+          if (!(Phone.TopDialog is AndroidX.Biometric.BiometricPrompt.PromptDialog))
+            throw new HostError("no biometric prompt is open");
+          Phone.Finger(rest != "other");
+          return null;
         case "location":
           Phone.Location = (double.Parse(words[0], CultureInfo.InvariantCulture), double.Parse(words[1], CultureInfo.InvariantCulture));
           return null;

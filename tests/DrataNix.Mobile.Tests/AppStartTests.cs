@@ -213,4 +213,50 @@ namespace DrataNix.Mobile.Tests
         Assert.Equal("LoginActivity", DeviceHost.Activity(phone.Screen()));
     }
   }
+
+  public class BiometricLoginTests : IDisposable
+  {
+    readonly TestServer _server = new TestServer();
+
+    public void Dispose() => _server.Dispose();
+
+    // A phone with an enrolled finger: switched on in the settings with the finger, biometric login
+    // takes only that finger after a sign-out and prompts at the next start until it is switched off.
+    [Fact]
+    public void TheEnrolledFingerLogsInAfterASignOutAndAtTheNextStartUntilSwitchedOff()
+    {
+      using (var phone = new DeviceHost(_server, "--fingerprint"))
+      {
+        phone.SignInToNorthwind();
+        phone.Send("tab tabLandingNavigation 4");
+        phone.Until("btnTroubleshoot");
+        phone.Send("click swtBiometrics");
+        Assert.Contains("dialog \"Biometric login\"", phone.Screen());
+        phone.Send("finger");
+        Assert.Contains("swtBiometrics Switch \"Biometric login\" checked", phone.Screen());
+
+        phone.Send("menu Sign Out");
+        phone.Send("click btnBiometric");
+        phone.Send("finger other");
+        var refused = phone.Screen();
+        Assert.Equal("LoginActivity", DeviceHost.Activity(refused));
+        Assert.Contains("dialog \"Biometric login\"", refused);
+        phone.Send("finger");
+        Assert.Equal("LandingPageActivity", DeviceHost.Activity(phone.Screen()));
+        phone.Send("menu Sign Out");
+      }
+
+      using (var phone = new DeviceHost(_server, "--fingerprint"))
+      {
+        Assert.Contains("dialog \"Biometric login\"", phone.Screen());
+        phone.Send("finger");
+        phone.Send("tab tabLandingNavigation 4");
+        phone.Until("btnTroubleshoot");
+        phone.Send("click swtBiometrics");
+        phone.Send("dialog Yes");
+        phone.Send("menu Sign Out");
+        Assert.Contains("btnBiometric TextView \"Login with biometrics\" gone", phone.Screen());
+      }
+    }
+  }
 }

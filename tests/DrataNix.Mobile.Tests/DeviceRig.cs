@@ -16,7 +16,7 @@ namespace DrataNix.Mobile.Tests
     readonly Process _process;
     readonly BlockingCollection<string> _output = new BlockingCollection<string>();
 
-    public DeviceHost(TestServer server)
+    public DeviceHost(TestServer server, params string[] options)
     {
       // The host is built beside the tests, in the same configuration: bin/<configuration>/<framework>.
       var framework = new DirectoryInfo(AppContext.BaseDirectory);
@@ -28,7 +28,7 @@ namespace DrataNix.Mobile.Tests
         "--data", server.PhoneFolder,
         "--meta", $"ApiDiscoveryUrl={server.Address}/regions",
         "--meta", $"GeocodingUrl={server.Address}/geocode/json?address="
-      })
+      }.Concat(options))
         info.ArgumentList.Add(argument);
       _process = Process.Start(info);
       _process.OutputDataReceived += (s, e) =>

@@ -1,6 +1,8 @@
 using System;
 using Android.Content;
 using AndroidX.Biometric;
+using AndroidX.Fragment.App;
+using Java.Lang;
 using DrataNix.Mobile.Core.Providers.Interface;
 using Unity;
 
@@ -35,10 +37,15 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
             return string.IsNullOrEmpty(UserProvider.GetPasswordForBiometrics()) ? BiometricType.Available : BiometricType.Enabled;
         }
 
-        // Only a phone with a biometric sensor can prompt; without one the caller hears that biometrics are unavailable.
+        // Prompts for the user's biometrics; the prompt's outcome goes to the callback of its kind.
         public void AuthenticateWithBiometry(Action onSuccess, Action onUnavailable, Action onFailed, Action onCancelled, string cancelText = "Cancel")
         {
-            onUnavailable?.Invoke();
+            var promptInfo = new BiometricPrompt.PromptInfo.Builder()
+                .SetTitle("Biometric login")
+                .SetNegativeButtonText(cancelText)
+                .Build();
+
+            new BiometricPrompt((FragmentActivity)_context, new AuthenticationCallback(onSuccess, onUnavailable, onFailed, onCancelled)).Authenticate(promptInfo);
         }
 
         // Keeps the password of biometric login current after a login with credentials, then carries on.
@@ -50,6 +57,47 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
             }
 
             onComplete?.Invoke();
+        }
+
+        // A single failed attempt leaves the prompt open; only its end reaches the caller.
+        private class AuthenticationCallback : BiometricPrompt.AuthenticationCallback
+        {
+            private readonly Action _onSuccess;
+            private readonly Action _onUnavailable;
+            private readonly Action _onFailed;
+            private readonly Action _onCancelled;
+
+            public AuthenticationCallback(Action onSuccess, Action onUnavailable, Action onFailed, Action onCancelled)
+            {
+                _onSuccess = onSuccess;
+                _onUnavailable = onUnavailable;
+                _onFailed = onFailed;
+                _onCancelled = onCancelled;
+            }
+
+            public override void OnAuthenticationSucceeded(BiometricPrompt.AuthenticationResult result)
+            {
+                _onSuccess?.Invoke();
+            }
+
+            public override void OnAuthenticationError(int errorCode, ICharSequence errString)
+            {
+                switch (errorCode)
+                {
+                    case BiometricPrompt.ErrorNegativeButton:
+                    case BiometricPrompt.ErrorUserCanceled:
+                        _onCancelled?.Invoke();
+                        break;
+                    case BiometricPrompt.ErrorHwUnavailable:
+                    case BiometricPrompt.ErrorHwNotPresent:
+                    case BiometricPrompt.ErrorNoBiometrics:
+                        _onUnavailable?.Invoke();
+                        break;
+                    default:
+                        _onFailed?.Invoke();
+                        break;
+                }
+            }
         }
     }
 }
