@@ -208,6 +208,37 @@ namespace DrataNix.Mobile.Tests
     }
   }
 
+  public class ChecklistInspectionTests : IDisposable
+  {
+    readonly TestServer _server = new TestServer();
+
+    public void Dispose() => _server.Dispose();
+
+    // The seed's inspection from its documents to its summary: each of its questions has a screen.
+    [Fact]
+    public void TheWholeVehicleInspectionIsAnsweredForTheChosenTruckAndUploaded()
+    {
+      var picture = Checklists.Picture(_server);
+      using (var phone = new DeviceHost(_server))
+      {
+        Checklists.Open(phone);
+        foreach (var command in new[] { "row lstChecklists 2", "dialog Download", "click btnNext", "row spn_question_selector 1", "click btn_submit", "click btnOption1", "click btnOption3",
+                   "type edtInput 120500", "click btnSubmit", "type edtInput Windscreen chipped", "click btnSubmit", "click btnOption2",
+                   "click btnOpenCameraOrSignature", "camera " + picture, "click btnSubmit", "click btnOption2", "click btnOpenCameraOrSignature", "sign", "click BtnConfirm", "click btnSubmit" })
+          Checklists.Do(phone, command);
+        Assert.Contains("\"Checklist has been successfully completed\"", Checklists.Question(phone));
+        Checklists.Do(phone, "click btnOption1");
+      }
+
+      var submission = Assert.Single(Checklists.Uploaded(_server));
+      Assert.Equal((11, 1, 2), (submission.ChecklistTemplateId, submission.UserId, submission.AssetId));
+      // The walk-around is only read: it has no answer.
+      Assert.Equal(new[] { 102, 103, 104, 105, 106, 107, 108 }, submission.Answers.Select(a => a.ChecklistQuestionId).OrderBy(i => i));
+      Assert.Equal(new object[] { true, 120500.0, "Windscreen chipped", "Half", "True", true }, new[] { 102, 103, 104, 105, 107, 108 }.Select(q => Checklists.Answer(submission, q)).ToArray());
+      Checklists.AssertPhoto(_server, Checklists.Answer(submission, 106));
+    }
+  }
+
   public class ChecklistBarcodeTests : IDisposable
   {
     readonly TestServer _server = new TestServer();
