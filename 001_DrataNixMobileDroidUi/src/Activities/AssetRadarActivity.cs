@@ -96,7 +96,8 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
         public override void OnBackPressed()
         {
-            _compass.ToggleCompass();
+            if (!_locationFailure)
+                _compass.ToggleCompass();
 
             var intent = new Intent(this, typeof(AssetRadarActivity));
             intent.PutExtra("SerializedParameter", JsonConvert.SerializeObject(_asset));
