@@ -154,6 +154,11 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 return;
             }
 
+            if (_checklistQuestion == null)
+            {
+                return;
+            }
+
             _txtQuestionType.Text = "Question";
             _txtQuestion.Text = _checklistQuestion.Text;
 
