@@ -78,6 +78,11 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             _lytInputLayout = FindViewById<TextInputLayout>(Resource.Id.textInputLayout);
             
             ParseChecklistQuestion();
+            if (_checklistQuestion == null)
+            {
+                return;
+            }
+
             SetupUi();
         }
 
@@ -155,7 +160,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             
             if (_numberConfiguration != null && _numberConfiguration.AllowNA)
             {
-                _txtToolbarSubmit.Visibility = ViewStates.Visible;
+                _txtToolbarSubmit.Visibility = ViewStates.Gone;
                 _btnSkip.Visibility = ViewStates.Visible;
             }
             else if (_textConfiguration != null && _textConfiguration.AllowNA)
@@ -294,8 +299,12 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
             if (_textConfiguration != null)
             {
-                SaveChecklistAnswer(_edtInput.Text, _textConfiguration.SeverityIfAnswered);
-                hasCriticalFailure = _textConfiguration.SeverityIfAnswered == ChecklistSeverityFlags.CriticalFailure;
+                var isAnswered = !string.IsNullOrWhiteSpace(_edtInput.Text);
+                var textSeverity = isAnswered
+                    ? _textConfiguration.SeverityIfAnswered
+                    : _textConfiguration.GetSeverityForAnswer(null);
+                SaveChecklistAnswer(isAnswered ? _edtInput.Text : null, textSeverity);
+                hasCriticalFailure = isAnswered && textSeverity == ChecklistSeverityFlags.CriticalFailure;
             }
             else if (_numberConfiguration != null 
                      && decimal.TryParse(_edtInput.Text.Replace(" ", string.Empty), NumberStyles.Number, 
