@@ -77,6 +77,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             _btnSkip = FindViewById<MaterialButton>(Resource.Id.btnSkip);
 
             ParseChecklistQuestion();
+            if (_checklistQuestion == null) return;
             SetupUi();
         }
 
@@ -152,7 +153,10 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                     ? MaxResizeImage(bitmapImage, 1920, 1080)
                     : MaxResizeImage(bitmapImage, 1280, 720);
 
-                bitmapImage.Recycle();
+                if (!ReferenceEquals(bitmapImage, _capturedImage))
+                {
+                    bitmapImage.Recycle();
+                }
 
                 //rotate images
                 var matrix = new Matrix();
@@ -220,7 +224,10 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
         {
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
 
-            btnOpenCamera_Click(null, null);
+            if (grantResults.Length > 0 && grantResults.All(r => r == Permission.Granted))
+            {
+                btnOpenCamera_Click(null, null);
+            }
         }
 
         private void SetupUi()
