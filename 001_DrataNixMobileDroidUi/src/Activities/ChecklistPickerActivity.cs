@@ -154,7 +154,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 _txtQuestion.Text = "Please select the Asset from the list that this checklist applies to:";
 
                 var lastAssetSelection = ChecklistProvider.GetLastAsset();
-                if (lastAssetSelection != null && _assets.Any(a => a.Id == lastAssetSelection.Id))
+                if (lastAssetSelection != null && _assets != null && _assets.Any(a => a.Id == lastAssetSelection.Id))
                 {
                     _selectedAsset = lastAssetSelection;
                     _spnSelector.SetSelection(_assets.IndexOf(_assets.FirstOrDefault(a => a.Id == _selectedAsset.Id)));
@@ -177,7 +177,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             else
             {
                 _txtQuestionType.Text = "Question";
-                _txtQuestion.Text = _checklistQuestion.Text;
+                _txtQuestion.Text = _checklistQuestion?.Text;
             }
         }
 
