@@ -142,7 +142,11 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 var pushNotification = NotificationManager.GetAnyPendingNotification();
                 if (pushNotification != null)
                 {
-                    SharedUi.Api = _usedApiList.First(api => api.Code.Equals(pushNotification.Value.Value.ServerCode, StringComparison.OrdinalIgnoreCase));
+                    var matchingApi = _usedApiList.FirstOrDefault(api => api.Code.Equals(pushNotification.Value.Value.ServerCode, StringComparison.OrdinalIgnoreCase));
+                    if (matchingApi != null)
+                    {
+                        SharedUi.Api = matchingApi;
+                    }
                 }
             }
 
