@@ -95,7 +95,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities {
             _projects = _organisationInfo.Projects;
             _tripTypes = _organisationInfo.TripTypes;
 
-            _decimalValueSpecifier = "{0:#" + _user.GroupSeparator + "##0" + _user.DecimalSeparator + "00}";
+            _decimalValueSpecifier = "{0:#,##0.00}";
 
             _toolbar = FindViewById<Toolbar>(Resource.Id.toolbar);
             _txtToolbarTitle = FindViewById<TextView>(Resource.Id.txtToolbarTitle);
@@ -187,9 +187,9 @@ namespace DrataNix.Mobile.Droid.Ui.Activities {
 
                 if (_trip.DistanceMeters != null) {
                     if (_user.UseImperialDistance) {
-                        _txtDistance.Text = (_trip.DistanceMeters > 0 ? $"{String.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, (_trip.DistanceMeters * 0.00062137))} mi" : "0 mi");    
+                        _txtDistance.Text = (_trip.DistanceMeters > 0 ? $"{String.Format(new NumberFormatInfo { NumberGroupSeparator = $"{_user.GroupSeparator}", NumberDecimalSeparator = $"{_user.DecimalSeparator}" }, _decimalValueSpecifier, (_trip.DistanceMeters * 0.00062137))} mi" : "0 mi");    
                     } else {
-                        _txtDistance.Text = (_trip.DistanceMeters > 0 ? $"{String.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, (_trip.DistanceMeters * 0.001))} km" : "0 km");
+                        _txtDistance.Text = (_trip.DistanceMeters > 0 ? $"{String.Format(new NumberFormatInfo { NumberGroupSeparator = $"{_user.GroupSeparator}", NumberDecimalSeparator = $"{_user.DecimalSeparator}" }, _decimalValueSpecifier, (_trip.DistanceMeters * 0.001))} km" : "0 km");
                     }
                     
                 } else {
@@ -211,16 +211,18 @@ namespace DrataNix.Mobile.Droid.Ui.Activities {
                 _edtComment.Text = _trip.Comment;
                 _edtComment.EditorAction += edtComment_OnEditorAction;
 
-                SharedUi.LoadAssetTrips(
-                    this,
-                    Xamarin.Essentials.Connectivity.NetworkAccess == Xamarin.Essentials.NetworkAccess.Internet,
-                    _asset.Id,
-                    DateTime.UtcNow.AddHours(-Time.HoursInMonth),
-                    DateTime.UtcNow,
-                    false,
-                    LoadAssetTrips_onError,
-                    LoadAssetTrips_onLoaded
-                );
+                if (_asset != null) {
+                    SharedUi.LoadAssetTrips(
+                        this,
+                        Xamarin.Essentials.Connectivity.NetworkAccess == Xamarin.Essentials.NetworkAccess.Internet,
+                        _asset.Id,
+                        DateTime.UtcNow.AddHours(-Time.HoursInMonth),
+                        DateTime.UtcNow,
+                        false,
+                        LoadAssetTrips_onError,
+                        LoadAssetTrips_onLoaded
+                    );
+                }
 
                 // project selection
                 if (UserProvider.CanAccessProjects() && OrganisationProvider.HasProjectFunctionality() && _projects.Count > 0) {
@@ -440,7 +442,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities {
                 builder.Include(tripEnd.Position);
                 
             }
-            else if (_tripPoints != null && _tripPoints.Length > 0) { // add an asset icon if trip is currently running
+            else if (_tripPoints != null && _tripPoints.Length > 0 && _asset != null) { // add an asset icon if trip is currently running
                 var lastPointOfTrip = _tripPoints.Last();
             
                 var tripAssetPosition = new LatLng(lastPointOfTrip[0], lastPointOfTrip[1]);
