@@ -23,6 +23,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
         private readonly User _user;
         private readonly string _integerValueSpecifier;
         private readonly string _decimalValueSpecifier;
+        private readonly NumberFormatInfo _numberFormat;
         private IOrganisationProvider _organisationProvider;
         private IUserProvider _userProvider;
 
@@ -38,8 +39,11 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             _context = context;
             _list = list;
             _user = user;
-            _decimalValueSpecifier = "{0:#" + _user.GroupSeparator + "##0" + _user.DecimalSeparator + "00}";
-            _integerValueSpecifier = "{0:#" + _user.GroupSeparator + "##0" + _user.DecimalSeparator + "##}";
+            _numberFormat = (NumberFormatInfo)CultureInfo.InvariantCulture.NumberFormat.Clone();
+            _numberFormat.NumberGroupSeparator = _user.GroupSeparator.ToString();
+            _numberFormat.NumberDecimalSeparator = _user.DecimalSeparator.ToString();
+            _decimalValueSpecifier = "{0:#,##0.00}";
+            _integerValueSpecifier = "{0:#,##0.##}";
         }
 
         public override int Count
@@ -90,7 +94,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             }
 
             holder.Time.Text = assetExpense.DateUtc.ToLocalTime().ToString("HH:mm");
-            holder.Amount.Text = string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier,
+            holder.Amount.Text = string.Format(_numberFormat, _decimalValueSpecifier,
                 assetExpense.Amount);
             holder.Type.Text = assetExpense.ExpenseTypeName;
 
@@ -106,7 +110,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             if (assetExpense.OdometerMeters.ToString().Length > 0)
             {
-                holder.Odometer.Text = string.Format(CultureInfo.InvariantCulture, _integerValueSpecifier,
+                holder.Odometer.Text = string.Format(_numberFormat, _integerValueSpecifier,
                                            Units.ConvertFromMeters(assetExpense.OdometerMeters.GetValueOrDefault(), _user.UseImperialDistance)) +
                                        (_user.UseImperialDistance ? " mi" : " km");
                 holder.OdometerLayout.Visibility = ViewStates.Visible;
@@ -167,7 +171,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                 holder = (HeaderViewHolder)convertView.Tag;
             }
 
-            var date = _list[position].DateUtc;
+            var date = _list[position].DateUtc.ToLocalTime();
             holder.Date.Text = string.Format("{0} {1} {2} {3}", date.DayOfWeek, date.Day,
                 date.ToString("MMM", CultureInfo.InvariantCulture), date.Year);
             return convertView;
@@ -176,7 +180,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
         public long GetHeaderId(int position)
         {
             //day and month
-            return _list[position].DateUtc.ToShortDateString().GetHashCode();
+            return _list[position].DateUtc.ToLocalTime().ToShortDateString().GetHashCode();
         }
 
         public int GetPositionForSection(int section)
@@ -242,13 +246,13 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             var sectionIndices = new List<int>();
 
             //days
-            var lastDate = _list[0].DateUtc.ToShortDateString();
+            var lastDate = _list[0].DateUtc.ToLocalTime().ToShortDateString();
 
             sectionIndices.Add(0);
 
             for (var i = 1; i < _list.Count; i++)
             {
-                var date = _list[i].DateUtc.ToShortDateString();
+                var date = _list[i].DateUtc.ToLocalTime().ToShortDateString();
 
                 if (date != lastDate)
                 {
@@ -270,7 +274,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             var dates = new Java.Lang.Object[_sectionIndices.Length];
 
             for (var i = 0; i < _sectionIndices.Length; i++)
-                dates[i] = _list[_sectionIndices[i]].DateUtc.ToShortDateString();
+                dates[i] = _list[_sectionIndices[i]].DateUtc.ToLocalTime().ToShortDateString();
 
             return dates;
         }
