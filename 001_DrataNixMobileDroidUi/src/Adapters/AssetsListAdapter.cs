@@ -166,7 +166,22 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
         public void Filter(string filter)
         {
             _filteredList = (_list ?? new List<Asset>()).Where(x => x.Name.ToLower().Contains(filter.ToLower())).ToList();
+            BuildSectionIndex();
             NotifyDataSetChanged();
+        }
+
+        private void BuildSectionIndex()
+        {
+            _alphaIndex = new Dictionary<string, int>();
+            for (int i = 0; i < _filteredList.Count; i++)
+            {
+                string element = _filteredList[i].Name.ElementAt(0).ToString().ToUpper();
+                if (!_alphaIndex.ContainsKey(element))
+                    _alphaIndex.Add(element, i);
+            }
+
+            _assetSections = _alphaIndex.Keys.ToArray();
+            _sectionsObjects = System.Array.ConvertAll(_assetSections, section => (Java.Lang.Object)section);
         }
 
         public int GetPositionForSection(int section)
