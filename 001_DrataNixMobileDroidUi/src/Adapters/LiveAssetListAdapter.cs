@@ -168,7 +168,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             _combinedList = SortList(_combinedList);
 
-            Filter(filter);
+            Filter(filter, geoFences != null);
 
             NotifyDataSetChanged();
         }
