@@ -199,7 +199,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             }
 
             _combinedList = SortList(_combinedList);
-            Filter(filter);
+            Filter(filter, geoFences?.Count > 0);
 
             NotifyDataSetChanged();
         }
