@@ -31,6 +31,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
         private bool _hasMultipleAssets;
         private readonly User _user;
         private readonly string _decimalValueSpecifier;
+        private readonly NumberFormatInfo _numberFormat;
 
         private ITripProvider _tripProvider;
         private IUserProvider _userProvider;
@@ -69,7 +70,12 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             _context = context;
             _isDriverTrips = isDriverTrips;
             _user = UserProvider.GetAuthenticatedUser();
-            _decimalValueSpecifier = "{0:#" + _user.GroupSeparator + "##0" + _user.DecimalSeparator + "##}";
+            _decimalValueSpecifier = "{0:#,##0.##}";
+            _numberFormat = new NumberFormatInfo
+            {
+                NumberGroupSeparator = _user.GroupSeparator.ToString(),
+                NumberDecimalSeparator = _user.DecimalSeparator.ToString()
+            };
             if (_isDriverTrips && trips.Count > 0)
             {
                 var initialAssetId = trips.ElementAt(0).AssetId;
@@ -88,6 +94,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                     _context.LogExceptionAndSignOut(e);
                 });
                 
+                SortTripList(new List<Trip>());
                 return;
             }
 
@@ -156,11 +163,11 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             if (_user.UseImperialDistance)
             {
-                holder.Distance.Text = string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, item.DistanceMeters * 0.00062137) + " mi";
+                holder.Distance.Text = string.Format(_numberFormat, _decimalValueSpecifier, item.DistanceMeters * 0.00062137) + " mi";
             }
             else
             {
-                holder.Distance.Text = string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, item.DistanceMeters * 0.001) + " km";
+                holder.Distance.Text = string.Format(_numberFormat, _decimalValueSpecifier, item.DistanceMeters * 0.001) + " km";
             }
 
             if (!_isDriverTrips)
@@ -255,11 +262,11 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             int dayDistance = _tripList.Where(t => t.StartTimeUtc.ToLocalTime().ToShortDateString() == date.ToShortDateString()).Sum(t => t.DistanceMeters ?? 0);
             if (_user.UseImperialDistance)
             {
-                holder.Distance.Text = string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, dayDistance * 0.00062137) + " mi";
+                holder.Distance.Text = string.Format(_numberFormat, _decimalValueSpecifier, dayDistance * 0.00062137) + " mi";
             }
             else
             {
-                holder.Distance.Text = string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, dayDistance * 0.001) + " km";
+                holder.Distance.Text = string.Format(_numberFormat, _decimalValueSpecifier, dayDistance * 0.001) + " km";
             }
             holder.DistanceImage.Visibility = ViewStates.Visible;
 
