@@ -299,8 +299,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
         private void SetupUi()
         {
             //Retrieve current activity
-            if (ParentContext == null)
-                ParentContext = (BaseActivity)CrossCurrentActivity.Current.Activity;
+            ParentContext = (BaseActivity)Activity ?? (BaseActivity)CrossCurrentActivity.Current.Activity;
 
             //Clear toolbar count (if set by previous activity)
             ((AssetTripsActivity)ParentContext).ToolbarCount = null;
