@@ -59,6 +59,11 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
 		public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
 		{
+			if (ParentContext == null)
+			{
+				ParentContext = (BaseActivity)Activity;
+			}
+
 			Platform.Init(ParentContext, savedInstanceState);
 
 			var view = inflater.Inflate(Resource.Layout.fragment_checklists, container, false);
