@@ -107,7 +107,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             RenderResult(true, false);
 
             // get the driver Id
-            if (!_user.DriverId.HasValue)
+            var user = _user ?? UserProvider.GetAuthenticatedUser();
+            if (!user.DriverId.HasValue)
             {
                 PlatformUi.ShowInformation(ParentContext, "You don't appear to be a driver", "Error");
                 return;
@@ -116,7 +117,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             // we need to refresh the trips from the server
             SharedUi.LoadDriverTrips(ParentContext,
                 Connectivity.NetworkAccess == NetworkAccess.Internet,
-                _user.DriverId.Value,
+                user.DriverId.Value,
                 DateTime.UtcNow.AddHours(-Time.HoursInMonth), DateTime.UtcNow,
                 forceRefresh, RefreshDriverTrips_onError, RefreshDriverTrips_onLoaded
             );
