@@ -340,6 +340,10 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             if (fcmToken != null)
             {
                 //We do this for them
+                if (!_swtEnabledStatus.Checked)
+                {
+                    _pendingUpdates |= PushNotificationTypes.Organisation;
+                }
                 _isNotificationsEnabled = true;
                 _swtEnabledStatus.Checked = true;
 
