@@ -409,7 +409,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
                     _mapIntentUnavailable = true;
                 }
 
-                return true;
+                return !_mapIntentUnavailable;
             }
             catch (Exception ex)
             {
