@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Android.App;
 using Firebase.Messaging;
@@ -167,7 +168,7 @@ namespace DrataNix.Mobile.Droid.Ui.Services
 
         private static double? ProcessDictionaryPairDouble(IDictionary<string, string> data, string key)
         {
-            return data.TryGetValue(key, out var value) ? double.TryParse(value, out var valueDouble) ? valueDouble : (double?)null : null;
+            return data.TryGetValue(key, out var value) ? double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var valueDouble) ? valueDouble : (double?)null : null;
         }
 
         #endregion Methods
