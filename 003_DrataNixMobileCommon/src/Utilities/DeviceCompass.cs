@@ -25,6 +25,8 @@ namespace DrataNix.Mobile.Common.Utilities
         }
         else
         {
+          Compass.ReadingChanged -= Compass_ReadingChanged;
+          Compass.ReadingChanged += Compass_ReadingChanged;
           Compass.Start(Speed,
                         true);
         }
