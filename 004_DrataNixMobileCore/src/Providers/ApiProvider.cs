@@ -156,7 +156,10 @@ namespace DrataNix.Mobile.Core.Providers
                 _queryLock.EnterWriteLock();
                 try
                 {
-                    _apiDetails.LastLoadUtc = DateTime.UtcNow.AddMinutes(-minutes);
+                    if (_apiDetails != null)
+                    {
+                        _apiDetails.LastLoadUtc = DateTime.UtcNow.AddMinutes(-minutes);
+                    }
                 }
                 finally
                 {
@@ -182,60 +185,69 @@ namespace DrataNix.Mobile.Core.Providers
 
         public async Task<IList<ApiDetail>> GetPossibleApiEndpointsAsync(int? partnerId = null, bool forceRefresh = false)
         {
-            _queryLock.EnterUpgradeableReadLock();
+            bool updateRequired;
+            _queryLock.EnterReadLock();
             try
             {
-                if (UpdateRequired(forceRefresh))
+                updateRequired = UpdateRequired(forceRefresh);
+            }
+            finally
+            {
+                _queryLock.ExitReadLock();
+            }
+
+            if (updateRequired)
+            {
+                ApiDetail[] results;
+                try
                 {
-                    _queryLock.EnterWriteLock();
-                    try
-                    {
-                        if (UpdateRequired(forceRefresh))
-                        {
-                            ApiDetail[] results;
-                            try
-                            {
-                                results = await _apiService.GetApiDetailsAsync(partnerId);
-                                LastUpdateFailed = false;
-                            }
-                            catch (Exception)
-                            {
-                                LastUpdateFailed = true;
-                                return _apiDetails?.ApiDetails;
-                            }
-                            if (results != null && results.Length > 0)
-                            {
-                                results = results.OrderBy(api => api.Name).ToArray();
-                                var lastApiEndpoints = new ApiDetailList
-                                {
-                                    LastLoadUtc = DateTime.UtcNow,
-                                    ApiDetails = results
-                                };
-                                SetLastApiEndpoints(lastApiEndpoints);
-                            }
-                            else
-                            {
-                                // something went wrong while querying for endpoints, set list to have a minimum time that has passed
-                                var lastApiEndpoints = new ApiDetailList()
-                                {
-                                    LastLoadUtc = DateTime.MinValue,
-                                    ApiDetails = new ApiDetail[0]
-                                };
-                                SetLastApiEndpoints(lastApiEndpoints);
-                            }
-                        }
-                    }
-                    finally
-                    {
-                        _queryLock.ExitWriteLock();
-                    }
+                    results = await _apiService.GetApiDetailsAsync(partnerId);
+                    LastUpdateFailed = false;
+                }
+                catch (Exception)
+                {
+                    LastUpdateFailed = true;
+                    return _apiDetails?.ApiDetails;
                 }
 
+                _queryLock.EnterWriteLock();
+                try
+                {
+                    if (results != null && results.Length > 0)
+                    {
+                        results = results.OrderBy(api => api.Name).ToArray();
+                        var lastApiEndpoints = new ApiDetailList
+                        {
+                            LastLoadUtc = DateTime.UtcNow,
+                            ApiDetails = results
+                        };
+                        SetLastApiEndpoints(lastApiEndpoints);
+                    }
+                    else
+                    {
+                        // something went wrong while querying for endpoints, set list to have a minimum time that has passed
+                        var lastApiEndpoints = new ApiDetailList()
+                        {
+                            LastLoadUtc = DateTime.MinValue,
+                            ApiDetails = new ApiDetail[0]
+                        };
+                        SetLastApiEndpoints(lastApiEndpoints);
+                    }
+                }
+                finally
+                {
+                    _queryLock.ExitWriteLock();
+                }
+            }
+
+            _queryLock.EnterReadLock();
+            try
+            {
                 return _apiDetails?.ApiDetails;
             }
             finally
             {
-                _queryLock.ExitUpgradeableReadLock();
+                _queryLock.ExitReadLock();
             }
         }
 
