@@ -19,6 +19,8 @@ namespace DrataNix.Mobile.Core.Providers
         private List<AssetExpense> _assetExpenses;
         private AssetExpense _assetExpense;
         private Model.Asset _asset;
+        private DateTime _expensesStartDateUtc;
+        private DateTime _expensesEndDateUtc;
 
         public AssetExpenseProvider(IAssetExpenseService assetExpenseService, AssetService assetService, IUserProvider userProvider,
             IOrganisationProvider organisationProvider, ILogger logger) : base(logger)
@@ -40,10 +42,13 @@ namespace DrataNix.Mobile.Core.Providers
                 throw new Exception("No organisation has been selected");
             }
 
-            if (forceRefresh || _assetExpenses == null || _assetExpenses.Count == 0 || _assetExpenses[0].AssetId != assetId)
+            if (forceRefresh || _assetExpenses == null || _assetExpenses.Count == 0 || _assetExpenses[0].AssetId != assetId
+                || _expensesStartDateUtc != startDateUtc || _expensesEndDateUtc != endDateUtc)
             {
                 _assetExpenses = _assetExpenseService.ExpensesGet(assetId, startDateUtc, endDateUtc,
                     _userProvider.GetAccessToken(), _userProvider.GetApiUrl());
+                _expensesStartDateUtc = startDateUtc;
+                _expensesEndDateUtc = endDateUtc;
             }
 
             return _assetExpenses;
