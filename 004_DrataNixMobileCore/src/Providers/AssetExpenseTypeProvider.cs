@@ -14,6 +14,7 @@ namespace DrataNix.Mobile.Core.Providers
         private readonly IOrganisationProvider _organisationProvider;
 
         private List<AssetExpenseType> _assetExpenseTypes;
+        private object _assetExpenseTypesOrganisationId;
 
         public AssetExpenseTypeProvider(IAssetExpenseTypeService assetExpenseTypeService, IUserProvider userProvider, IOrganisationProvider organisationProvider)
         {
@@ -33,10 +34,12 @@ namespace DrataNix.Mobile.Core.Providers
                 throw new Exception("No organisation has been selected");
             }
 
-            if (_assetExpenseTypes == null || _assetExpenseTypes.Count == 0)
+            var organisationId = ((Api.Model.Organisation)_organisationProvider.GetCurrentOrganisation()).Id;
+            if (_assetExpenseTypes == null || _assetExpenseTypes.Count == 0 || !Equals(_assetExpenseTypesOrganisationId, organisationId))
             {
-                _assetExpenseTypes = _assetExpenseTypeService.ExpenseTypesGet(((Api.Model.Organisation)_organisationProvider.GetCurrentOrganisation()).Id,
+                _assetExpenseTypes = _assetExpenseTypeService.ExpenseTypesGet(organisationId,
                         _userProvider.GetAccessToken(), _userProvider.GetApiUrl());
+                _assetExpenseTypesOrganisationId = organisationId;
             }
 
             return _assetExpenseTypes;
