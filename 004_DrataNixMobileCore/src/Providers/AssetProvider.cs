@@ -65,7 +65,8 @@ namespace DrataNix.Mobile.Core.Providers {
                 _assetClient.Save(userId, new Common.Models.Asset {
                     AssetId = asset.Id,
                     AssetTypeId = asset.AssetTypeId,
-                    Name = asset.Name
+                    Name = asset.Name,
+                    DeviceSerial = asset.DeviceSerial
                 });
 
             return _assets;
