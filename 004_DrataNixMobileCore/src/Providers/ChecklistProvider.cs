@@ -42,6 +42,8 @@ namespace DrataNix.Mobile.Core.Providers
         private bool _checklistDocumentHintsVisibility;
         private ChecklistFilter _lastFilterType = ChecklistFilter.Template;
         private ChecklistSort _lastSortType;
+        private DateTime _lastSubmissionsStartDateUtc;
+        private DateTime _lastSubmissionsEndDateUtc;
 
 
         public ChecklistProvider(IChecklistService checklistService,
@@ -539,9 +541,12 @@ namespace DrataNix.Mobile.Core.Providers
                 throw new Exception("No organisation has been selected");
             }
 
-            if (SubmissionsListRequiresRefresh(assetId) || forceRefresh)
+            if (SubmissionsListRequiresRefresh(assetId) || forceRefresh ||
+                startDateUtc != _lastSubmissionsStartDateUtc || endDateUtc != _lastSubmissionsEndDateUtc)
             {
                  _checklistSubmissions = _checklistService.LoadChecklistSubmissionsByAsset(assetId, startDateUtc, endDateUtc, _userProvider.GetAccessToken(), _userProvider.GetApiUrl());
+                 _lastSubmissionsStartDateUtc = startDateUtc;
+                 _lastSubmissionsEndDateUtc = endDateUtc;
             }
 
             return _checklistSubmissions;
@@ -559,9 +564,12 @@ namespace DrataNix.Mobile.Core.Providers
                 throw new Exception("No organisation has been selected");
             }
 
-            if (SubmissionsListRequiresRefresh(checklistTemplateId: checklistTemplateId) || forceRefresh)
+            if (SubmissionsListRequiresRefresh(checklistTemplateId: checklistTemplateId) || forceRefresh ||
+                startDateUtc != _lastSubmissionsStartDateUtc || endDateUtc != _lastSubmissionsEndDateUtc)
             {
                  _checklistSubmissions = _checklistService.LoadChecklistSubmissionsByTemplate(checklistTemplateId, _organisationProvider.GetCurrentOrganisation().Id, startDateUtc, endDateUtc, _userProvider.GetAccessToken(), _userProvider.GetApiUrl());
+                 _lastSubmissionsStartDateUtc = startDateUtc;
+                 _lastSubmissionsEndDateUtc = endDateUtc;
             }
 
             return _checklistSubmissions;
