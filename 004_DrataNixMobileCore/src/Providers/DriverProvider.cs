@@ -15,6 +15,7 @@ namespace DrataNix.Mobile.Core.Providers
         private readonly IOrganisationProvider _organisationProvider;
 
         private List<Driver> _drivers;
+        private object _driversOrganisationId;
 
         public DriverProvider(IDriverService driverService, IUserProvider userProvider,
             IOrganisationProvider organisationProvider, ILogger logger) : base(logger)
@@ -36,11 +37,12 @@ namespace DrataNix.Mobile.Core.Providers
                 throw new System.Exception("No organisation has been selected");
             }
 
-            if (_drivers == null || _drivers.Count == 0)
+            var organisation = (Organisation) _organisationProvider.GetCurrentOrganisation();
+            if (_drivers == null || _drivers.Count == 0 || !object.Equals(_driversOrganisationId, organisation.Id))
             {
-                var organisation = (Organisation) _organisationProvider.GetCurrentOrganisation();
                 _drivers = _driverService.DriversGet(organisation.Id, _userProvider.GetAccessToken(),
                     _userProvider.GetApiUrl());
+                _driversOrganisationId = organisation.Id;
             }
 
             return _drivers;
