@@ -54,12 +54,11 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_organisationProvider.HasOrganisationBeenSelected())
                 throw new Exception("No organisation has been selected");
 
-            if (_geoFences == null || _geoFences.Count <= 0)
-                _geoFences = _geoFenceService.LoadGeoFencesInBounds(_organisationProvider.GetCurrentOrganisation().Id, excludeGeoFenceIDs, minLat, minLong,
+            var geoFencesInBounds = _geoFenceService.LoadGeoFencesInBounds(_organisationProvider.GetCurrentOrganisation().Id, excludeGeoFenceIDs, minLat, minLong,
                     maxLat, maxLong, topX, _userProvider.GetAccessToken(),
                     _userProvider.GetApiUrl());
 
-            return _geoFences;
+            return geoFencesInBounds;
         }
 
         public void SetGeoFenceVisibility(bool shouldShowGeoFence)
