@@ -15,6 +15,8 @@ namespace DrataNix.Mobile.Core.Providers
         private readonly IOrganisationProvider _organisationProvider;
 
         private List<Project> _projects;
+        private object _projectsOrganisationId;
+        private object _projectsAccessToken;
 
         public ProjectProvider(
             IProjectService projectService,
@@ -36,10 +38,19 @@ namespace DrataNix.Mobile.Core.Providers
             if (!_organisationProvider.HasOrganisationBeenSelected())
                 throw new Exception("No organisation has been selected");
 
-            if (_projects == null || _projects.Count == 0)
-                _projects = _projectService.ProjectsGet(_organisationProvider.GetCurrentOrganisation().Id,
-                    _userProvider.GetAccessToken(),
+            var organisationId = _organisationProvider.GetCurrentOrganisation().Id;
+            var accessToken = _userProvider.GetAccessToken();
+
+            if (_projects == null || _projects.Count == 0
+                || !Equals(_projectsOrganisationId, organisationId)
+                || !Equals(_projectsAccessToken, accessToken))
+            {
+                _projects = _projectService.ProjectsGet(organisationId,
+                    accessToken,
                     _userProvider.GetApiUrl());
+                _projectsOrganisationId = organisationId;
+                _projectsAccessToken = accessToken;
+            }
             
             return _projects;
         }
