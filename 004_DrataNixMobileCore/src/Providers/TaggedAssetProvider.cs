@@ -55,7 +55,7 @@ namespace DrataNix.Mobile.Core.Providers
                 LoadAllTaggedAssets(true);
             }
 
-            return _detailedTaggedAssets.FirstOrDefault(t => t.AssetId == taggedAssetId);
+            return _detailedTaggedAssets?.FirstOrDefault(t => t.AssetId == taggedAssetId);
 
         }
 
