@@ -20,6 +20,7 @@ namespace DrataNix.Mobile.Core.Providers
         private List<Trip> _assetTrips;
         private List<KeyValuePair<DateTime, DateTime>> _assetTripsDateBoundsUtc = new List<KeyValuePair<DateTime, DateTime>>(); //the (utc) date ranges already loaded into the _assetTrips list
         private List<Trip> _driverTrips;
+        private DateTime _driverTripsStartDateUtc, _driverTripsEndDateUtc; //the (utc) date range loaded into the _driverTrips list
         private Trip _targetTrip;
         private Asset _targetAsset;
         private int _assetDailyCoverageAssetId;
@@ -92,7 +93,7 @@ namespace DrataNix.Mobile.Core.Providers
                 //start and end are inside the same existing bound - return the data from memory and don't add to the bounds lists
                 if (startDateRequestStart_.Key == endDateRequestStart_.Key && startDateRequestStart_.Key != default(DateTime))
                 {
-                    var detailedAssets = _assetTrips.Where(t => t.StartTimeUtc > startDateUtc && t.EndTimeUtc < endDateUtc)
+                    var detailedAssets = _assetTrips.Where(t => t.StartTimeUtc >= startDateUtc && (t.EndTimeUtc ?? t.StartTimeUtc) <= endDateUtc)
                         ?.ToList();
                     return detailedAssets;
                 }
@@ -200,10 +201,13 @@ namespace DrataNix.Mobile.Core.Providers
                 return new List<Trip>();
             }
 
-            if (forceRefresh || DriverTripsRequireRefresh(driverId))
+            if (forceRefresh || DriverTripsRequireRefresh(driverId) ||
+                _driverTripsStartDateUtc != startDateUtc || _driverTripsEndDateUtc != endDateUtc)
             {
                 _driverTrips = _tripService.LoadForDriver(driverId, startDateUtc, endDateUtc,
                     _userProvider.GetAccessToken(), _userProvider.GetApiUrl());
+                _driverTripsStartDateUtc = startDateUtc;
+                _driverTripsEndDateUtc = endDateUtc;
 
                 var assets = _assetProvider.LoadAll();
 
