@@ -56,7 +56,14 @@ namespace DrataNix.Mobile.Core.Providers
             SignOut();
             if (string.IsNullOrEmpty(apiUrl))
             {
-                CheckApiUrls();
+                try
+                {
+                    CheckApiUrls();
+                }
+                catch (UserNotAuthenticatedException)
+                {
+                    // ignored, the URL check below decides whether an API is available
+                }
                 if (string.IsNullOrEmpty(_apiProvider.CurrentApiUrl))
                 {
                     throw new Exception("Unable to retrieve API details. Please ensure you have a reliable internet connection.");
