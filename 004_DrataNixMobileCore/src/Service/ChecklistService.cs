@@ -56,6 +56,8 @@ namespace DrataNix.Mobile.Core.Service
             {
                 var response = await httpClient.SendAsync(message, HttpCompletionOption.ResponseContentRead, System.Threading.CancellationToken.None);
                 var responseStatusCode = response.StatusCode;
+                if (!response.IsSuccessStatusCode)
+                    return null;
                 var responseBodyAsText = response.Content;
 
                 return responseBodyAsText?.ReadAsStringAsync().Result;
