@@ -64,6 +64,11 @@ namespace DrataNix.Mobile.Core.Service
                 return null;
             }
 
+            if (response.ResponseCode != HttpStatusCode.OK)
+            {
+                throw new Exception(GetErrorMessage(response.Message));
+            }
+
             var user = JsonConvert.DeserializeObject<Api.Model.v3.User>(response.Message);
             return user;
         }
