@@ -88,7 +88,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             {
                 base.OnActivityResult(requestCode, resultCode, data);
 
-                _wasInBackground = _wasInBackground && data.GetIntExtra("AssetId", 0) == 0;
+                _wasInBackground = _wasInBackground && (data?.GetIntExtra("AssetId", 0) ?? 0) == 0;
             }
             catch (Exception ex)
             {
