@@ -290,7 +290,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
         private void UpdatePlotView()
         {
             _plotModel.Series.Clear();
-            _pltDataPoints = _assetIOData.ConvertAll(AssetIoDataToDataPoint);
+            _pltDataPoints = _assetIOData.ConvertAll(AssetIoDataToDataPoint).OrderBy(p => p.X).ToList();
 
             if (_pltDataPoints == null || _pltDataPoints.Count == 0)
             {
