@@ -97,6 +97,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             if (!_isSummary)
             {
                 ParseChecklistQuestion();
+                if (_checklistQuestion == null) return;
             }
             SetupUi();
         }
