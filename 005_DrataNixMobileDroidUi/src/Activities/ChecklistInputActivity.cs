@@ -84,6 +84,10 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             _documentIconLayout = FindViewById<RelativeLayout>(Resource.Id.document_icon_relative_layout);
 
             ParseChecklistQuestion();
+            if (_checklistQuestion is null)
+            {
+                return;
+            }
 
             // Set up the Ui
             SetupUi();
@@ -193,7 +197,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
             if (_numberConfiguration is not null && _numberConfiguration.AllowNA)
             {
-                _txtToolbarSubmit.Visibility = ViewStates.Visible;
+                _txtToolbarSubmit.Visibility = ViewStates.Gone;
                 _btnSkip.Visibility = ViewStates.Visible;
             }
             else if (_textConfiguration is not null && _textConfiguration.AllowNA)
@@ -355,8 +359,9 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
             if (_textConfiguration is not null)
             {
-                SaveChecklistAnswer(_edtInput!.Text, _textConfiguration.SeverityIfAnswered);
-                skipNextQuestion = _textConfiguration.SeverityIfAnswered == ChecklistSeverityFlags.Critical;
+                var textSeverity = _textConfiguration.GetSeverityForAnswer(_edtInput!.Text);
+                SaveChecklistAnswer(string.IsNullOrWhiteSpace(_edtInput.Text) ? null : _edtInput.Text, textSeverity);
+                skipNextQuestion = textSeverity == ChecklistSeverityFlags.Critical;
             }
             else
             {
