@@ -170,7 +170,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
                 // Set initial asset selection
                 var previouslySelectedAsset = ChecklistProvider.GetLastAsset();
-                if (previouslySelectedAsset != null && _assets.Any(a => a.Id == previouslySelectedAsset.Id))
+                if (previouslySelectedAsset != null && _assets != null && _assets.Any(a => a.Id == previouslySelectedAsset.Id))
                 {
                     _selectedAsset = previouslySelectedAsset;
                     _spnSelector.SetSelection(_assets.IndexOf(_assets.FirstOrDefault(a => a.Id == _selectedAsset.Id)));
@@ -194,7 +194,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             else
             {
                 _txtQuestionType.Text = "Question";
-                _txtQuestion.Text = _checklistQuestion.Text;
+                _txtQuestion.Text = _checklistQuestion?.Text;
             }
         }
 
