@@ -210,7 +210,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
                 if (NotificationManager.GetAnyPendingNotification() is var notification && notification != null)
                 {
-                    SharedUi.Api = _usedApiList.First(selectedApi => selectedApi.Code.Equals(notification.Value.Value.ServerCode, StringComparison.OrdinalIgnoreCase));
+                    SharedUi.Api = _usedApiList.FirstOrDefault(selectedApi => selectedApi.Code.Equals(notification.Value.Value.ServerCode, StringComparison.OrdinalIgnoreCase)) ?? SharedUi.Api;
                 }
             }
 
@@ -525,7 +525,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 return;
             }
 
-            ValidateAndAttemptAutoLogin();
+            PlatformUi.ShowInformation(this, ex.Message, "Login Error");
         }
 
         private void AuthenticateUser_onPasswordRequired()
