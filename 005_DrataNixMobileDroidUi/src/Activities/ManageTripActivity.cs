@@ -103,6 +103,8 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
         private string _integerValueSpecifier;
 
+        private NumberFormatInfo _numberFormat;
+
         private bool _useImperial;
 
         #endregion
@@ -163,8 +165,13 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             _projects = _organisationInfo.Projects;
             _tripTypes = _organisationInfo.TripTypes;
 
-            _decimalValueSpecifier = $"{{0:#{_user.GroupSeparator}##0{_user.DecimalSeparator}##}}";
-            _integerValueSpecifier = $"{{0:#{_user.GroupSeparator}##0}}";
+            _numberFormat = new NumberFormatInfo
+            {
+                NumberGroupSeparator = $"{_user.GroupSeparator}",
+                NumberDecimalSeparator = $"{_user.DecimalSeparator}"
+            };
+            _decimalValueSpecifier = "{0:#,##0.##}";
+            _integerValueSpecifier = "{0:#,##0}";
 
             _useImperial = UserProvider.GetAuthenticatedUser()?.UseImperialDistance ?? false;
         
@@ -324,7 +331,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                         ? _trip.DistanceMeters.Value / 1000.0
                         : UnitConverters.KilometersToMiles(_trip.DistanceMeters.Value / 1000.0);
                     var distanceUnit = (_user.UseImperialDistance) ? " mi" : " km";
-                    _txtDistance.Text = string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, tripDistance) + distanceUnit;
+                    _txtDistance.Text = string.Format(_numberFormat, _decimalValueSpecifier, tripDistance) + distanceUnit;
                 }
                 else
                 {
@@ -350,9 +357,12 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 // Load suggested comments
                 var historyPeriod = SettingProvider.GetDefaultTripHistoryPeriod();
 
-                SharedUi.LoadAssetTrips(this, Connectivity.NetworkAccess == NetworkAccess.Internet, _asset.Id,
-                    DateTime.UtcNow.AddDays(-historyPeriod), DateTime.UtcNow,
-                    false, LoadAssetTrips_onError, LoadAssetTrips_onLoaded, null, false);
+                if (_asset != null)
+                {
+                    SharedUi.LoadAssetTrips(this, Connectivity.NetworkAccess == NetworkAccess.Internet, _asset.Id,
+                        DateTime.UtcNow.AddDays(-historyPeriod), DateTime.UtcNow,
+                        false, LoadAssetTrips_onError, LoadAssetTrips_onLoaded, null, false);
+                }
 
                 if (UserProvider.CanAccessProjects() && OrganisationProvider.HasProjectFunctionality() && _projects.Count > 0)
                 {
@@ -417,7 +427,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                         : _trip.MaxSpeedKmH;
                     var speedUnit = _useImperial ? "mph" : "km/h";
                     
-                    _txtMaxSpeed.Text = string.Format(CultureInfo.InvariantCulture, _integerValueSpecifier, maxSpeedCalc) + " " + speedUnit + " max";
+                    _txtMaxSpeed.Text = string.Format(_numberFormat, _integerValueSpecifier, maxSpeedCalc) + " " + speedUnit + " max";
                     _lytMaxSpeed.Visibility = ViewStates.Visible;
                 }
                 else
@@ -656,7 +666,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                     var lastPoint = _tripPointsAndTruncationState.Key.Last();
 
                     latLong = new LatLng(lastPoint[0], lastPoint[1]);
-                    bitmap = _tripIconRenderer.GetTripMarkerIcon("Current", _asset.IconName, false,
+                    bitmap = _tripIconRenderer.GetTripMarkerIcon("Current", _asset?.IconName, false,
                         out float bitmapBottom2);
                     markerOptionsStart = new MarkerOptions();
                     markerOptionsStart.SetPosition(latLong);
