@@ -156,7 +156,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                 holder = (HeaderViewHolder)convertView.Tag;
             }
 
-            var headerItem = _list[position].DateUtc;
+            var headerItem = _list[position].DateUtc.ToLocalTime();
             holder.Date.Text = $"{headerItem.DayOfWeek} {headerItem.Day} {headerItem.ToString("MMM", CultureInfo.InvariantCulture)} {headerItem.Year}";
 
             return convertView;
@@ -164,7 +164,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
         public long GetHeaderId(int position)
         {
-            return _list[position].DateUtc.ToShortDateString().GetHashCode();
+            return _list[position].DateUtc.ToLocalTime().ToShortDateString().GetHashCode();
         }
 
         public int GetPositionForSection(int section)
@@ -233,13 +233,13 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
         private int[] GetSectionIndices()
         {
             var sectionIndices = new List<int>();
-            var lastDate = _list[0].DateUtc.ToShortDateString();
+            var lastDate = _list[0].DateUtc.ToLocalTime().ToShortDateString();
             sectionIndices.Add(0);
             for (var i = 1; i < _list.Count; i++)
             {
-                if (_list[i].DateUtc.ToShortDateString() != lastDate)
+                if (_list[i].DateUtc.ToLocalTime().ToShortDateString() != lastDate)
                 {
-                    lastDate = _list[i].DateUtc.ToShortDateString();
+                    lastDate = _list[i].DateUtc.ToLocalTime().ToShortDateString();
                     sectionIndices.Add(i);
                 }
             }
@@ -258,7 +258,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             var sectionsDates = new Java.Lang.Object[_sectionIndices.Length];
             for (var i = 0; i < _sectionIndices.Length; i++)
             {
-                sectionsDates[i] = _list[_sectionIndices[i]].DateUtc.ToShortDateString();
+                sectionsDates[i] = _list[_sectionIndices[i]].DateUtc.ToLocalTime().ToShortDateString();
             }
 
             return sectionsDates;
