@@ -225,13 +225,32 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             {
                 _filteredList = new List<Asset>();
                 _shouldDisplayAssetSerials = false;
+                BuildSectionIndex();
                 NotifyDataSetChanged();
                 return;
             }
 
             _filteredList = _list.Where(x => x.Name.ToLower().Contains(filter.ToLower()) || (!string.IsNullOrWhiteSpace(x.DeviceSerial) && x.DeviceSerial.ToLower().Contains(filter.ToLower()))).ToList();
             _shouldDisplayAssetSerials = !string.IsNullOrWhiteSpace(filter) && _list.Exists((x) => !string.IsNullOrWhiteSpace(x.DeviceSerial) && x.DeviceSerial.ToLower().Contains(filter.ToLower()));
+            BuildSectionIndex();
             NotifyDataSetChanged();
+        }
+
+        private void BuildSectionIndex()
+        {
+            _alphaIndex = new Dictionary<string, int>();
+            for (var i = 0; i < _filteredList.Count; i++)
+            {
+                var letter = _filteredList[i].Name.ElementAt(0).ToString().ToUpper();
+                if (!_alphaIndex.ContainsKey(letter))
+                {
+                    _alphaIndex.Add(letter, i);
+                }
+            }
+
+            _assetSections = new string[_alphaIndex.Keys.Count];
+            _alphaIndex.Keys.CopyTo(_assetSections, 0);
+            _sectionsObjects = Array.ConvertAll<string, Java.Lang.Object>(_assetSections, section => section);
         }
  
         public int GetPositionForSection(int section)
