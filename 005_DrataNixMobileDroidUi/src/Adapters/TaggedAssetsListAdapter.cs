@@ -138,8 +138,28 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
         public void Filter(string filter)
         {
              _filteredList = _list?.Where(x => x.Name.ToLower().Contains(filter.ToLower())).ToList() ?? new List<TaggedAssetDetailed>();
+             BuildSections();
              NotifyDataSetChanged();
 
+        }
+
+        private void BuildSections()
+        {
+            _alphaIndex = new Dictionary<string, int>();
+
+            for (var i = 0; i < _filteredList.Count; i++)
+            {
+                var alpha = _filteredList[i].Name.ElementAt(0).ToString().ToUpper();
+
+                if (!_alphaIndex.ContainsKey(alpha))
+                {
+                    _alphaIndex.Add(alpha, i);
+                }
+            }
+
+            _assetSections = new string[_alphaIndex.Keys.Count];
+            _alphaIndex.Keys.CopyTo(_assetSections, 0);
+            _sectionsObjects = Array.ConvertAll(_assetSections, section => (Java.Lang.Object) section);
         }
 
         public int GetPositionForSection(int section)
