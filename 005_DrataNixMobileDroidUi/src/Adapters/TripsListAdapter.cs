@@ -31,6 +31,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
         private bool _hasMultipleAssets;
         private readonly User _user;
         private readonly string _decimalValueSpecifier;
+        private readonly NumberFormatInfo _numberFormat;
         private ITripProvider _tripProvider;
         private IUserProvider _userProvider;
         private IPlatformUi _platformUi;
@@ -46,7 +47,12 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             _isDriverTrips = isDriverTrips;
 
             _user = UserProvider.GetAuthenticatedUser();
-            _decimalValueSpecifier = "{0:#" + _user.GroupSeparator + "##0" + _user.DecimalSeparator + "##}";
+            _numberFormat = new NumberFormatInfo
+            {
+                NumberDecimalSeparator = _user.DecimalSeparator.ToString(),
+                NumberGroupSeparator = _user.GroupSeparator.ToString()
+            };
+            _decimalValueSpecifier = "{0:#,##0.##}";
 
             _useImperial = UserProvider.GetAuthenticatedUser()?.UseImperialDistance ?? false;
 
@@ -69,6 +75,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                     _context.LogExceptionAndSignOut(exception);
                 });
 
+                SortTripList(new List<TripModel>());
                 return;
             }
 
@@ -148,7 +155,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             string tripDistanceUnits = _user.UseImperialDistance ? " mi" : " km"; 
 
-            viewHolder.Distance.Text = string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, tripDistance) + tripDistanceUnits;
+            viewHolder.Distance.Text = string.Format(_numberFormat, _decimalValueSpecifier, tripDistance) + tripDistanceUnits;
 
             if (!_isDriverTrips)
             {
@@ -275,7 +282,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             string tripDistanceUnits = _user.UseImperialDistance ? " mi" : " km"; 
 
-            headerViewHolder.Distance.Text = string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, distance) + tripDistanceUnits;
+            headerViewHolder.Distance.Text = string.Format(_numberFormat, _decimalValueSpecifier, distance) + tripDistanceUnits;
 
             headerViewHolder.DistanceImage.Visibility = ViewStates.Visible;
 
