@@ -226,9 +226,9 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void SetupUi()
         {
-            if (ParentContext == null)
+            if (Activity != null || ParentContext == null)
             {
-                ParentContext = (BaseActivity)CrossCurrentActivity.Current.Activity;
+                ParentContext = (BaseActivity)(Activity ?? CrossCurrentActivity.Current.Activity);
             }
 
             ((AssetTripsActivity)ParentContext).ToolbarCount = null;
@@ -257,6 +257,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void LoadTripPoints_onError(Exception ex)
         {
+            PlatformUi.HideLoader();
             ParentContext.LogExceptionAndContinue(ex);
         }
 
