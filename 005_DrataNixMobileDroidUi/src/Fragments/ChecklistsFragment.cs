@@ -81,6 +81,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
+            if (ParentContext == null) ParentContext = Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity as BaseActivity;
             Platform.Init(ParentContext, savedInstanceState);
 
             // Use this to return your custom view for this Fragment
@@ -484,7 +485,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
                 }
             }
 
-            _scannedBarcode = new ChecklistBarcode();
+            _scannedBarcode = null;
 
             var submissionRequest = new ChecklistSubmissionRequest
             {
