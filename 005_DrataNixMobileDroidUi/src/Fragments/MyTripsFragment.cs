@@ -64,6 +64,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
         public MyTripsFragment()
         {
             RetainInstance = true;
+            _user = UserProvider.GetAuthenticatedUser();
         }
 
         #endregion
