@@ -166,6 +166,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
                 ParentContext = (BaseActivity)CrossCurrentActivity.Current.Activity;
             }
 
+            _biometricAuthenticator = _biometricAuthenticator ?? new BiometricAuthenticator(ParentContext);
+
             ((LandingPageActivity)ParentContext).ToolbarTitle = "Settings";
             ((LandingPageActivity)ParentContext).ToolbarCount = null;
 
@@ -174,7 +176,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
                 (o, args) =>
                     swtEnabledStatus_OnCheckedChange();
 
-            _swtEndOfTripEnableStatus.Checked = _isNotificationsEnabled;
+            _swtEndOfTripEnableStatus.Checked = _isEndOfTripNotificationsEnabled;
             _swtEndOfTripEnableStatus.CheckedChange +=
                 (o, args) =>
                     swtEndOfTripEnableStatus_OnCheckedChange();
