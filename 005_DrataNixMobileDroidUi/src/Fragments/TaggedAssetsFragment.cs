@@ -106,9 +106,9 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void SetupUi()
         {
-            if (ParentContext == null)
+            if (ParentContext == null || ParentContext != Activity)
             {
-                ParentContext = (BaseActivity)CrossCurrentActivity.Current.Activity;
+                ParentContext = (BaseActivity)(Activity ?? CrossCurrentActivity.Current.Activity);
             }
 
             SharedUi.LoadCurrentOrganisation(ParentContext,
@@ -214,6 +214,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
             var landingPageActivity = (LandingPageActivity)ParentContext;
             landingPageActivity.ToolbarCount = taggedAssets.Count;
+
+            RenderResult(taggedAssets.Count > 0, false);
 
             if (_lstTaggedAssets.Adapter == null)
             {
