@@ -156,7 +156,11 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
             SharedUi.IsFavourited(
                 ParentContext,
                 _selectedAsset.Id,
-                ex => _platformUi.LogExceptionAndContinue(this, ex),
+                ex =>
+                {
+                    _isAssetMenuVisible = false;
+                    PlatformUi.LogExceptionAndContinue(this, ex);
+                },
                 isFavourited => { ShowAssetMenu(isFavourited, view, flags); });
         }
 
@@ -317,7 +321,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
                                 true,
                                 LoadChecklistSubmissions_onError,
                                 LoadAssetChecklistSubmissions_onLoaded,
-                                () => this._platformUi.HideLoader());
+                                () => this.PlatformUi.HideLoader());
 
                             break;
                         }
@@ -633,8 +637,8 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
 
         private void LoadAssetTripsForDailyCoverage_onError(Exception ex)
         {
-            this._platformUi.HideLoader();
-            this._platformUi.LogExceptionAndContinue(this, ex);
+            this.PlatformUi.HideLoader();
+            this.PlatformUi.LogExceptionAndContinue(this, ex);
         }
 
         private void LoadAssetTripsForDailyCoverage_onLoaded(Core.Model.Asset asset, List<Trip> trips)
@@ -654,8 +658,8 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
 
         private void LoadAssetDailyCoveragePoints_onError(Exception ex)
         {
-            this._platformUi.HideLoader();
-            this._platformUi.LogExceptionAndContinue(this, ex);
+            this.PlatformUi.HideLoader();
+            this.PlatformUi.LogExceptionAndContinue(this, ex);
         }
 
         private void LoadAssetDailyCoveragePoints_onLoaded(KeyValuePair<double[][], bool> pointsAndTruncationState)
