@@ -72,7 +72,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
         {
             BaseActivity convertedContext = context as BaseActivity;
 
-            if (context == null)
+            if (convertedContext == null)
                 return;
 
             if (_loader != null && _loader.IsShowing)
@@ -490,6 +490,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
                 else
                 {
                     _mapIntentUnavailable = true;
+                    return false;
                 }
 
                 return true;
