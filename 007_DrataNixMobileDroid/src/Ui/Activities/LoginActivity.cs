@@ -131,7 +131,9 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 var pendingNotification = NotificationManager.GetAnyPendingNotification();
                 if (pendingNotification != null)
                 {
-                    SharedUi.Api = _usedApiList.First(api => api.Code.Equals(pendingNotification.Value.Value.ServerCode, StringComparison.CurrentCultureIgnoreCase));
+                    var pendingApi = _usedApiList.FirstOrDefault(api => api.Code.Equals(pendingNotification.Value.Value.ServerCode, StringComparison.CurrentCultureIgnoreCase));
+                    if (pendingApi != null)
+                        SharedUi.Api = pendingApi;
                 }
             }
 
