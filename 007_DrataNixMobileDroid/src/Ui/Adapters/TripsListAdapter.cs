@@ -27,6 +27,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
         private bool _hasMultipleAssets;
         private readonly User _user;
         private readonly string _decimalValueSpecifier;
+        private readonly NumberFormatInfo _numberFormat;
 
         private ITripProvider _tripProvider;
 
@@ -50,7 +51,10 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             _user = UserProvider.GetAuthenticatedUser();
 
 
-            _decimalValueSpecifier = "{0:#" + _user.GroupSeparator + "##0" + _user.DecimalSeparator + "##}";
+            _numberFormat = (NumberFormatInfo) CultureInfo.InvariantCulture.NumberFormat.Clone();
+            _numberFormat.NumberDecimalSeparator = _user.DecimalSeparator.ToString();
+            _numberFormat.NumberGroupSeparator = _user.GroupSeparator.ToString();
+            _decimalValueSpecifier = "{0:#,##0.##}";
 
             if (_isDriverTrips && trips.Count > 0)
             {
@@ -68,6 +72,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             {
                 PlatformUi.ShowInformation(this, "Please login to re-authenticate", "Error While Loading Assets",
                     () => { _context.LogExceptionAndSignOut(e); });
+                SortTripList(new List<Trip>());
                 return;
             }
 
@@ -141,11 +146,11 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
             if (_user.UseImperialDistance)
                 viewHolder.Distance.Text =
-                    string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier,
+                    string.Format(_numberFormat, _decimalValueSpecifier,
                         item.DistanceMeters * 0.00062137) + " mi";
             else
                 viewHolder.Distance.Text =
-                    string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, item.DistanceMeters * 0.001) +
+                    string.Format(_numberFormat, _decimalValueSpecifier, item.DistanceMeters * 0.001) +
                     " km";
 
             if (!_isDriverTrips)
@@ -250,10 +255,10 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                                                 date.ToShortDateString()).Sum(t => t.DistanceMeters ?? 0);
             if (_user.UseImperialDistance)
                 headerViewHolder.Distance.Text =
-                    string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, distance * 0.00062137) + " mi";
+                    string.Format(_numberFormat, _decimalValueSpecifier, distance * 0.00062137) + " mi";
             else
                 headerViewHolder.Distance.Text =
-                    string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, distance * 0.001) + " km";
+                    string.Format(_numberFormat, _decimalValueSpecifier, distance * 0.001) + " km";
             headerViewHolder.DistanceImage.Visibility = ViewStates.Visible;
 
             return convertView;
