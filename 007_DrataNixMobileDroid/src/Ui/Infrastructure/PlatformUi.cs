@@ -49,7 +49,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
         public void ShowLoader(object context, string message)
         {
             var convertedContext = context as BaseActivity;
-            if (context == null)
+            if (convertedContext == null)
                 return;
 
             if (_loader != null && _loader.IsShowing)
