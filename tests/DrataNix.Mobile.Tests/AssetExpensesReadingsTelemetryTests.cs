@@ -64,7 +64,7 @@ namespace DrataNix.Mobile.Tests
       Assert.Equal("AssetExpensesActivity", DeviceHost.Activity(list));
       Assert.Contains($"tab 0 \"View Expenses ({seeded.Count})\" selected", list);
       Assert.Equal(seeded.Select(e => e.Amount.ToString("0.00", CultureInfo.InvariantCulture)), AssetMenu.Texts(list, "expenseItem__amount__TextView"));
-      Assert.Equal(seeded.Select(e => $"{e.DateUtc.DayOfWeek} {e.DateUtc.Day} {e.DateUtc.ToString("MMM", CultureInfo.InvariantCulture)} {e.DateUtc.Year}").Distinct(), AssetMenu.Texts(list, "activityHoursHeader__date__TextView"));
+      Assert.Equal(seeded.Select(e => e.DateUtc.ToLocalTime()).Select(d => $"{d.DayOfWeek} {d.Day} {d.ToString("MMM", CultureInfo.InvariantCulture)} {d.Year}").Distinct(), AssetMenu.Texts(list, "activityHoursHeader__date__TextView"));
 
       phone.Send("click imgAddExpense");
       phone.Send("type edtExpenseCaptureAmount 12.34");

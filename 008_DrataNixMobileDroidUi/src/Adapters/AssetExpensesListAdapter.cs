@@ -25,6 +25,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
         private readonly User _user;
         private readonly string _integerValueSpecifier;
         private readonly string _decimalValueSpecifier;
+        private readonly NumberFormatInfo _numberFormat;
 
         private IOrganisationProvider _organisationProvider;
 
@@ -40,8 +41,13 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             _context = context;
             _list = list;
             _user = user;
-            _decimalValueSpecifier = "{0:#" + _user.GroupSeparator + "##0" + _user.DecimalSeparator + "00}";
-            _integerValueSpecifier = "{0:#" + _user.GroupSeparator + "##0}";
+            _numberFormat = new NumberFormatInfo
+            {
+                NumberGroupSeparator = _user.GroupSeparator.ToString(),
+                NumberDecimalSeparator = _user.DecimalSeparator.ToString()
+            };
+            _decimalValueSpecifier = "{0:#,##0.00}";
+            _integerValueSpecifier = "{0:#,##0}";
         }
 
         public override int Count => _list.Count;
@@ -83,7 +89,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             }
 
             holder.Time.Text = item.DateUtc.ToLocalTime().ToString("HH:mm");
-            holder.Amount.Text = string.Format(CultureInfo.InvariantCulture, _decimalValueSpecifier, item.Amount);
+            holder.Amount.Text = string.Format(_numberFormat, _decimalValueSpecifier, item.Amount);
             holder.Type.Text = item.ExpenseTypeName;
 
             if (OrganisationProvider.HasDriverIdFunctionality() && !string.IsNullOrWhiteSpace(item.DriverName))
@@ -99,7 +105,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             if (item.OdometerMeters.ToString().Length > 0)
             {
                 double odometer = _user.UseImperialDistance ? UnitConverters.KilometersToMiles(item.OdometerMeters.GetValueOrDefault() / 1000) : item.OdometerMeters.GetValueOrDefault() / 1000;
-                holder.Odometer.Text = string.Format(CultureInfo.InvariantCulture, _integerValueSpecifier, odometer)
+                holder.Odometer.Text = string.Format(_numberFormat, _integerValueSpecifier, odometer)
                     + (_user.UseImperialDistance ? " mi" : " km");
                 holder.OdometerLayout.Visibility = ViewStates.Visible;
             }
@@ -163,7 +169,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                 holder = (HeaderViewHolder)convertView.Tag;
             }
 
-            var dateUtc = _list[position].DateUtc;
+            var dateUtc = _list[position].DateUtc.ToLocalTime();
 
             holder.Date.Text = $"{dateUtc.DayOfWeek} {dateUtc.Day} {dateUtc.ToString("MMM", CultureInfo.InvariantCulture)} {dateUtc.Year}";
 
@@ -172,7 +178,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
         public long GetHeaderId(int position)
         {
-            var sortName = _list[position].DateUtc.ToShortDateString();
+            var sortName = _list[position].DateUtc.ToLocalTime().ToShortDateString();
 
             return sortName.GetHashCode();
         }
