@@ -22,7 +22,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             _list = list;
             var userProvider = Infrastructure.Unity.Container.Resolve<Core.Providers.Interface.IUserProvider>();
             _nfi = userProvider.GetAuthenticatedUser()?.NumberFormatInfo;
-            _useImperial = userProvider.GetAuthenticatedUser().UseImperialDistance;
+            _useImperial = userProvider.GetAuthenticatedUser()?.UseImperialDistance ?? false;
         }
 
         public override int Count { get { return _list.Count; } }
@@ -40,7 +40,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             var assetReading = this[position];
 
             var timeUtc = assetReading.TimeUtc.ToLocalTime().ToString("d", new System.Globalization.CultureInfo("en-GB")) + " - " + assetReading.TimeUtc.ToLocalTime().ToString("t", new System.Globalization.CultureInfo("en-GB"));
-            var odometerMiles = _useImperial ? UnitConverters.KilometersToMiles((double)((assetReading.OdometerReadingMeters.GetValueOrDefault()) / 1000)) : ((assetReading.OdometerReadingMeters.GetValueOrDefault()) / 1000);
+            var odometerMiles = _useImperial ? UnitConverters.KilometersToMiles((double)assetReading.OdometerReadingMeters.GetValueOrDefault() / 1000) : ((double)assetReading.OdometerReadingMeters.GetValueOrDefault() / 1000);
             var odometerLabel = _useImperial ? "mi" : "km";
             var odometerText = odometerMiles == 0 ? "–" : odometerMiles.ToString("0.0", _nfi) + " " + odometerLabel;
             var runhoursText = assetReading.RunHourReadingSeconds == 0 || assetReading.RunHourReadingSeconds == null ? "–" : (assetReading.RunHourReadingSeconds.GetValueOrDefault() / (double)3600).ToString("0.0", _nfi) + " h";
