@@ -96,9 +96,9 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                 
 
             _alphaIndex = new Dictionary<string, int>();
-            for (var x = 0; x < _list.Count(); x++)
+            for (var x = 0; x < _filteredList.Count(); x++)
             {
-                var key = _list[x].Name.ElementAt(0).ToString().ToUpper();
+                var key = _filteredList[x].Name.ElementAt(0).ToString().ToUpper();
                 if (!_alphaIndex.ContainsKey(key))
                     _alphaIndex.Add(key, x);
             }
@@ -272,6 +272,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             {
                 _filteredList = new List<Asset>();
                 _shouldDisplayAssetSerials = false;
+                BuildSectionIndex();
                 NotifyDataSetChanged();
                 return;
             }
@@ -293,8 +294,24 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             }
 
             _shouldDisplayAssetSerials = !string.IsNullOrWhiteSpace(nameFilter) && _list.Exists(x => !string.IsNullOrWhiteSpace(x.DeviceSerial) && x.DeviceSerial.ToLower().Contains(nameFilter.ToLower()));
+            BuildSectionIndex();
 
             NotifyDataSetChanged();
+        }
+
+        private void BuildSectionIndex()
+        {
+            _alphaIndex = new Dictionary<string, int>();
+            for (var x = 0; x < _filteredList.Count; x++)
+            {
+                var key = _filteredList[x].Name.ElementAt(0).ToString().ToUpper();
+                if (!_alphaIndex.ContainsKey(key))
+                    _alphaIndex.Add(key, x);
+            }
+
+            _assetSections = new string[_alphaIndex.Keys.Count];
+            _alphaIndex.Keys.CopyTo(_assetSections, 0);
+            _sectionsObjects = Array.ConvertAll(_assetSections, delegate(string section) { return ((Object)section); });
         }
 
         public int GetPositionForSection(int section)
