@@ -66,6 +66,8 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                 holder.Name.Text = "N/A";
             }
 
+            holder.Type.Text = string.Empty;
+
             foreach (var adv in adapter.AdvertisementRecords)
             {
                 if (adv.Type == Plugin.BLE.Abstractions.AdvertisementRecordType.ManufacturerSpecificData)
