@@ -18,8 +18,8 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
     internal class ChecklistSubmissionReviewListAdapter : BaseAdapter<ChecklistQuestionSimple>
     {
         private readonly BaseActivity _context;
-        private readonly ChecklistTemplateWithQuestions _template;
-        private readonly ChecklistSubmission _submission;
+        private ChecklistTemplateWithQuestions _template;
+        private ChecklistSubmission _submission;
 
         private IPlatformUi _platformUi;
 
@@ -220,6 +220,8 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
 
         public void Refresh(ChecklistTemplateWithQuestions template, ChecklistSubmission submission)
         {
+            _template = template;
+            _submission = submission;
             NotifyDataSetChanged();
         }
     }
