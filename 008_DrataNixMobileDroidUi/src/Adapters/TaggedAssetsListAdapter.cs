@@ -136,7 +136,25 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
         public void Filter(string filter)
         {
             _filteredList = (_list ?? new List<TaggedAssetDetailed>()).Where(x => x.Name.ToLower().Contains(filter.ToLower())).ToList();
+            BuildIndex();
             NotifyDataSetChanged();
+        }
+
+        private void BuildIndex()
+        {
+            _alphaIndex = new Dictionary<string, int>();
+            for (var i = 0; i < _filteredList.Count; i++)
+            {
+                var index = _filteredList[i].Name.ElementAt(0).ToString().ToUpper();
+                if (!_alphaIndex.ContainsKey(index))
+                {
+                    _alphaIndex.Add(index, i);
+                }
+            }
+
+            _assetSections = new string[_alphaIndex.Keys.Count];
+            _alphaIndex.Keys.CopyTo(_assetSections, 0);
+            _sectionsObjects = Array.ConvertAll(_assetSections, section => (Java.Lang.Object)section);
         }
 
         public int GetPositionForSection(int section)
