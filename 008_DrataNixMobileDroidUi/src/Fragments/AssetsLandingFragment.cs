@@ -57,6 +57,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             _tabLayout = view.FindViewById<TabLayout>(Resource.Id.tabTasks);
             _viewPager = view.FindViewById<ViewPager>(Resource.Id.viewpager);
 
+            ParentContext = Activity as BaseActivity ?? ParentContext;
             _btnFilter = ((Android.App.Activity)ParentContext).FindViewById<ImageButton>(Resource.Id.btnFilter);
 
             SetupUi();
