@@ -244,6 +244,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
                 {
                     PlatformUi.ShowInformation(this, "Please try again.", "Error While Resetting Progress", () => { ParentContext!.LogExceptionAndContinue(ex); });
                 }
+
+                return;
             }
 
             try
