@@ -79,6 +79,10 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
         #region Android Lifecycle
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
+            if (Activity != null || ParentContext == null)
+            {
+                ParentContext = (BaseActivity)(Activity ?? CrossCurrentActivity.Current.Activity);
+            }
             Xamarin.Essentials.Platform.Init(ParentContext, savedInstanceState);
             var view = inflater.Inflate(Resource.Layout.fragment_checklists, container, false);
 
@@ -109,8 +113,10 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             RefreshChecklists(true, true);
             _wasInBackground = false;
 
+            _btnSync.Click -= btnSync_Click;
             _btnSync.Click += btnSync_Click;
-            _btnBarcodeScan.Click += (s, e) => PlatformUi.LaunchBarcodeScanner(ParentContext, OnBarcodeScanResult);
+            _btnBarcodeScan.Click -= btnBarcodeScan_Click;
+            _btnBarcodeScan.Click += btnBarcodeScan_Click;
         }
 
         public override void OnPause()
@@ -128,7 +134,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             _btnBarcodeScan.Visibility = ViewStates.Gone;
 
             _btnSync.Click -= btnSync_Click;
-            _btnBarcodeScan.Click -= (s, e) => PlatformUi.LaunchBarcodeScanner(ParentContext, OnBarcodeScanResult);
+            _btnBarcodeScan.Click -= btnBarcodeScan_Click;
         }
         #endregion
 
@@ -220,7 +226,12 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             _btnSync.Click += btnSync_Click;
 
             _btnBarcodeScan.Visibility = ViewStates.Visible;
-            _btnBarcodeScan.Click += (s, e) => PlatformUi.LaunchBarcodeScanner(ParentContext, OnBarcodeScanResult);
+            _btnBarcodeScan.Click += btnBarcodeScan_Click;
+        }
+
+        private void btnBarcodeScan_Click(object sender, EventArgs e)
+        {
+            PlatformUi.LaunchBarcodeScanner(ParentContext, OnBarcodeScanResult);
         }
 
         private void OnBarcodeScanResult(Result result)
@@ -465,7 +476,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
                         }
                     }
 
-                    _scannedBarcode = new ChecklistBarcode();
+                    _scannedBarcode = null;
 
                     var submissionRequest = new ChecklistSubmissionRequest
                     {
