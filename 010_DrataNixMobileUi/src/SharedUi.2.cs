@@ -155,7 +155,9 @@ namespace DrataNix.Mobile.Ui
                                     return;
                                 }
                                 _platformUi.ShowInformation(context, "Please try again.", "Unable To Set Movement Alert", () => onError?.Invoke(exception));
+                                return;
                             }
+                            onError?.Invoke(exception);
                         }
                         else
                         {
@@ -197,7 +199,9 @@ namespace DrataNix.Mobile.Ui
                                     return;
                                 }
                                 _platformUi.ShowInformation(context, "Please try again.", "Unable To Remove Movement Alert", () => onError?.Invoke(exception));
+                                return;
                             }
+                            onError?.Invoke(exception);
                         }
                         else
                         {
@@ -241,7 +245,9 @@ namespace DrataNix.Mobile.Ui
                                     return;
                                 }
                                 _platformUi.ShowInformation(context, "Please try again.", "Unable To Enter Recovery Mode", () => onError?.Invoke(exception));
+                                return;
                             }
+                            onError?.Invoke(exception);
                         }
                         else
                         {
@@ -283,7 +289,9 @@ namespace DrataNix.Mobile.Ui
                                     return;
                                 }
                                 _platformUi.ShowInformation(context, "Please try again.", "Unable To Leave Recovery Mode", () => onError?.Invoke(exception));
+                                return;
                             }
+                            onError?.Invoke(exception);
                         }
                         else
                         {
@@ -325,7 +333,9 @@ namespace DrataNix.Mobile.Ui
                                     return;
                                 }
                                 _platformUi.ShowInformation(context, "Please try again.", "Unable To Activate Immobiliser", () => onError?.Invoke(exception));
+                                return;
                             }
+                            onError?.Invoke(exception);
                         }
                         else
                         {
@@ -367,7 +377,9 @@ namespace DrataNix.Mobile.Ui
                                     return;
                                 }
                                 _platformUi.ShowInformation(context, "Please try again.", "Unable To Deactivate Immobiliser", () => onError?.Invoke(exception));
+                                return;
                             }
+                            onError?.Invoke(exception);
                         }
                         else
                         {
@@ -411,7 +423,9 @@ namespace DrataNix.Mobile.Ui
                                     return;
                                 }
                                 _platformUi.ShowInformation(context, "Please try again.", "Unable To setup Scheduled Immobilisation " + (setActive ? "Active" : "Inactive"), () => onError?.Invoke(exception));
+                                return;
                             }
+                            onError?.Invoke(exception);
                         }
                         else
                         {
@@ -453,7 +467,9 @@ namespace DrataNix.Mobile.Ui
                                     return;
                                 }
                                 _platformUi.ShowInformation(context, "Please try again.", "Unable To " + (setActive ? "Activate" : "Deactivate") + " Timed Immobilsation", () => onError?.Invoke(exception));
+                                return;
                             }
+                            onError?.Invoke(exception);
                         }
                         else
                         {
@@ -513,7 +529,9 @@ namespace DrataNix.Mobile.Ui
                                 return;
                             }
                             _platformUi.ShowInformation(context, "Please try again.", "Unable To Load Asset Expenses", () => onError?.Invoke(exception));
+                            return;
                         }
+                        onError?.Invoke(exception);
                     }
                     else
                     {
@@ -559,7 +577,9 @@ namespace DrataNix.Mobile.Ui
                                 return;
                             }
                             _platformUi.ShowInformation(context, "Please try again.", "Unable To Capture Asset Expense", () => onError?.Invoke(exception));
+                            return;
                         }
+                        onError?.Invoke(exception);
                     }
                     else
                     {
@@ -605,7 +625,9 @@ namespace DrataNix.Mobile.Ui
                                 return;
                             }
                             _platformUi.ShowInformation(context, "Please try again.", "Unable To Update Asset Expense", () => onError?.Invoke(exception));
+                            return;
                         }
+                        onError?.Invoke(exception);
                     }
                     else
                     {
@@ -651,7 +673,9 @@ namespace DrataNix.Mobile.Ui
                                 return;
                             }
                             _platformUi.ShowInformation(context, "Please try again.", "Unable To Delete Asset Expense", () => onError?.Invoke(exception));
+                            return;
                         }
+                        onError?.Invoke(exception);
                     }
                     else
                     {
