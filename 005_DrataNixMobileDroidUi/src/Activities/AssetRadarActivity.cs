@@ -98,7 +98,8 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
         public override void OnBackPressed()
         {
-            _compass.ToggleCompass();
+            if (!_locationFailure)
+                _compass.ToggleCompass();
 
             var returnIntent = new Intent(this, typeof(AssetRadarActivity));
             returnIntent.PutExtra("SerializedParameter", JsonConvert.SerializeObject(_asset));
