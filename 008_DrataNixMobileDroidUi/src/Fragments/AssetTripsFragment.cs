@@ -151,10 +151,10 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void SetupUi()
         {
-            if (ParentContext == null)
+            if (Activity != null || ParentContext == null)
             {
                 // work around to set the context if null
-                ParentContext = (BaseActivity)Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity;
+                ParentContext = (BaseActivity)(Activity ?? Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity);
             }
 
             ((AssetTripsActivity)ParentContext).ToolbarCount = null;
@@ -194,6 +194,7 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void LoadTripPoints_onError(Exception ex)
         {
+            PlatformUi.HideLoader();
             ParentContext.LogExceptionAndContinue(ex);
         }
 
