@@ -117,9 +117,9 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
 
         private void SetupUi()
         {
-            if (ParentContext == null)
+            if (Activity != null || ParentContext == null)
             {
-                ParentContext = (BaseActivity)CrossCurrentActivity.Current.Activity;
+                ParentContext = (BaseActivity)(Activity ?? CrossCurrentActivity.Current.Activity);
             }
 
             _pulAssetExpenses.Refresh += (sender, args) => { RefreshAssetExpenses(true, false); };

@@ -264,8 +264,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void SetupUi()
         {
-            if (ParentContext == null)
-                ParentContext = (BaseActivity)Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity;
+            if (Activity != null || ParentContext == null)
+                ParentContext = (BaseActivity)(Activity ?? Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity);
 
             _organisationInfo = OrganisationProvider.GetCurrentOrganisationInfo();
 

@@ -151,9 +151,9 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void SetupUi()
         {
-            if (ParentContext == null)
+            if (Activity != null || ParentContext == null)
             {
-                ParentContext = CrossCurrentActivity.Current.Activity as BaseActivity;
+                ParentContext = (Activity ?? CrossCurrentActivity.Current.Activity) as BaseActivity;
             }
 
             //Fix the toolbar since the fragment gets whacky with the toolbar when navigating

@@ -118,8 +118,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 		/// </summary>
 		private void SetupUi()
 		{
-			if (ParentContext == null)
-				ParentContext = (BaseActivity)CrossCurrentActivity.Current.Activity;
+			if (Activity != null || ParentContext == null)
+				ParentContext = (BaseActivity)(Activity ?? CrossCurrentActivity.Current.Activity);
 
 
 			_pulDispatchRequests.Refresh += (object sender, EventArgs args) =>

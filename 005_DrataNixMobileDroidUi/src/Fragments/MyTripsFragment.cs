@@ -154,8 +154,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void SetupUi()
         {
-            if (ParentContext == null)
-                ParentContext = (BaseActivity) CrossCurrentActivity.Current.Activity;
+            if (Activity != null || ParentContext == null)
+                ParentContext = (BaseActivity) (Activity ?? CrossCurrentActivity.Current.Activity);
 
             SharedUi.LoadCurrentOrganisation(ParentContext, LoadCurrentOrganisation_onError, LoadCurrentOrganisation_onSuccess);
 

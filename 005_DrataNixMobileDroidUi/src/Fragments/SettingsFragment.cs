@@ -161,9 +161,9 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
 
         private void SetupUi()
         {
-            if (ParentContext == null)
+            if (Activity != null || ParentContext == null)
             {
-                ParentContext = (BaseActivity)CrossCurrentActivity.Current.Activity;
+                ParentContext = (BaseActivity)(Activity ?? CrossCurrentActivity.Current.Activity);
             }
 
             _biometricAuthenticator = _biometricAuthenticator ?? new BiometricAuthenticator(ParentContext);

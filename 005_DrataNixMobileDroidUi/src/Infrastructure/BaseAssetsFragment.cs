@@ -116,8 +116,8 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
             _lstAssets.FastScrollEnabled = true;
 
             //[GURU-2528] Sometimes The below null checks can be true - Microsoft Crash analytics confirmed this
-            if (ParentContext == null)
-                ParentContext = ((BaseActivity)CrossCurrentActivity.Current.Activity);
+            if (Activity != null || ParentContext == null)
+                ParentContext = ((BaseActivity)(Activity ?? CrossCurrentActivity.Current.Activity));
 
             this.RefreshAssets(false);
             SharedUi.LoadAssetExpenseTypes(ParentContext,
