@@ -320,7 +320,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             // Set alert elements
             var message = selectedReading.TimeUtc.ToLocalTime().ToString("d", new CultureInfo("en-GB")) + " - " + selectedReading.TimeUtc.ToLocalTime().ToString("t", new CultureInfo("en-GB"));
             var duration = selectedReading.RunHourReadingSeconds != 0 && selectedReading.RunHourReadingSeconds != null ? ((double)selectedReading.RunHourReadingSeconds / 3600).ToString("0.0", _user.NumberFormatInfo) + " h" : "–";
-            var odometer = _user.UseImperialDistance ? UnitConverters.KilometersToMiles((double)((selectedReading.OdometerReadingMeters ?? 0) / 1000)) : (selectedReading.OdometerReadingMeters ?? 0) / 1000;
+            var odometer = _user.UseImperialDistance ? UnitConverters.KilometersToMiles((double)(selectedReading.OdometerReadingMeters ?? 0) / 1000) : (double)(selectedReading.OdometerReadingMeters ?? 0) / 1000;
             var odometerUom = _user.UseImperialDistance ? "mi" : "km";
             var odometerStr = odometer == 0 ? "–" : odometer.ToString("0.0", _user.NumberFormatInfo) + " " + odometerUom;
 
