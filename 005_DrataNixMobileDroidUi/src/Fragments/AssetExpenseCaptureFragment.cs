@@ -42,8 +42,8 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
             _user = user;
             _targetAsset = AssetExpenseProvider.GetAssetExpenseAsset();
 
-            _decimalValueSpecifier = "{0:#" + _user.GroupSeparator + "##0" + _user.DecimalSeparator + "00}";
-            _integerValueSpecifier = "{0:#" + _user.GroupSeparator + "##0}";
+            _decimalValueSpecifier = "{0:#,##0.00}";
+            _integerValueSpecifier = "{0:#,##0}";
 
             SharedUi.LoadCurrentOrganisation(ParentContext, LoadCurrentOrganisation_onError,
                 LoadCurrentOrganisation_onSuccess);
