@@ -15,6 +15,7 @@ namespace DrataNix.Mobile.Core.Providers
         private readonly IOrganisationProvider _organisationProvider;
 
         private List<Department> _departments;
+        private object _departmentsOrganisationId;
 
         public DepartmentProvider(IDepartmentService departmentService, IUserProvider userProvider,
             IOrganisationProvider organisationProvider, ILogger logger) : base(logger)
@@ -36,11 +37,12 @@ namespace DrataNix.Mobile.Core.Providers
                 throw new System.Exception("No organisation has been selected");
             }
 
-            if (_departments == null || _departments.Count == 0)
+            var organisation = (Organisation) _organisationProvider.GetCurrentOrganisation();
+            if (_departments == null || _departments.Count == 0 || !object.Equals(_departmentsOrganisationId, organisation.Id))
             {
-                var organisation = (Organisation) _organisationProvider.GetCurrentOrganisation();
                 _departments = _departmentService.DepartmentsGet(organisation.Id, _userProvider.GetAccessToken(),
                     _userProvider.GetApiUrl());
+                _departmentsOrganisationId = organisation.Id;
             }
 
             return _departments;
