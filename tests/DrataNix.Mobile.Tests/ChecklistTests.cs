@@ -192,6 +192,10 @@ namespace DrataNix.Mobile.Tests
       {
         Checklists.Do(phone, "location 52.37 4.89");
         Checklists.Do(phone, "tab tabLandingNavigation 2");
+        // Another checklist started and left on its documents first: the one in progress still asks.
+        Checklists.Do(phone, "row lstChecklists 2");
+        Checklists.Do(phone, "dialog Download");
+        Checklists.Do(phone, "back");
         Checklists.Do(phone, "row lstChecklists 1");
         Checklists.Do(phone, "dialog Restart");
         Checklists.Do(phone, "row spn_question_selector 3");
