@@ -106,6 +106,16 @@ namespace DrataNix.Mobile.Tests
     }
 
     [Fact]
+    public void AnotherOrganisationOffersItsOwnExpenseTypes()
+    {
+      using var phone = AssetMenu.Open(_server, "Capture Expense");
+      Assert.EndsWith("item0=\"Fuel\" item1=\"Tolls\" item2=\"Parking\"", DeviceHost.View(phone.Screen(), "spnExpenseCaptureType"));
+      foreach (var command in new[] { "menu home", "menu Change Organisation", "row lstOrganisations 0", "longclick lstAssets 0", "menu Capture Expense" })
+        phone.Send(command);
+      Assert.EndsWith("selected=0 item0=\"Fuel\"", DeviceHost.View(phone.Screen(), "spnExpenseCaptureType"));
+    }
+
+    [Fact]
     public void AnExpenseWithoutAnAmountIsNotSent()
     {
       using var phone = AssetMenu.Open(_server, "Capture Expense");
