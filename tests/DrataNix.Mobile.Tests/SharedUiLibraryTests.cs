@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DrataNix.Mobile.Tests
 {
-  // Job 21: the SharedUi calls that no screen makes (geofences, geocoding), through the library as
+  // The SharedUi calls that no screen makes (geofences, geocoding), through the library as
   // the app joins it; the platform side answers nothing (no dialog, always in the background).
   public class SharedUiLibraryTests
   {

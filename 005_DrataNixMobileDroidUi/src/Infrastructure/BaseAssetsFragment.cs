@@ -115,7 +115,7 @@ namespace DrataNix.Mobile.Droid.Ui.Infrastructure
             };
             _lstAssets.FastScrollEnabled = true;
 
-            //[GURU-2528] Sometimes The below null checks can be true - Microsoft Crash analytics confirmed this
+            //Sometimes The below null checks can be true - Microsoft Crash analytics confirmed this
             if (Activity != null || ParentContext == null)
                 ParentContext = ((BaseActivity)(Activity ?? CrossCurrentActivity.Current.Activity));
 
