@@ -192,9 +192,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
         /// <returns></returns>
         public override Java.Lang.Object GetItem(int position)
         {
-            var test = (Java.Lang.Object)position;
-
-            return test;
+            return position;
         }
 
         /// <summary>
