@@ -8,7 +8,7 @@ using DrataNix.Mobile.Core.Providers.Interface;
 using DrataNix.Mobile.Core.Service.Interface;
 using DrataNix.Mobile.Storage.Interface;
 using Newtonsoft.Json;
-using FunctionalitIes = DrataNix.Api.Model.Enums.OrganisationFunctionalityIds;
+using Functionalities = DrataNix.Api.Model.Enums.OrganisationFunctionalityIds;
 using Organisation = DrataNix.Api.Model.v2.Organisation;
 using OrganisationInfo = DrataNix.Api.Model.v3.OrganisationInfo;
 
@@ -118,7 +118,7 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
 
             // Check if current organisation has project functionality
-            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.Projects);
+            return _organisationInfo.FunctionalityIds.Contains((short)Functionalities.Projects);
         }
 
         public bool HasDriverIdFunctionality()
@@ -127,7 +127,7 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
 
             // Check if current organisation has DriverId functionality
-            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.DriverId);
+            return _organisationInfo.FunctionalityIds.Contains((short)Functionalities.DriverId);
         }
 
         public bool HasTripTypeFunctionality()
@@ -136,7 +136,7 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
 
             // Check if current organisation has TripType functionality
-            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.TripTypes);
+            return _organisationInfo.FunctionalityIds.Contains((short)Functionalities.TripTypes);
         }
 
         public bool HasDepartmentFunctionality()
@@ -145,7 +145,7 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
 
             // Check if current organisation has Department functionality
-            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.Departments);
+            return _organisationInfo.FunctionalityIds.Contains((short)Functionalities.Departments);
         }
 
 		public bool HasTaggedAssetsFunctionality()
@@ -154,7 +154,7 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
 
             // Check if current organisation has tagged assets functionality
-            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.Tags);
+            return _organisationInfo.FunctionalityIds.Contains((short)Functionalities.Tags);
         }
 
         public bool HasMapOverlayFunctionality()
@@ -163,7 +163,7 @@ namespace DrataNix.Mobile.Core.Providers
                 return false;
 
             // Check if current organisation has map overlays functionality
-            return _organisationInfo.FunctionalityIds.Contains((short)FunctionalitIes.MapOverlays);
+            return _organisationInfo.FunctionalityIds.Contains((short)Functionalities.MapOverlays);
         }
 
         private Organisation DeserializeOrganisation(string serializedOrganisation)
