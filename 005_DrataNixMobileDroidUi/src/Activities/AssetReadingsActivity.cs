@@ -29,6 +29,7 @@ using Unity;
 using Button = Android.Widget.Button;
 using User = DrataNix.Mobile.Core.Model.User;
 using AssetDetailed = DrataNix.Mobile.Core.Model.AssetDetailed;
+using DrataNix.Mobile.Common.Utilities;
 
 namespace DrataNix.Mobile.Droid.Ui.Activities
 {
@@ -319,7 +320,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
             // Set alert elements
             var message = selectedReading.TimeUtc.ToLocalTime().ToString("d", new CultureInfo("en-GB")) + " - " + selectedReading.TimeUtc.ToLocalTime().ToString("t", new CultureInfo("en-GB"));
-            var duration = selectedReading.RunHourReadingSeconds != 0 && selectedReading.RunHourReadingSeconds != null ? ((double)selectedReading.RunHourReadingSeconds / 3600).ToString("0.0", _user.NumberFormatInfo) + " h" : "–";
+            var duration = selectedReading.RunHourReadingSeconds != 0 && selectedReading.RunHourReadingSeconds != null ? ((double)selectedReading.RunHourReadingSeconds / Time.SecondsInHour).ToString("0.0", _user.NumberFormatInfo) + " h" : "–";
             var odometer = _user.UseImperialDistance ? UnitConverters.KilometersToMiles((double)(selectedReading.OdometerReadingMeters ?? 0) / 1000) : (double)(selectedReading.OdometerReadingMeters ?? 0) / 1000;
             var odometerUom = _user.UseImperialDistance ? "mi" : "km";
             var odometerStr = odometer == 0 ? "–" : odometer.ToString("0.0", _user.NumberFormatInfo) + " " + odometerUom;
@@ -383,7 +384,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                     TimeUtc = (DateTime.Parse(_edtDate.Text.Split(new Char[] { '-' })[0], new CultureInfo("en-GB"), DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal) 
                         + (DateTime.Parse(_edtDate.Text.Split(new Char[] { '-' })[1].Replace(".", String.Empty), new CultureInfo("en-GB"), DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal).TimeOfDay)).ToUniversalTime(),
                     OdometerReadingMeters = odometerMeters,
-                    RunHourReadingSeconds = _edtHours.Text != String.Empty ? Convert.ToInt32(double.Parse(_edtHours.Text) * 3600) : (int?)null,
+                    RunHourReadingSeconds = _edtHours.Text != String.Empty ? Convert.ToInt32(double.Parse(_edtHours.Text) * Time.SecondsInHour) : (int?)null,
                     CreatedUserId = _user.Id
                 };
 

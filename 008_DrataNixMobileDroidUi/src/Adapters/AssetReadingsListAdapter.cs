@@ -5,6 +5,7 @@ using DrataNix.Api.Model;
 using DrataNix.Mobile.Droid.Ui.Infrastructure;
 using Xamarin.Essentials;
 using Unity;
+using DrataNix.Mobile.Common.Utilities;
 
 namespace DrataNix.Mobile.Droid.Ui.Adapters
 {
@@ -43,7 +44,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             var odometerMiles = _useImperial ? UnitConverters.KilometersToMiles((double)assetReading.OdometerReadingMeters.GetValueOrDefault() / 1000) : ((double)assetReading.OdometerReadingMeters.GetValueOrDefault() / 1000);
             var odometerLabel = _useImperial ? "mi" : "km";
             var odometerText = odometerMiles == 0 ? "–" : odometerMiles.ToString("0.0", _nfi) + " " + odometerLabel;
-            var runhoursText = assetReading.RunHourReadingSeconds == 0 || assetReading.RunHourReadingSeconds == null ? "–" : (assetReading.RunHourReadingSeconds.GetValueOrDefault() / (double)3600).ToString("0.0", _nfi) + " h";
+            var runhoursText = assetReading.RunHourReadingSeconds == 0 || assetReading.RunHourReadingSeconds == null ? "–" : (assetReading.RunHourReadingSeconds.GetValueOrDefault() / (double)Time.SecondsInHour).ToString("0.0", _nfi) + " h";
 
             view.FindViewById<TextView>(Resource.Id.TimeUtcTextView).Text = timeUtc;
             view.FindViewById<TextView>(Resource.Id.OdometerTextView).Text = odometerText;
