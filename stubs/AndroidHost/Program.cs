@@ -29,7 +29,7 @@ namespace AndroidHost
 
     public static int Main(string[] args)
     {
-      var manifestPath = "005_DrataNixMobileDroidUi/AndroidManifest.xml";
+      var manifestPath = "DrataNix.Mobile.Droid.Ui/AndroidManifest.xml";
       var data = Path.Combine(Path.GetTempPath(), "androidhost-" + Guid.NewGuid().ToString("N"));
       var meta = new Dictionary<string, string>();
       for (var i = 0; i < args.Length; i++)

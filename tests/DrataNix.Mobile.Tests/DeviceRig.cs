@@ -24,7 +24,7 @@ namespace DrataNix.Mobile.Tests
       foreach (var argument in new[]
       {
         Path.Combine(Root, "stubs", "AndroidHost", "bin", framework.Parent.Name, framework.Name, "AndroidHost.dll"),
-        Path.Combine(Root, "005_DrataNixMobileDroidUi", "AndroidManifest.xml"),
+        Path.Combine(Root, "DrataNix.Mobile.Droid.Ui", "AndroidManifest.xml"),
         "--data", server.PhoneFolder,
         "--meta", $"ApiDiscoveryUrl={server.Address}/regions",
         "--meta", $"GeocodingUrl={server.Address}/geocode/json?address="
