@@ -165,11 +165,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             _projects = _organisationInfo.Projects;
             _tripTypes = _organisationInfo.TripTypes;
 
-            _numberFormat = new NumberFormatInfo
-            {
-                NumberGroupSeparator = $"{_user.GroupSeparator}",
-                NumberDecimalSeparator = $"{_user.DecimalSeparator}"
-            };
+            _numberFormat = _user.NumberFormatInfo;
             _decimalValueSpecifier = "{0:#,##0.##}";
             _integerValueSpecifier = "{0:#,##0}";
 

@@ -41,11 +41,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             _context = context;
             _list = list;
             _user = user;
-            _numberFormat = new NumberFormatInfo
-            {
-                NumberGroupSeparator = _user.GroupSeparator.ToString(),
-                NumberDecimalSeparator = _user.DecimalSeparator.ToString()
-            };
+            _numberFormat = _user.NumberFormatInfo;
             _decimalValueSpecifier = "{0:#,##0.00}";
             _integerValueSpecifier = "{0:#,##0}";
         }

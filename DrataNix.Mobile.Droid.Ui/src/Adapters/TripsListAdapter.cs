@@ -47,11 +47,7 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
             _isDriverTrips = isDriverTrips;
 
             _user = UserProvider.GetAuthenticatedUser();
-            _numberFormat = new NumberFormatInfo
-            {
-                NumberDecimalSeparator = _user.DecimalSeparator.ToString(),
-                NumberGroupSeparator = _user.GroupSeparator.ToString()
-            };
+            _numberFormat = _user.NumberFormatInfo;
             _decimalValueSpecifier = "{0:#,##0.##}";
 
             _useImperial = UserProvider.GetAuthenticatedUser()?.UseImperialDistance ?? false;
