@@ -93,20 +93,6 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                 });
                 return;
             }
-                
-
-            _alphaIndex = new Dictionary<string, int>();
-            for (var x = 0; x < _filteredList.Count(); x++)
-            {
-                var key = _filteredList[x].Name.ElementAt(0).ToString().ToUpper();
-                if (!_alphaIndex.ContainsKey(key))
-                    _alphaIndex.Add(key, x);
-            }
-
-            _assetSections = new string[_alphaIndex.Keys.Count];
-            _alphaIndex.Keys.CopyTo(_assetSections, 0);
-            _sectionsObjects = new Object[_assetSections.Length];
-            _sectionsObjects = Array.ConvertAll(_assetSections, delegate(string section) { return ((Object)section); });
         }
 
         #region base

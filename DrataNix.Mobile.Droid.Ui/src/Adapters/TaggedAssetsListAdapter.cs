@@ -43,22 +43,6 @@ namespace DrataNix.Mobile.Droid.Ui.Adapters
                 PlatformUi.ShowInformation(fragmentContext, "Unable to load assets. Please log in again to reload the page.", "Error", () => { _context.LogExceptionAndSignOut(new Core.Infrastructure.UnableToLoadAssetException()); });
                 return;
             }
-
-            _alphaIndex = new Dictionary<string, int>();
-            for (var i = 0; i < _list.Count(); i++)
-            {
-                var index = _list[i].Name.ElementAt(0).ToString().ToUpper();
-                if (!_alphaIndex.ContainsKey(index))
-                {
-                    _alphaIndex.Add(index, i);
-                }
-            }
-
-            _assetSections = new string[_alphaIndex.Keys.Count];
-            _alphaIndex.Keys.CopyTo(_assetSections, 0);
-
-            _sectionsObjects = new Java.Lang.Object[_assetSections.Length];
-            _sectionsObjects = Array.ConvertAll(_assetSections, section => (Java.Lang.Object)section);
         }
 
         // Because FindViewById calls are expensive, smooth scrolling can be achieved by avoiding FindViewById calls
