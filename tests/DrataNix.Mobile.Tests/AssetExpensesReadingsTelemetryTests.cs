@@ -116,7 +116,7 @@ namespace DrataNix.Mobile.Tests
     }
 
     [Fact]
-    public void AnExpenseWithoutAnAmountIsNotSent()
+    public void AnExpenseWithoutAnAmountOrAWholeOdometerIsNotSent()
     {
       using var phone = AssetMenu.Open(_server, "Capture Expense");
       var count = VanExpenses().Count;
@@ -128,6 +128,11 @@ namespace DrataNix.Mobile.Tests
 
       phone.Send("type edtExpenseCaptureAmount 7");
       Assert.DoesNotContain("error=", DeviceHost.View(phone.Screen(), "lytAssetExpenseCaptureAmount"));
+
+      phone.Send("type edtExpenseCaptureOdo 84400.5");
+      phone.Send("click btnExpenseCaptureCapture");
+      Assert.Contains("dialog \"Invalid Odometer\"", phone.Screen());
+      Assert.Equal(count, VanExpenses().Count);
     }
   }
 

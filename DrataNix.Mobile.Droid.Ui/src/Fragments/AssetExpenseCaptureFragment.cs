@@ -458,6 +458,12 @@ namespace DrataNix.Mobile.Droid.Ui.Fragments
                 PlatformUi.ShowInformation(ParentContext, null, "Invalid Date");
             }
 
+            if (!string.IsNullOrWhiteSpace(_edtOdometer.Text) && !long.TryParse(_edtOdometer.Text.Replace(" ", string.Empty), NumberStyles.Number, new CultureInfo("en-GB"), out long _))
+            {
+                isValid = false;
+                PlatformUi.ShowInformation(ParentContext, null, "Invalid Odometer");
+            }
+
             return isValid;
         }
 
