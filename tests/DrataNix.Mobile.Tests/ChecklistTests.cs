@@ -227,7 +227,7 @@ namespace DrataNix.Mobile.Tests
       {
         Checklists.Open(phone);
         foreach (var command in new[] { "row lstChecklists 2", "dialog Download", "click btnNext", "row spn_question_selector 1", "click btn_submit", "click btnOption1", "click btnOption3",
-                   "type edtInput 120500", "click btnSubmit", "type edtInput Windscreen chipped", "click btnSubmit", "click btnOption2",
+                   "type edtInput 120500,5", "click btnSubmit", "type edtInput Windscreen chipped", "click btnSubmit", "click btnOption2",
                    "click btnOpenCameraOrSignature", "camera " + picture, "click btnSubmit", "click btnOption2", "click btnOpenCameraOrSignature", "sign", "click BtnConfirm", "click btnSubmit" })
           Checklists.Do(phone, command);
         Assert.Contains("\"Checklist has been successfully completed\"", Checklists.Question(phone));
@@ -238,7 +238,7 @@ namespace DrataNix.Mobile.Tests
       Assert.Equal((11, 1, 2), (submission.ChecklistTemplateId, submission.UserId, submission.AssetId));
       // The walk-around is only read: it has no answer.
       Assert.Equal(new[] { 102, 103, 104, 105, 106, 107, 108 }, submission.Answers.Select(a => a.ChecklistQuestionId).OrderBy(i => i));
-      Assert.Equal(new object[] { true, 120500.0, "Windscreen chipped", "Half", "True", true }, new[] { 102, 103, 104, 105, 107, 108 }.Select(q => Checklists.Answer(submission, q)).ToArray());
+      Assert.Equal(new object[] { true, 120500.5, "Windscreen chipped", "Half", "True", true }, new[] { 102, 103, 104, 105, 107, 108 }.Select(q => Checklists.Answer(submission, q)).ToArray());
       Checklists.AssertPhoto(_server, Checklists.Answer(submission, 106));
     }
   }

@@ -225,7 +225,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
 
         private void edtInput_NumberChanged(object sender, EventArgs e)
         {
-            var isValid = decimal.TryParse(_edtInput.Text.Replace(" ", string.Empty), NumberStyles.Number, 
+            var isValid = decimal.TryParse(_edtInput.Text.Replace(" ", string.Empty).Replace(",", "."), NumberStyles.Number, 
                 new CultureInfo("en-GB"), out var answer);
             
             if (!isValid)
@@ -307,7 +307,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
                 hasCriticalFailure = isAnswered && textSeverity == ChecklistSeverityFlags.CriticalFailure;
             }
             else if (_numberConfiguration != null 
-                     && decimal.TryParse(_edtInput.Text.Replace(" ", string.Empty), NumberStyles.Number, 
+                     && decimal.TryParse(_edtInput.Text.Replace(" ", string.Empty).Replace(",", "."), NumberStyles.Number, 
                          new CultureInfo("en-GB"), out var answer))
             {
                 var severity = _numberConfiguration.GetSeverityForAnswer((double)answer);

@@ -284,7 +284,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
         private void edtInput_NumberChanged(object? sender, EventArgs e)
         {
             // Always parse in en-GB format (to handle both . and ,)
-            if (!decimal.TryParse(_edtInput!.Text!.Replace(" ", string.Empty), NumberStyles.Number, new CultureInfo("en-GB"), out var value))
+            if (!decimal.TryParse(_edtInput!.Text!.Replace(" ", string.Empty).Replace(",", "."), NumberStyles.Number, new CultureInfo("en-GB"), out var value))
             {
                 _lytInputLayout!.Error = "Invalid number";
                 _btnSubmit!.Enabled = false;
@@ -366,7 +366,7 @@ namespace DrataNix.Mobile.Droid.Ui.Activities
             else
             {
                 // Always parse in en-GB format (to handle both . and ,)
-                if (_numberConfiguration is not null && decimal.TryParse(_edtInput!.Text!.Replace(" ", string.Empty), NumberStyles.Number, new CultureInfo("en-GB"), out var value))
+                if (_numberConfiguration is not null && decimal.TryParse(_edtInput!.Text!.Replace(" ", string.Empty).Replace(",", "."), NumberStyles.Number, new CultureInfo("en-GB"), out var value))
                 {
                     var severity = _numberConfiguration.GetSeverityForAnswer((double)value);
                     skipNextQuestion = severity == ChecklistSeverityFlags.Critical;
