@@ -3,7 +3,6 @@
 namespace DrataNix.Mobile.Droid.Ui {
 	
 	
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.1.0.5")]
 	public partial class Resource {
 		
 		
